@@ -1,0 +1,8 @@
+namespace TorveTra.Media.Audio;
+
+// Background music over the export, optionally ducked over the "Heard" ranges.
+public sealed record MusicTrack(
+    string Path,
+    double Volume,
+    bool Ducks,
+    IReadOnlyList<(double Time, double Span)> Heard);

@@ -1,0 +1,10 @@
+/*
+ * Maps a render purpose to the motion sample count used per frame.
+ */
+namespace TorveTra.Media.Rendering;
+
+public static class RenderPurposes
+{
+    /// The samples a frame's motion is resolved with: 4 for a final render, 8 otherwise.
+    public static int MotionSamples(this RenderPurpose purpose) => purpose == RenderPurpose.Final ? 4 : 8;
+}
