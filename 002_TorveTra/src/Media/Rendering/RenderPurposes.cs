@@ -5,6 +5,6 @@ namespace TorveTra.Media.Rendering;
 
 public static class RenderPurposes
 {
-    /// The samples a frame's motion is resolved with: 4 for a final render, 8 otherwise.
-    public static int MotionSamples(this RenderPurpose purpose) => purpose == RenderPurpose.Final ? 4 : 8;
+    /// The samples a frame's motion is resolved with: 4 for a preview, 8 for an export.
+    public static int MotionSamples(this RenderPurpose purpose) => purpose == RenderPurpose.Preview ? 4 : 8;
 }

@@ -1,0 +1,2 @@
+namespace Vortice.MediaFoundation;
+public static class MediaFactory { }
