@@ -1,2 +1,0 @@
-namespace Vortice.MediaFoundation;
-public static class MediaFactory { }
