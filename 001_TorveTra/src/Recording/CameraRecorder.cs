@@ -80,7 +80,7 @@ public sealed class CameraRecorder : IAsyncDisposable
 
             VideoWriter writer = VideoWriter.Create(path,
                 new VideoWriterSettings(width, height, 30, 6_000_000, VideoCodec.H264),
-                FrameInput.BGRA32, null);
+                FrameInput.Bgra, null);
             return new CameraRecorder(capture, reader, writer, width, height);
         }
         catch

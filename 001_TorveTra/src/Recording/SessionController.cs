@@ -206,7 +206,7 @@ public sealed class SessionController
             var video = Mode != SessionMode.Guide;
             _screen = new ScreenRecorder(_gpu, capture,
                 video ? ProjectStore.VideoPath(_folder) : null, frameRate,
-                steps: Mode != SessionMode.Video);
+                keepsFrames: Mode != SessionMode.Video);
             // The stop is queued on the dispatcher. A repeat stop after the session ends is
             // ignored by Stop's own checks.
             _screen.SourceClosed += () => _dispatcher.BeginInvoke(new Action(() => SessionController.Shared.Stop(
@@ -484,11 +484,11 @@ public sealed class SessionController
                     if (flies)
                     {
                         BitmapSource? picture = null;
-                        try { picture = StepFlight.Picture(frame.Pixels, frame.Width, frame.Height); }
+                        try { picture = StepFlight.Picture(frame.Bgra, frame.Width, frame.Height); }
                         catch (Exception problem) { Foundation.Log.Write(problem); }
                         _dispatcher.BeginInvoke(new Action(() => Fly(animation, picture, area, display, controls)));
                     }
-                    Guides.GuideCapture.AddStep(folder, guide, frame.Pixels, frame.Width,
+                    Guides.GuideCapture.AddStep(folder, guide, frame.Bgra, frame.Width,
                         frame.Height, frame.Width * 4, click, videoTime, origin);
                 }
                 catch (Exception problem)

@@ -11,7 +11,7 @@ namespace TorveTra.Media.Playback;
 /// A composition's video reading, decoded — the recording and the camera of a
 /// <see cref="PlayerSources"/>, each behind its own reader.
 /// </summary>
-public sealed class MediaFrames : IFrameProvider
+public sealed class MediaFrames : IFrameProvider, IDisposable
 {
     private readonly Func<double, SKImage> _recording;
     private readonly FrameSource _held;

@@ -56,7 +56,7 @@ public sealed class Player : IDisposable
         try { _gpu = GraphicsDevice.Create(); }
         catch (SharpGenException) { _gpu = null; } // no usable adapter, so decoding uses software memory
 
-        try { _frames = new MediaFrames(sources, _gpu, hardware: true); }
+        try { _frames = new MediaFrames(sources, _gpu, decodeAhead: true); }
         catch { _gpu?.Dispose(); throw; }
 
         _mixer = new AudioMixer(composer.Edits, sources.Sounds);
@@ -295,7 +295,7 @@ public sealed class Player : IDisposable
                     _frames.Live = playing;
                     // Position can be below zero just after Play, while the clock waits out
                     // Latency.
-                    composer.Render(bitmap, Math.Max(position, 0), _frames, full: false);
+                    composer.Render(bitmap, Math.Max(position, 0), _frames, export: false);
                     shown = position;
                     // Handlers run on this thread. The bitmap is redrawn on the next pass or
                     // disposed on a resize, so anything kept has to be copied.

@@ -45,7 +45,7 @@ public sealed class CpuFrameScaler : IDisposable
                 _staging = _gpu.CreateTexture((int)description.Width, (int)description.Height, Format.B8G8R8A8_UNorm, BindFlags.None, ResourceUsage.Staging, CpuAccessFlags.Read);
             }
             context.CopyResource(_staging, source);
-            var mapped = context.Map(_staging, 0, MapMode.Read, MapFlags.None);
+            var mapped = context.Map(_staging, 0, MapMode.Read, Vortice.Direct3D11.MapFlags.None);
             try
             {
                 // Clipping to the texture size keeps reads inside the mapped memory.

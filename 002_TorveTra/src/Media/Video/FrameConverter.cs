@@ -115,7 +115,7 @@ public sealed class FrameConverter : IDisposable
     {
         // Only the views, processor and enumerator are rebuilt; the ring keeps its fixed output
         // size.
-        foreach (var output in _outputs) output?.Dispose();
+        foreach (var view in _outputs) view?.Dispose();
         _processor?.Dispose(); _enumerator?.Dispose();
 
         var content = new VideoProcessorContentDescription {

@@ -23,11 +23,26 @@ public sealed class VideoReader : IDisposable
 
     public string Path { get; }
 
-    public VideoReader(string path)
+    /// <summary>True when the film decodes on the graphics card.</summary>
+    public bool Hardware { get; }
+
+    /// <summary>
+    /// With a device that has a video processor, the film decodes on its card (DXVA through
+    /// <see cref="GraphicsDevice.Manager"/>); the frames still come back as BGRA in memory.
+    /// </summary>
+    public VideoReader(string path, GraphicsDevice? gpu = null)
     {
         MediaFoundationRuntime.Start();
         Path = path;
+        Hardware = gpu is { HasVideoProcessor: true };
         using var attributes = MediaFactory.MFCreateAttributes(2);
+        if (Hardware)
+        {
+            attributes.Set(SourceReaderAttributeKeys.D3DManager, gpu!.Manager);
+            // The card's video processor converts the decoder's output to the requested RGB32.
+            attributes.Set(SourceReaderAttributeKeys.EnableAdvancedVideoProcessing, 1u);
+        }
+        else
         // Video processing lets the reader convert the decoder's native format to the requested
         // RGB32 output.
         attributes.Set(SourceReaderAttributeKeys.EnableVideoProcessing, 1u);

@@ -136,20 +136,20 @@ public sealed class VideoWriter : IDisposable
     /// <summary>Make a writer. For hardware frames the device in <paramref name="gpu"/> must be given.</summary>
     public static VideoWriter Create(string path, VideoWriterSettings settings, FrameInput input, GraphicsDevice? gpu = null)
     {
-        if (input == FrameInput.Hardware && gpu == null)
+        if (input == FrameInput.GpuNv12 && gpu == null)
             throw new ArgumentException("NV12 frames from the graphics card need its device.", nameof(gpu));
         // Even sizes are needed because NV12 shares each colour sample between 2x2 pixels.
         if (settings.Width % 2 != 0 || settings.Height % 2 != 0)
             throw new ArgumentException("Video sizes are even.", nameof(settings));
         // Unless the input is hardware, the device is dropped, so memory frames are never tied to
         // the graphics card's D3D manager.
-        return new VideoWriter(path, settings, input, input == FrameInput.Hardware ? gpu : null);
+        return new VideoWriter(path, settings, input, input == FrameInput.GpuNv12 ? gpu : null);
     }
 
     /// <summary>Hand over a picture that is already on the graphics card.</summary>
     public void WriteFrame(ID3D11Texture2D nv12, long time)
     {
-        if (_input != FrameInput.Hardware) throw new InvalidOperationException("This writer takes frames in memory.");
+        if (_input != FrameInput.GpuNv12) throw new InvalidOperationException("This writer takes frames in memory.");
         using var buffer = MediaFactory.MFCreateDXGISurfaceBuffer(typeof(ID3D11Texture2D).GUID, nv12, 0, false);
         using (var grid = buffer.QueryInterface<IMF2DBuffer>())
             buffer.CurrentLength = grid.ContiguousLength;

@@ -1,0 +1,33 @@
+using TorveTra.Media.Capture;
+using TorveTra.Media.Export;
+
+namespace TorveTra.Tests;
+
+public class VideoTests
+{
+    [Fact]
+    public void RecordingsKeepTheirShapeInEvenSizesOfAtMostFullHd()
+    {
+        Assert.Equal((1920, 1080), RecordingSize.For(3840, 2160));
+        Assert.Equal((1920, 1080), RecordingSize.For(2560, 1440));
+        Assert.Equal((1366, 768), RecordingSize.For(1366, 768));
+        Assert.Equal((1280, 720), RecordingSize.For(1281, 721));
+        var (width, height) = RecordingSize.For(5120, 1440);
+        Assert.True(width % 2 == 0 && height % 2 == 0 && width * height <= 1920 * 1080);
+        Assert.InRange(width / (double)height, 3.5, 3.6);
+        Assert.Equal((2, 2), RecordingSize.For(1, 1));
+        Assert.Equal(2 * RecordingSize.BitRate(1920, 1080, 30), RecordingSize.BitRate(1920, 1080, 60));
+    }
+
+    [Fact]
+    public void GifDelaysFollowTheFrameEndsWithoutDriftAndNeverGoBelowTwo()
+    {
+        var clock = new GifClock();
+        var delays = Enumerable.Range(1, 12).Select(i => (int)clock.DelayUntil(TimeSpan.FromSeconds(i / 12.0))).ToList();
+        Assert.Equal([8, 9, 8, 8, 9, 8, 8, 9, 8, 8, 9, 8], delays);
+        Assert.Equal(100, delays.Sum());
+
+        var fast = new GifClock();
+        Assert.Equal([2, 2, 2, 4], new[] { 5, 10, 50, 100 }.Select(ms => (int)fast.DelayUntil(TimeSpan.FromMilliseconds(ms))));
+    }
+}
