@@ -44,7 +44,7 @@ internal sealed class MotionStage : FrameworkElement
         Reduced = reduced;
         _children = new VisualCollection(this);
         // The hologram's tinted copy is made off the UI thread; a copy that is already there is kept.
-        if (hologram == null && animation == CaptureAnimation.LFT && !reduced && picture.IsFrozen)
+        if (hologram == null && animation == CaptureAnimation.Hologram && !reduced && picture.IsFrozen)
         {
             // The picture is read on a worker thread only when frozen, because WPF lets other
             // threads use only frozen objects. Make freezes its result so it can return to the UI

@@ -19,7 +19,7 @@ internal sealed class CaptureAnimationJson : JsonConverter<CaptureAnimation>
         }
         // Skipping consumes an object or array value, so the reader is left at the next property.
         reader.Skip();
-        return CaptureAnimation.Off;
+        return CaptureAnimation.None;
     }
 
     public override void Write(Utf8JsonWriter writer, CaptureAnimation value, JsonSerializerOptions options) =>
