@@ -8,7 +8,7 @@ namespace TorveTra.Foundation;
 internal sealed class CaptureAnimationJson : JsonConverter<CaptureAnimation>
 {
     /// <summary>
-    /// Non-string tokens and unknown ids both read as Off instead of failing the whole settings
+    /// Non-string tokens and unknown ids both read as None instead of failing the whole settings
     /// file.
     /// </summary>
     public override CaptureAnimation Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)
