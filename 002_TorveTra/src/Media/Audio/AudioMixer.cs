@@ -21,7 +21,7 @@ public sealed record SoundChoice(ClickSound Click = ClickSound.Soft,
 	/// <param name="group">Which sprite to replace.</param>
 	/// <returns>The file, or <c>null</c> while the built-in one sounds.</returns>
 	public string? Custom(SoundGroup group) =>
-		(group == SoundGroup.Clicks ? CustomClick : CustomTyping)
+		(group == SoundGroup.Click ? CustomClick : CustomTyping)
 		is { } path && File.Exists(path) ? path : null;
 }
 
@@ -65,11 +65,11 @@ public sealed class AudioMixer : IDisposable
 	/// <summary>Mixes a set of files in at their own timings.</summary>
 	/// <param name="edits">The timeline being exported.</param>
 	/// <param name="sources">
-	/// The files and their measured delays, in seconds.  Files that cannot be
+	/// The files and their volumes, from 0 to 1.  Files that cannot be
 	/// read, and missing ones, are skipped without a word: a track that is not
 	/// there is a track that does not play.
 	/// </param>
-	public AudioMixer(EditMap edits, IEnumerable<(string Path, double Delay)> sources)
+	public AudioMixer(EditMap edits, IEnumerable<(string Path, double Volume)> sources)
 		: this(edits, SoundMix.FromFiles(sources)) { }
 
 	/// <summary>Mixes a sound design in.</summary>

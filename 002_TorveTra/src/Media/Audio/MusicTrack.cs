@@ -5,4 +5,4 @@ public sealed record MusicTrack(
     string Path,
     double Volume,
     bool Ducks,
-    IReadOnlyList<(double Time, double Span)> Heard);
+    IReadOnlyList<(double Start, double End)> Heard);

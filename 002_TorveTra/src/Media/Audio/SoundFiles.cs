@@ -170,7 +170,7 @@ public static class SoundFiles
         {
             // ArgumentException is caught here as well, since an arbitrary user file may fail in
             // ways the built-in sets do not.
-            return SoundBank.Variation(new[] { ReadFirstSecond(path) }, group == SoundGroup.Click ? SoundKind.Click : SoundKind.Typing, 0).Length != 0;
+            return SoundBank.Variation(new[] { ReadFirstSecond(path) }, group == SoundGroup.Click ? SoundKind.Click : SoundKind.Key, 0).Length != 0;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException
             or InvalidDataException or SharpGen.Runtime.SharpGenException or System.Runtime.InteropServices.COMException

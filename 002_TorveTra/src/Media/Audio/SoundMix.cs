@@ -11,6 +11,6 @@ public sealed record SoundMix(IReadOnlyList<SoundTrack> Tracks)
     /// <summary>
     /// Copies the sequence into a list immediately, so a lazy source is enumerated once here.
     /// </summary>
-    public static SoundMix FromFiles(IEnumerable<(string Path, double Start)> files) =>
-        new([.. files.Select(f => new SoundTrack(f.Path, f.Start))]);
+    public static SoundMix FromFiles(IEnumerable<(string Path, double Volume)> files) =>
+        new([.. files.Select(f => new SoundTrack(f.Path, f.Volume))]);
 }

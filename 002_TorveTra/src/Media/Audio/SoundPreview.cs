@@ -75,10 +75,10 @@ public sealed class SoundPreview : IDisposable
             }
         }
 
-        public int Read(byte[] buffer, int offset, int count)
+        public int Read(Span<byte> buffer)
         {
             // The device is assumed to ask for whole float stereo frames.
-            var output = MemoryMarshal.Cast<byte, float>(buffer.AsSpan(offset, count));
+            var output = MemoryMarshal.Cast<byte, float>(buffer);
             output.Clear(); // silence is what remains once the last sound has finished
             int frames = output.Length / 2;
             lock (_lock)
@@ -97,7 +97,7 @@ public sealed class SoundPreview : IDisposable
                 _frame = end;
             }
             // Always reports a full buffer so playback never ends; silence fills the gaps.
-            return count;
+            return buffer.Length;
         }
     }
 }

@@ -364,15 +364,15 @@ public sealed class Player : IDisposable
 
         public void Restart(double from) => _position = from;
 
-        public int Read(byte[] buffer, int offset, int count)
+        public int Read(Span<byte> buffer)
         {
-            Span<float> samples = MemoryMarshal.Cast<byte, float>(buffer.AsSpan(offset, count));
+            Span<float> samples = MemoryMarshal.Cast<byte, float>(buffer);
             lock (gate) mixer.Read(_position, samples);
             // Two floats make one stereo frame: 3840 bytes are 960 floats, 480 frames, 0.01 s.
             _position += samples.Length / 2.0 / 48000.0;
             // Always reports a full buffer, so the device never sees an end of stream; Run decides
             // when playback ends.
-            return count;
+            return buffer.Length;
         }
     }
 }
