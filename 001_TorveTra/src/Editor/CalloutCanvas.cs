@@ -60,7 +60,7 @@ internal sealed class CalloutCanvas : FrameCanvas
                 var nearest = new Point(from.X + seg.X * t, from.Y + seg.Y * t);
                 return (nearest - point).Length < 14;
             }
-            case CalloutKind.Number:
+            case CalloutKind.NumberBadge:
             case CalloutKind.Label:
                 // The anchor is all there is to grab on a point mark.
                 return (View(image, Callout.A.X, Callout.A.Y) - point).Length < 28;
@@ -158,12 +158,12 @@ internal sealed class CalloutCanvas : FrameCanvas
 
         switch (Callout.Kind)
         {
-            case CalloutKind.Box:
+            case CalloutKind.Rectangle:
                 // The fill is the mark's colour at alpha 26 of 255, with a full-strength outline.
                 dc.DrawRoundedRectangle(new SolidColorBrush(Color.FromArgb(26, color.R, color.G, color.B)),
                     new Pen(brush, 2.5), area, 5, 5);
                 break;
-            case CalloutKind.Circle:
+            case CalloutKind.Ellipse:
                 // Drawn a little outside the area.
                 area.Inflate(4, 4);
                 dc.DrawEllipse(null, new Pen(brush, 2.5),
@@ -179,7 +179,7 @@ internal sealed class CalloutCanvas : FrameCanvas
             case CalloutKind.Arrow:
                 if (Arrow(a, b) is { } arrow) dc.DrawGeometry(brush, null, arrow);
                 break;
-            case CalloutKind.Number:
+            case CalloutKind.NumberBadge:
             {
                 // A disc with the number centred on it.
                 var text = new FormattedText(Callout.Text, System.Globalization.CultureInfo.CurrentUICulture, FlowDirection.LeftToRight, new Typeface(new FontFamily("Segoe UI Variable Text, Segoe UI"), FontStyles.Normal, FontWeights.Bold, FontStretches.Normal), 13, Brushes.White, dpi);

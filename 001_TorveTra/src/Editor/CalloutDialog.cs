@@ -16,10 +16,10 @@ internal sealed class CalloutDialog : EditorDialog
     // The hint shown for each kind of callout.
     public static string Hint(CalloutKind kind) => kind switch
     {
-        CalloutKind.Box or CalloutKind.Circle => Res.Inspector_CalloutHintArea,
+        CalloutKind.Rectangle or CalloutKind.Ellipse => Res.Inspector_CalloutHintArea,
         CalloutKind.Spotlight => Res.Inspector_CalloutHintSpotlight,
         CalloutKind.Arrow => Res.Inspector_CalloutHintArrow,
-        CalloutKind.Number => Res.Inspector_CalloutHintNumber,
+        CalloutKind.NumberBadge => Res.Inspector_CalloutHintNumber,
         _ => Res.Inspector_CalloutHintNote
     };
 

@@ -211,7 +211,7 @@ public static class EditorCommands
     /// </summary>
     public static int NextCalloutNumber(this EditorModel model)
         => model.Style.Callouts
-            .Where(c => c.Kind == CalloutKind.Number)
+            .Where(c => c.Kind == CalloutKind.NumberBadge)
             .Select(c => int.TryParse(c.Text, NumberStyles.Integer, CultureInfo.InvariantCulture, out int n) ? n : 0)
             .DefaultIfEmpty(0).Max() + 1;
 
@@ -381,7 +381,7 @@ public static class EditorCommands
             name = "wallpaper-" + Guid.NewGuid().ToString("N").Substring(0, 8) + ".jpg";
             Pictures.WriteJpeg(loaded, Path.Combine(model.Folder, name), 90);
             // Setting a wallpaper also switches the background to it, in the same undo step.
-            model.Change(style => { style.Wallpaper = name; style.BackgroundKind = BackgroundKind.Image; });
+            model.Change(style => { style.Wallpaper = name; style.BackgroundKind = BackgroundKind.ImageFile; });
         }
     }
 
@@ -391,7 +391,7 @@ public static class EditorCommands
             style.Wallpaper = null;
             // Another background kind the user chose stays. Only a background left pointing at the
             // removed picture falls back.
-            if (style.BackgroundKind == BackgroundKind.Image)
+            if (style.BackgroundKind == BackgroundKind.ImageFile)
                 style.BackgroundKind = BackgroundKind.Gradient;
         });
 
@@ -406,7 +406,7 @@ public static class EditorCommands
     public static void UseBrandColor(this EditorModel model, Rgba color)
         => model.Change(style =>
         {
-            style.BackgroundKind = BackgroundKind.Color;
+            style.BackgroundKind = BackgroundKind.SolidColor;
             style.Color = color with { Alpha = 1 };
             style.CaptionHighlight = color with { Alpha = 1 };
             // The halo keeps the brand hue at 0.45 alpha.

@@ -1031,7 +1031,7 @@ public sealed class EditorModel : INotifyPropertyChanged, IDisposable, IGuideVid
     {
         // Numbered by how many steps there already are, not by how many callouts ever were, so
         // deleting one leaves the next one's number alone.
-        var number = _style.Callouts.Count(c => c.Kind == CalloutKind.Numbered) + 1;
+        var number = _style.Callouts.Count(c => c.Kind == CalloutKind.NumberBadge) + 1;
         var callout = Callout.New(kind, SourceTime, Project.Duration, number);
 
         Change(style => style.Callouts.Add(callout));
@@ -1129,7 +1129,7 @@ public sealed class EditorModel : INotifyPropertyChanged, IDisposable, IGuideVid
     /// </summary>
     public void ShowCard(CardRole role, bool on) => Change(style =>
     {
-        (role == CardRole.Intro ? style.Intro : style.Outro).IsOn = on;
+        (role == CardRole.Introduction ? style.Intro : style.Outro).IsOn = on;
     });
 
     private FrameShape? _previewShape;

@@ -69,7 +69,7 @@ public sealed partial class BackgroundRenderer
         // is already the work and so leaves the fill behaviour untouched.
         canvas.Concat(ref view);
 
-        if (style.BackgroundKind == BackgroundKind.Image && wallpaper is { } path &&
+        if (style.BackgroundKind == BackgroundKind.ImageFile && wallpaper is { } path &&
             Wallpaper(path, size, style.WallpaperBlur,
                       animated ? time : null,
                       out SKImage picture, out SKRect place))
@@ -85,7 +85,7 @@ public sealed partial class BackgroundRenderer
         SKShader shader = null;
         using (SKPaint paint = new() { IsAntialias = false, IsDither = true })
         {
-            if (style.BackgroundKind == BackgroundKind.Color)
+            if (style.BackgroundKind == BackgroundKind.SolidColor)
             {
                 paint.Color = Sk.Color(style.Color);
             }

@@ -33,7 +33,7 @@ public static class CaptionRenderer
             Text = cue.Text,
             Style = shorts ? TextStyle.Outline : TextStyle.Box,
             Animation = TextAnimation.None,
-            Horizontal = TextHorizontal.Left,
+            Horizontal = TextHorizontal.Leading,
             Vertical = TextVertical.Bottom,
             Color = shorts ? Rgba.White : new Rgba(0.04, 0.04, 0.05, 0.72),
             Start = cue.Start, End = cue.End,

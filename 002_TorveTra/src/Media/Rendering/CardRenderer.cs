@@ -75,14 +75,14 @@ public static class CardRenderer
         var titleOverlay = new TextOverlay
         {
             Id = titleId, Text = card.Title, Style = TextStyle.Title,
-            Animation = TextAnimation.Static,
+            Animation = TextAnimation.None,
             Horizontal = TextHorizontal.Center, Vertical = TextVertical.Center,
             Color = color, Start = 0, End = card.Length, Size = measure,
         };
         var subtitleOverlay = new TextOverlay
         {
             Id = subtitleId, Text = card.Subtitle, Style = TextStyle.Normal,
-            Animation = TextAnimation.Static,
+            Animation = TextAnimation.None,
             Horizontal = TextHorizontal.Center, Vertical = TextVertical.Center,
             Color = color.WithAlpha(0.78), Start = 0, End = card.Length, Size = 0.9,
         };
@@ -292,7 +292,7 @@ public static class CardRenderer
         // falls back to the gradient preset's lightness.
         return style.BackgroundKind switch
         {
-            BackgroundKind.Color => Luminance(style.Color),
+            BackgroundKind.SolidColor => Luminance(style.Color),
             BackgroundKind.Gradient => gradientLightness,
             _ => style.Wallpaper is string { } wallpaper && backgrounds?.Brightness(wallpaper) is { } m
                 ? m : gradientLightness,
@@ -302,7 +302,7 @@ public static class CardRenderer
     /// Each role's two text animators, named for the project file.
     private static readonly Dictionary<CardRole, (Guid Title, Guid Subtitle)> Ids = new()
     {
-        [CardRole.Title] = (
+        [CardRole.Introduction] = (
             Guid.Parse("5C1D0001-0000-4000-8000-0000000000A1"),
             Guid.Parse("5C1D0001-0000-4000-8000-0000000000A2")),
         [CardRole.Outro] = (

@@ -19,7 +19,7 @@ public static class LogoRenderer
         double left;
         switch (logo.Horizontal)
         {
-            case TextHorizontal.Left: left = inset; break;
+            case TextHorizontal.Leading: left = inset; break;
             case TextHorizontal.Center: left = (size.Width - logoWidth) / 2; break;
             // Right and any other horizontal value anchor to the right edge.
             default: left = size.Width - inset - logoWidth; break;

@@ -75,7 +75,7 @@ public sealed class RenderPlan
         // Path.GetFileName returns an empty string for a path ending in a separator, so trailing
         // separators are trimmed first. Without a folder, the project name stands in.
         string order = projectFolder2 is null ? project.Name : Path.GetFileName(projectFolder2.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
-        TitleCardContent? intro = style.Intro.Content(CardRole.Intro, order), outro = style.Outro.Content(CardRole.Outro, order);
+        TitleCardContent? intro = style.Intro.Content(CardRole.Introduction, order), outro = style.Outro.Content(CardRole.Outro, order);
         var edits = new EditMap(style.Edits, project.Duration,
             intro?.Length ?? 0, outro?.Length ?? 0);
         // Clicks in cut-away moments are dropped so no zoom is planned around them.
@@ -184,7 +184,7 @@ public sealed class RenderPlan
             Outro = outro,
             Transitions = TransitionWindow.Plan(edits, style.Transition),
             CameraMoments = cameraVideoPath is null ? [] : CameraMoment.Normalized(style.CameraMoments, project.Duration),
-            LogoPath = Attached(style.Logo?.File), WallpaperPath = style.BackgroundKind == BackgroundKind.Wallpaper ? Attached(style.Wallpaper) : null,
+            LogoPath = Attached(style.Logo?.File), WallpaperPath = style.BackgroundKind == BackgroundKind.ImageFile ? Attached(style.Wallpaper) : null,
         };
 
         // The cursor shapes saved with the recording, loaded once and handed to the cache.

@@ -63,7 +63,7 @@ public static class ShortcutRenderer
         var overlay = new TextOverlay
         {
             Text = Spaced(look.Value.Press.Keys), Style = TextStyle.Box,
-            Animation = TextAnimation.None, Horizontal = TextHorizontal.Left, Vertical = TextVertical.Bottom,
+            Animation = TextAnimation.None, Horizontal = TextHorizontal.Leading, Vertical = TextVertical.Bottom,
             Color = new Rgba(0.07, 0.07, 0.08, 0.82),
             Start = look.Value.Press.Time, End = look.Value.Press.Time + Shown,
             Size = 1.7 * (vertical ? 1.25 : 1),
