@@ -1,12 +1,13 @@
 using TorveTra.Media.Capture;
 using TorveTra.Media.Export;
+using TorveTra.Media.Video;
 
 namespace TorveTra.Tests;
 
 public class VideoTests
 {
     [Fact]
-    public void RecordingsKeepTheirShapeInEvenSizesOfAtMostFullHd()
+    public void RecordingsAreMadeInEvenSizesOfAtMostFullHdAsTheWriterNeeds()
     {
         Assert.Equal((1920, 1080), RecordingSize.For(3840, 2160));
         Assert.Equal((1920, 1080), RecordingSize.For(2560, 1440));
@@ -17,6 +18,9 @@ public class VideoTests
         Assert.InRange(width / (double)height, 3.5, 3.6);
         Assert.Equal((2, 2), RecordingSize.For(1, 1));
         Assert.Equal(2 * RecordingSize.BitRate(1920, 1080, 30), RecordingSize.BitRate(1920, 1080, 60));
+        // The writer takes only even sizes, and frames on the card only with the card.
+        Assert.Throws<ArgumentException>(() => VideoWriter.Create("odd.mp4", new(1281, 720, 30, 1), FrameInput.Bgra));
+        Assert.Throws<ArgumentException>(() => VideoWriter.Create("gpu.mp4", new(1280, 720, 30, 1), FrameInput.GpuNv12));
     }
 
     [Fact]
