@@ -1746,7 +1746,7 @@ public sealed class EditorModel : INotifyPropertyChanged, IDisposable, IGuideVid
 
     private void OnGuideChanged(GuideEditorModel.Changes changes)
     {
-        if (changes.HasFlag(GuideEditorModel.Changes.Steps))
+        if (changes.HasFlag(GuideEditorModel.Changes.Guide))
         {
             Notify(nameof(GuideStepCount));
         }

@@ -3,6 +3,7 @@ using System.Windows.Data;
 using System.Windows.Documents;
 using System.Windows.Media;
 using System.Windows.Shapes;
+using Path = System.Windows.Shapes.Path;
 using TorveTra.Guides;
 
 namespace TorveTra.GuideEditor;
@@ -33,7 +34,7 @@ internal static class GuideIcons
             GuideTool.Select => Shape(Pointer, size, false),
             GuideTool.Arrow => Shape(ArrowShape, size, false),
             GuideTool.Highlight => Shape(Frame, size, false),
-            GuideTool.Box => Shape(Box, size, true),
+            GuideTool.Redact => Shape(Box, size, true),
             _ => Shape(CropMarks, size, false)
         };
         return path;
@@ -45,7 +46,7 @@ internal static class GuideIcons
         {
             AnnotationKind.Arrow => Shape(ArrowShape, size, false),
             AnnotationKind.Highlight => Shape(Frame, size, false),
-            AnnotationKind.Box => Shape(Box, size, true),
+            AnnotationKind.Redaction => Shape(Box, size, true),
             _ => Shape(Ring, size, false)
         };
     }

@@ -361,7 +361,7 @@ public sealed class GuideEditorModel
 	public void AddClickSteps(IEnumerable<GuideClickFrame> frames)
 	{
 		List<GuideStep> made = [.. frames.OrderBy(frame => frame.Time).Select(frame => GuideCapture.NewStep(
-			frame.Image, frame.Width, frame.Height, frame.Click, frame.Time, StepOrigin.Click))];
+			frame.Image, frame.Width, frame.Height, frame.Click, frame.Time, StepOrigin.Clicked))];
 		if (made.Count == 0) return;
 		// In time order, so one capture adds the steps in the order the clicks happened and a second one
 		// lands after the first.

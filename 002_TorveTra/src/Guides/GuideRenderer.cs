@@ -177,7 +177,7 @@ public static class GuideRenderer
             Color = Color(accent) }; canvas.DrawPath(head, fill);
     }
 
-    public static RectD PixelRect(GuideRect rect, SizeD size) =>
+    public static RectD PixelRect(this GuideRect rect, SizeD size) =>
         new(rect.X * size.Width, rect.Y * size.Height, rect.Width * size.Width,
             rect.Height * size.Height);
     public static PointD Point(GuidePoint point, SizeD size) =>
