@@ -506,7 +506,7 @@ public sealed class EditorModel : INotifyPropertyChanged, IDisposable, IGuideVid
 
             foreach (var source in Project.AudioSources ?? [])
             {
-                sounds.Add((ProjectStore.AudioPath(Folder, source), source == AudioSource.System ? _style.SystemVolume : _style.MicrophoneVolume));
+                sounds.Add((ProjectStore.AudioPath(Folder, source), source == AudioSource.SystemAudio ? _style.SystemVolume : _style.MicrophoneVolume));
             }
 
             var camera = ProjectStore.CameraPath(Folder);

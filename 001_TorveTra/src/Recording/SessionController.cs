@@ -629,7 +629,7 @@ public sealed class SessionController
             var (moves, presses, logged, keys, shortcuts) = _input?.Snapshot()
                 ?? (new(), new(), new(), (List<(long Time, KeyKind Kind)>)[], (List<(long Time, string Label)>)[]);
             var (cursorShapes, shapeChanges) = _shapes?.Snapshot() ?? ([], []);
-            // The mapping carries every sample and click into the video's own pixels.
+            // The mapping carries every sample and click onto the video's unit square.
             var mapping = _mapping!;
             var pointer = PointerLog.Aligned(
                 moves.Select(m => { var t = RecordingClock.Seconds(m.Time); var p = mapping.Map(t, m.X, m.Y); return new PointerSample(t, p.X, p.Y); }),

@@ -85,7 +85,7 @@ public static class GuideVideoMaker
                 {
                     Name = guide.DisplayTitle,
                     Created = DateTimeOffset.Now,
-                    SourceKind = SourceKind.Screen,
+                    SourceKind = SourceKind.Display,
                     SourceName = guide.DisplayTitle,
                     Duration = duration,
                     PixelWidth = width,

@@ -32,6 +32,9 @@ public static partial class ProjectJson
         },
     };
 
+    /// <summary>The same form for the project's other files.</summary>
+    internal static JsonSerializerOptions Options => s_options;
+
     public static string Write(ProjectStyle style) => JsonSerializer.Serialize(style, s_options);
 
     /// <summary>The style the text holds, or null where it holds none.</summary>
