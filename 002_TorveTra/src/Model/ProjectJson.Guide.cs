@@ -7,7 +7,4 @@ public static partial class ProjectJson
 {
     /// <summary>A guide step as text, which is equal for equal steps.</summary>
     public static string Write(GuideStep step) => JsonSerializer.Serialize(step, s_options);
-
-    /// <summary>The options a guide is written and read with (<see cref="GuideJson"/>).</summary>
-    internal static JsonSerializerOptions Options => s_options;
 }
