@@ -5,7 +5,7 @@ using TorveTra.Foundation;
 namespace TorveTra.Home;
 
 /// <summary>
-/// The app's preferences (Preferences.MD): one window, opened on demand, split into named
+/// The app's preferences: one window, opened on demand, split into named
 /// sections. Every control is connected to Preferences, so a change here takes effect
 /// immediately and the next launch finds it the way it was left.
 /// </summary>

@@ -7,7 +7,7 @@ namespace TorveTra.Home;
 
 /// <summary>
 /// Which sound the click and the typing sound are, and the people's own sounds that
-/// can replace them (Preferences.MD). Custom files are kept in the one folder the app owns.
+/// can replace them. Custom files are kept in the one folder the app owns.
 /// </summary>
 public static class SoundLibrary
 {
