@@ -6,6 +6,7 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using System.Windows.Threading;
+using TorveTra.Direct;
 using TorveTra.Foundation;
 using TorveTra.Home;
 using TorveTra.Recording;
@@ -27,6 +28,9 @@ public sealed class App : Application
     /// <summary>Keeps the settings in step through a folder, for the settings' sync card; null without it.</summary>
     public static SettingsSyncEngine? SettingsSync { get; private set; }
 
+    /// <summary>Ends the update checks when the app ends.</summary>
+    private static readonly CancellationTokenSource s_stopping = new();
+
     [STAThread]
     public static void Main() => new App().Run();
 
@@ -44,10 +48,23 @@ public sealed class App : Application
             catch (CultureNotFoundException problem) { Log.Write(problem); }
         }
         AddTheme(Resources);
+        // The app's own accent, the orange a brand colour starts at (BrandSettings.DefaultColor).
+        var orange = Color.FromRgb(0xF2, 0x85, 0x22);
+        SettingsPalette.AppAccent = (orange, orange, Colors.White, Colors.White);
         ApplyAppearance();
         WindowFit.UseForEveryWindow();
         BrandSettings.Register();
+        SoundSettings.Register();
         CaptionSettingsPage.Register();
+
+        // Settings kept in step through a folder: what another computer wrote takes effect here.
+        var looks = LookLibrary.Shared;
+        var synced = new SyncedPreferences(preferences, BrandKit.Shared, looks);
+        var engine = new SettingsSyncEngine(new SyncState(preferences), synced);
+        synced.Applied += changes => Dispatcher.BeginInvoke(() => SettingsSyncSection.TakeEffect(changes));
+        SettingsSyncSection.Follow(preferences, BrandKit.Shared, looks, engine);
+        SettingsSync = engine;
+        if (snapshots is null) DirectApp.Start(s_stopping.Token);
 
         new HomeWindow().Show();
         if (snapshots is not null)
@@ -77,6 +94,7 @@ public sealed class App : Application
         // However the app ends - quit, restart, update or Windows signing out - a recording under
         // way is finished and saved first.
         if (IsCapturing) SessionController.Shared.StopForQuit();
+        s_stopping.Cancel();
         base.OnExit(e);
     }
 
