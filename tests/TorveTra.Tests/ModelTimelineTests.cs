@@ -1,5 +1,6 @@
 using TorveTra.Animation;
 using TorveTra.Model;
+using TorveTra.Projects;
 using Xunit;
 
 namespace TorveTra.Tests;
@@ -149,5 +150,43 @@ public class ModelTimelineTests
         Assert.Equal(0.5, CalloutAnimator.Entering(dissolving, 1.3)!.Value.Progress, 6);
         Assert.Equal(1, CalloutAnimator.Look(dissolving, 2)!.Value.Amount);
         Assert.Null(CalloutAnimator.Look(plain, 4.1));
+    }
+
+    [Fact]
+    public void AutomaticZoomsFollowClicksAndHandEditsKeepTheirAim()
+    {
+        List<Click> clicks = [new(2, 0.2, 0.2, MouseButton.Left), new(3, 0.8, 0.8, MouseButton.Left),
+            new(3.2, 0.82, 0.8, MouseButton.Left), new(9, 0.5, 0.5, MouseButton.Left), new(19.9, 0.5, 0.5, MouseButton.Left)];
+        var settings = new ZoomSettings { Depth = 2, Transition = 0.6 };
+
+        var zooms = ZoomPlanner.Plan(clicks, 20, settings);
+        Assert.Equal([(1, 1.6, 5, 5.6), (8, 8.6, 10.8, 11.4), (18.8, 19.4, 19.4, 20.0)],
+            zooms.Select(z => (Math.Round(z.ZoomInStart, 3), Math.Round(z.ZoomInEnd, 3), Math.Round(z.ZoomOutStart, 3), Math.Round(z.ZoomOutEnd, 3))));
+        Assert.Equal([2, 3, 3.2], zooms[0].ClickTimes);
+        Assert.Equal(new FocusPoint(0.8, 0.8), Assert.Single(zooms[0].Pans).Focus);
+        Assert.Equal(8, ZoomEdits.Automatic(zooms)[1].Start);
+
+        List<ZoomEdit> edits = [new() { Start = 1, End = 6 }, new() { Start = 12, End = 13, Depth = 3 },
+            new() { Start = 14, End = 18, Focus = new FocusPoint(0.1, 0.9) }];
+        var segments = ZoomPlanner.Segments(edits, clicks, t => new FocusPoint(t / 20, 0.5), 20, settings);
+        Assert.Equal([(2.0, 0.2, 0.2), (3, 0.625, 0.5), (2, 0.1, 0.9)],
+            segments.Select(z => (z.Scale, Math.Round(z.Focus.X, 3), z.Focus.Y)));
+        Assert.Empty(segments[2].Pans);
+    }
+
+    [Fact]
+    public void TheSmoothedPointerLagsBehindTheRecordedOne()
+    {
+        var log = new PointerLog { Samples = [new(0, 0.1, 0.5), new(1, 0.1, 0.5), new(1.01, 0.9, 0.5), new(3, 0.9, 0.5), new(4, 1.5, 0.5)] };
+
+        var raw = new CursorTrack(log, 4, null);
+        Assert.Equal(0.5, raw.Position(1.005)!.Value.X, 2);
+        Assert.Null(raw.Position(4));                         // off the recording
+        var smooth = new CursorTrack(log, 4, CursorTrack.StiffnessFor(0.5));
+        Assert.InRange(smooth.Position(1.1)!.Value.X, 0.1, 0.5);
+        Assert.Equal(0.9, smooth.Position(2.9)!.Value.X, 2);
+        Assert.True(smooth.Position(1.1)!.Value.X > new CursorTrack(log, 4, CursorTrack.StiffnessFor(1)).Position(1.1)!.Value.X);
+        Assert.Null(CursorTrack.StiffnessFor(0));
+        Assert.Null(new CursorTrack(new PointerLog(), 4, null).Position(1));
     }
 }
