@@ -131,9 +131,9 @@ public sealed class AreaTracker : ITargetTracker {
     }
 
     /// <summary>
-    /// Follows the target into the next frame; Landed is false while it is lost.
+    /// Follows the target into the next frame; Seen is false while it is lost.
     /// </summary>
-    public (RectD Box, bool Landed) Next(GreyFrame frame) {
+    public (RectD Box, bool Seen) Next(GreyFrame frame) {
 
         // A flat target always reports the box it was given as found.
         if (_flat) {

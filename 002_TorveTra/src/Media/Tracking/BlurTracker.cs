@@ -146,7 +146,7 @@ public static class BlurTracker
                 var keyframe = restarts[restart++];
                 // The tracker takes one last look, placed 1 ms before the keyframe on the walked
                 // side. This makes the blur jump at the keyframe instead of gliding into it.
-                var arrival = tracker.Next(frame).Area;
+                var arrival = tracker.Next(frame).Box;
                 path.Add(BlurBox.At(keyframe.Time - direction * 0.001, ToFractions(arrival, frame)));
                 if (unseen is { } began)
                 {

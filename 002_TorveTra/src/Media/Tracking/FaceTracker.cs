@@ -70,7 +70,7 @@ public sealed class FaceTracker(IFaceFinder finder) : ITargetTracker
         _box = box;
     }
 
-    public (RectD Area, bool Seen) Next(GreyFrame frame)
+    public (RectD Box, bool Seen) Next(GreyFrame frame)
     {
         (RectD face, double score)? found = null;
         foreach (var face in finder.Find(frame))

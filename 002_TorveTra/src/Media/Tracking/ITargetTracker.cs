@@ -8,10 +8,10 @@ public interface ITargetTracker
     double Every { get; }
 
     /// <summary>
-    /// Must precede Next; seeds the stateful tracker with the subject's normalized box.
+    /// Must precede Next; seeds the stateful tracker with the subject's box in frame pixels.
     /// </summary>
     void Start(GreyFrame frame, RectD box);
 
-    // :1382-1386 UpdateAndGetPosition. Box is normalized, UNCLAMPED — render clamps.
-    (RectD Box, bool Held) Next(GreyFrame frame);
+    // :1382-1386 UpdateAndGetPosition. Box is in frame pixels, UNCLAMPED — render clamps. Seen is false while the subject is lost.
+    (RectD Box, bool Seen) Next(GreyFrame frame);
 }
