@@ -70,6 +70,12 @@ public static class Native
     [DllImport("user32.dll")]
     public static extern uint GetWindowThreadProcessId(nint window, out uint process);
 
+    [DllImport("user32.dll", EntryPoint = "SetWindowLongPtrW")]
+    private static extern nint SetWindowLongPtr(nint window, int index, nint value);
+
+    [DllImport("user32.dll")]
+    private static extern bool SetWindowPos(nint window, nint after, int x, int y, int width, int height, uint flags);
+
     [DllImport("user32.dll", EntryPoint = "GetWindowTextLengthW")]
     private static extern int GetWindowTextLength(nint window);
 
@@ -89,6 +95,9 @@ public static class Native
     private const int DWMWA_CLOAKED = 14;
     /// <summary>Leaves the window out of screen captures while it stays on screen (Windows 10 2004 on).</summary>
     private const uint WDA_EXCLUDEFROMCAPTURE = 0x11;
+    private const int GWL_EXSTYLE = -20;
+    private const long WS_EX_TOOLWINDOW = 0x80, WS_EX_NOACTIVATE = 0x08000000;
+    private const uint SWP_NOSIZE = 0x0001, SWP_NOZORDER = 0x0004, SWP_NOACTIVATE = 0x0010;
 
     /// <summary>
     /// A window's title bar text, or "" when it has none.
@@ -132,4 +141,14 @@ public static class Native
         if (!SetWindowDisplayAffinity(window, WDA_EXCLUDEFROMCAPTURE))
             Log.Write($"{what} could not be left out of captures (error {Marshal.GetLastPInvokeError()}).");
     }
+
+    /// <summary>Moves a window's top left corner to a desktop point; its size, its place among the
+    /// windows and the focus stay as they are.</summary>
+    public static void MoveTo(nint window, int x, int y)
+        => SetWindowPos(window, 0, x, y, 0, 0, SWP_NOSIZE | SWP_NOZORDER | SWP_NOACTIVATE);
+
+    /// <summary>Makes a window one that a click does not activate and Alt+Tab does not list, so the
+    /// window being worked in keeps the focus.</summary>
+    public static void NoActivate(nint window)
+        => SetWindowLongPtr(window, GWL_EXSTYLE, (nint)(GetWindowLongPtr(window, GWL_EXSTYLE) | WS_EX_NOACTIVATE | WS_EX_TOOLWINDOW));
 }
