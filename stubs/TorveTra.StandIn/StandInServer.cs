@@ -1,5 +1,6 @@
 // Stands in for the servers TorveTra talks to, which can't be had here: the update feed
-// (UpdateChecker), the installer download (UpdateDownloader) and review submission (Reviewer).
+// (UpdateChecker), the installer download (UpdateDownloader), speech-model download
+// (SpeechModelStore) and review submission (Reviewer).
 // It listens on 127.0.0.1 only and works from the folder it is given:
 //   GET  /update        the folder's update.json. Where its installer names a bare file of the
 //                       folder, the file becomes its address here and its length and SHA-256 are

@@ -1,9 +1,10 @@
 namespace TorveTra.Direct;
 
 /// <summary>
-/// Where the servers the direct edition talks to are: the update feed and the review address. The
-/// code names neither; each comes from a setting in the environment, and where one is not set there
-/// is none, so update checks report <see cref="UpdateStatus.NotConfigured"/> and reviews are not sent.
+/// Where the servers the direct edition talks to are: the update feed, the review address and the
+/// speech-model host. The code names none; each comes from a setting in the environment, and where
+/// one is not set there is none, so update checks report <see cref="UpdateStatus.NotConfigured"/>,
+/// reviews are not sent and speech models are not downloaded.
 /// </summary>
 public static class DirectServers
 {
@@ -12,6 +13,9 @@ public static class DirectServers
 
     /// <summary>Where reviews are sent: the <c>TORVETRA_REVIEWS</c> setting.</summary>
     public static Uri? Reviews => Setting("TORVETRA_REVIEWS");
+
+    /// <summary>The folder address speech models are downloaded from: the <c>TORVETRA_SPEECH_MODELS</c> setting.</summary>
+    public static Uri? SpeechModels => Setting("TORVETRA_SPEECH_MODELS");
 
     // A value that is not an absolute address counts as none.
     private static Uri? Setting(string name)
