@@ -2,6 +2,8 @@ using System.Buffers.Binary;
 using System.Text;
 using TorveTra.Audio;
 using TorveTra.Media.Audio;
+using TorveTra.Model;
+using TorveTra.Projects;
 
 namespace TorveTra.Tests;
 
@@ -111,5 +113,101 @@ public class AudioTests
         Assert.Equal(4, WaitFinder.Speed(10));
         Assert.Equal(2, WaitFinder.Speed(1));
         Assert.Equal(8, WaitFinder.Speed(60));
+    }
+
+    [Fact]
+    public void MixerPlaysClicksAndKeysWhereTheEditsKeepThemTheMusicDucksAndSpedUpSoundKeepsItsPitch()
+    {
+        // 0-2 s plays as it is, 2-4 s is cut, 6-8 s plays at 2 and 8-10 s at 4, a fast run without sound.
+        var edits = new EditList();
+        edits.Remove(2, 4, 10);
+        edits.SetSpeed(2, 6, 8, 10);
+        edits.SetSpeed(4, 8, 10, 10);
+        var map = new EditMap(edits, 10);
+        var log = new PointerLog
+        {
+            Clicks = [.. new[] { 1.0, 3, 5, 7, 9 }.Select(t => new Click(t, 0.5, 0.5, MouseButton.Left))],
+            Keys = [new(1.5, KeyKind.Space)],
+        };
+        // The people's own sound, 10 ms at 0.5, for both clicks and keys.
+        string tick = Caf("tick", "lpcm", 3, 1, 32, [.. Enumerable.Repeat(BitConverter.GetBytes(0.5f), 240).SelectMany(b => b)]);
+        SoundFiles.CacheRoot = s_folder;
+        var effects = new SoundEffects(log, true, true, 0.5, new SoundChoice(CustomClick: tick, CustomTyping: tick));
+        using var mixer = new AudioMixer(map, new SoundMix([]) { Effects = effects });
+        Assert.True(mixer.HasSound);
+
+        int total = (int)(map.Duration * 48000);
+        var mix = new float[total * 2];
+        for (int f = 0; f < total; f += 1000)
+            mixer.Read(f / 48000.0, mix.AsSpan(f * 2, Math.Min(1000, total - f) * 2));
+        var onsets = Enumerable.Range(1, total - 1).Where(i => mix[2 * i] != 0 && mix[2 * i - 2] == 0).Select(i => i / 48000.0);
+        Assert.Equal([1.0, 1.5, 3.0, 4.5], onsets);
+        Assert.InRange(mix.Max(), 0.2f, 0.3f);
+        Assert.True(Enumerable.Range(0, total).All(i => mix[2 * i] == mix[2 * i + 1]));
+
+        // Speech heard at source 0.5-1.2, in the cut, across the speed change and in the fast run.
+        Assert.Equal([(0.5, 1.2), (3.5, 4.5)], MusicMixer.Heard([(0.5, 1.2), (2.5, 3.5), (5.5, 7), (8.5, 9.5)], map)
+            .Select(h => (Math.Round(h.Start, 6), Math.Round(h.End, 6))));
+
+        // A 440 Hz tone played at 2 still goes up through zero 440 times a second.
+        var stretcher = new TimeStretcher((frame, target) =>
+        {
+            for (int i = 0; i < target.Length / 2; i++)
+                target[2 * i] = target[2 * i + 1] = 0.5f * MathF.Sin(2 * MathF.PI * 440 * (frame + i) / 48000);
+        });
+        var fast = new float[48000];
+        stretcher.Render(0, 2, 0, fast);
+        Assert.InRange(Enumerable.Range(1, 23999).Count(i => fast[2 * i - 2] < 0 && fast[2 * i] >= 0), 216, 224);
+        Assert.InRange(fast.Max(), 0.4f, 0.6f);
+    }
+
+    [Fact]
+    public void PausesWaitsAndFillerWordsAreFoundInATrackWithSilencesAndCutWithTheirWords()
+    {
+        // 20 s of hiss at -70 dB with a -20 dB tone at 0-2, 3.5-5, 12-14 and 14.5-16 s, measured in 50 ms steps.
+        var random = new Random(1);
+        var track = Enumerable.Range(0, 960_000).Select(i => i / 48000.0 is var t && (t < 2 || t is >= 3.5 and < 5 or >= 12 and < 14 or >= 14.5 and < 16)
+            ? 0.1414214 * Math.Sin(2 * Math.PI * 440 * t) : (random.NextDouble() * 2 - 1) * 0.000547723).ToArray();
+        var levels = new AudioLevels([.. track.Chunk(2400).Select(step => AudioLevels.Decibels(step.Sum(v => v * v), step.Length))]);
+        var voice = VoiceSettings.Make(reduceNoise: true, enhance: false, levels);
+        Assert.Equal((-70, -20), (Math.Round(voice.NoiseFloor), Math.Round(voice.SpeechLevel)));
+        Assert.True(voice.IsActive);
+
+        // A click at 8 s, the pointer resting at 13.1 s and moving at 13.2 s; 9-11 s is already cut.
+        var log = new PointerLog
+        {
+            Clicks = [new(8, 0.5, 0.5, MouseButton.Left)],
+            Samples = [new(13, 0.5, 0.5), new(13.1, 0.5, 0.5), new(13.2, 0.6, 0.5)],
+        };
+        var edits = new EditList();
+        edits.Remove(9, 11, 20);
+        static IEnumerable<(double, double)> Rounded(IEnumerable<(double Start, double End)> spans) =>
+            spans.Select(s => (Math.Round(s.Start, 6), Math.Round(s.End, 6)));
+
+        Assert.Equal([(2.1, 3.4), (5.1, 7.5), (11, 11.9), (16.1, 20)], Rounded(PauseFinder.Pauses(log, levels, edits, 20)));
+        Assert.Equal([(16.1, 20)], Rounded(WaitFinder.Waits(log, levels, edits, 20)));
+        Assert.Equal([(0, 7.5), (13.7, 20)], Rounded(WaitFinder.Waits(log, null, edits, 20)));
+
+        // With captions the words say where the speech is, and "um" is a filler word in English alone.
+        var style = new ProjectStyle
+        {
+            Edits = edits,
+            Captions =
+            [
+                new() { Start = 0, End = 2, Text = "So um we", Words = [new("So", 0, 0.5), new("um", 0.7, 1.2), new("we", 1.3, 2)] },
+                new() { Start = 3.5, End = 5, Text = "start now", Words = [new("start", 3.5, 4.2), new("now", 4.4, 5)] },
+            ],
+        };
+        var words = SpeechTrimFinder.Words(style.Captions);
+        var trims = SpeechTrimFinder.Find(words, "en", 0.8, edits, 20, SpeechTrimFinder.Busy(log));
+        Assert.Equal([(0.7, 1.2, "um"), (2.1, 3.4, null), (5.1, 7.5, null), (11, 12.7, null), (13.7, 20, null)],
+            trims.Select(t => (Math.Round(t.Start, 6), Math.Round(t.End, 6), t.Text)));
+        Assert.DoesNotContain(SpeechTrimFinder.Find(words, "de", 0.8, edits, 20, []), t => !t.IsPause);
+
+        var second = style.Captions[1];
+        CutFollower.Apply(style, trims, 20);
+        Assert.Equal(["So we", "start now"], style.Captions.Select(c => c.Text));
+        Assert.Same(second, style.Captions[1]);
+        Assert.Equal(5.8, new EditMap(style.Edits, 20).Duration, 6);
     }
 }

@@ -282,7 +282,7 @@ public sealed class PausesPanel : Border
         _body.Children.Add(Note(Strings.Pauses_NoCaptions));
         IReadOnlyList<string> languages = SpeechLanguages.All;
         ComboBox languageBox = new() { MinWidth = 140 };
-        foreach (string language in languages) languageBox.Items.Add(SpeechLanguages.Name(language));
+        foreach (string code in languages) languageBox.Items.Add(SpeechLanguages.Name(code));
         // IndexOf gives -1 for a language not in the list, and Math.Max turns that into the first
         // entry. The index is set before SelectionChanged is hooked, so this initial choice is not
         // written back to the model.

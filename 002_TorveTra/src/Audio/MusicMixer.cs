@@ -1,3 +1,5 @@
+using TorveTra.Model;
+
 namespace TorveTra.Audio;
 
 /// <summary>The music's volume over the edited video, turned down wherever speech is heard.</summary>
@@ -42,5 +44,24 @@ public static class MusicMixer
             keys.Add((end, low));
             keys.Add((end + Up, volume));
         }
+    }
+
+    /// <summary>Where speech heard in the recording plays in the edited video, in time order: cut
+    /// stretches drop out and sped-up ones shrink; fast runs play no sound, so nothing is heard there.</summary>
+    /// <param name="heard">Where speech is heard, in source seconds, in time order.</param>
+    public static List<(double Start, double End)> Heard(IReadOnlyList<(double Start, double End)> heard, EditMap edits)
+    {
+        var spans = new List<(double Start, double End)>();
+        foreach (var range in edits.Ranges.Where(r => !r.IsFast))
+            foreach (var (start, end) in heard)
+            {
+                double from = Math.Max(start, range.Start), to = Math.Min(end, range.End);
+                if (to <= from) continue;
+                (from, to) = (range.OutputStart + (from - range.Start) / range.Speed, range.OutputStart + (to - range.Start) / range.Speed);
+                // Speech that goes on across a cut is one stretch.
+                if (spans.Count > 0 && from - spans[^1].End < 1e-9) spans[^1] = (spans[^1].Start, to);
+                else spans.Add((from, to));
+            }
+        return spans;
     }
 }
