@@ -14,9 +14,6 @@ public static class CalloutAnimator
     /// <summary>How long a callout's settle takes, in seconds.</summary>
     public const double Arrival = 0.35;
 
-    /// <summary>The longest an entrance takes; it takes at most half the callout.</summary>
-    public const double EntranceLength = 0.6;
-
     /// <summary>A callout's look: its opacity, and how far its settle has come (0 to 1).</summary>
     public readonly record struct Settled(double Opacity, double Amount);
 
@@ -44,5 +41,5 @@ public static class CalloutAnimator
             : new(leaving, 1);
     }
 
-    private static double Length(Callout callout) => Math.Min(EntranceLength, (callout.End - callout.Start) / 2);
+    private static double Length(Callout callout) => Entrances.Duration(callout.Entrance, callout.End - callout.Start);
 }

@@ -34,6 +34,9 @@ public sealed class RenderPlan
     public SizeD RecordingSize { get; init; }
     public RenderPurpose Purpose { get; init; }
     public IReadOnlyList<ShortcutPress> Shortcuts { get; init; } = [];
+    /// <summary>The clicks the edits keep, and when the cursor took each recorded shape.</summary>
+    public IReadOnlyList<Click> Clicks { get; init; } = [];
+    public IReadOnlyList<CursorShapeChange> ShapeChanges { get; init; } = [];
     public required EditMap Edits { get; init; }
     /// <summary>
     /// Where the camera sits in the finished image.
@@ -180,6 +183,7 @@ public sealed class RenderPlan
             Shortcuts = style.ShowShortcuts
                 ? [.. log.Shortcuts.Where(s => edits.Contains(s.Time))]
                 : [],
+            Clicks = clicks, ShapeChanges = log.ShapeChanges,
             Intro = intro,
             Outro = outro,
             Transitions = TransitionWindow.Plan(edits, style.Transition),

@@ -10,7 +10,7 @@ namespace TorveTra.Media.Rendering;
 /// </summary>
 internal sealed class TextLayout : IDisposable
 {
-    public readonly record struct Paragraph(float Size, SKFontStyleWeight Weight, float Kern);
+    public readonly record struct Paragraph(float Size, SKFontStyleWeight Weight, float Kern = 0);
 
     public readonly record struct Glyph(
         ushort Id, int Font, int Char, int Length,

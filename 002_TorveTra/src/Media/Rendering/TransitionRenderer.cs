@@ -166,7 +166,7 @@ public static class TransitionRenderer
         {
             // A fresh layer keeps the additive blends adding to each other, not to what is already
             // on the canvas. The weights sum to 1, so a pixel of 200 in both pictures stays 200.
-            canvas.SaveLayer(bounds);
+            canvas.SaveLayer(bounds, null);
 
             if (from != null && 1 - eased > 0.001)
                 Add(canvas, from, 1 - eased, bounds);
