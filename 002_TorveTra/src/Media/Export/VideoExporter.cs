@@ -8,9 +8,9 @@ using SkiaSharp;
 
 public sealed record ExportSettings(int Width, int Height, int FrameRate, VideoCodec Codec, int BitRate)
 {
-    public static ExportSettings For(ProjectStyle style)
+    public static ExportSettings For(ProjectStyle style, FrameShape? shape = null)
     {
-        var output = style.ResolvedOutput;
+        var output = style.ResolvedOutput with { Shape = shape ?? style.OwnShape };
         var size = OutputChoices.Size(output);
         int frameRate = style.ResolvedFrameRate;
         var codec = style.ResolvedCodec;
@@ -48,7 +48,7 @@ public static class VideoExporter
         {
             cancel.ThrowIfCancellationRequested();
             double time = index / (double)settings.FrameRate;
-            composer.Render(bitmap, time, frames, precise: true);
+            composer.Render(bitmap, time, frames, export: true);
             // Frame timestamps are in 100 ns units: frame 3 at 30 fps is 1,000,000.
             output.WriteFrame(bitmap.GetPixelSpan(), bitmap.RowBytes,
                 (long)Math.Round(time * 10_000_000));
