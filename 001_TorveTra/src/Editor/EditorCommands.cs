@@ -5,6 +5,7 @@ using TorveTra.Media.Video;
 using TorveTra.Model;
 using TorveTra.Projects;
 using TorveTra.Resources;
+using Pictures = TorveTra.Guides.GuidePictures;
 
 using System.Collections.Generic;
 using System.Globalization;
@@ -352,7 +353,7 @@ public static class EditorCommands
         string? name;
         // When ReadUpright returns null, the user gets the unreadable-picture message as an
         // InvalidDataException.
-        using (var loaded = Pictures.ReadUpright(picture, 1024) ?? throw new InvalidDataException(Strings.Inspector_PictureUnreadable))
+        using (var loaded = Pictures.ReadImage(picture, 1024) ?? throw new InvalidDataException(Strings.Inspector_PictureUnreadable))
         {
             // Each logo gets a fresh name, so writing a new one never overwrites the file an
             // earlier step refers to.
@@ -376,7 +377,7 @@ public static class EditorCommands
     public static void SetWallpaper(this EditorModel model, string picture)
     {
         string name;
-        using (var loaded = Pictures.ReadUpright(picture, 3840) ?? throw new InvalidDataException(Strings.Inspector_PictureUnreadable))
+        using (var loaded = Pictures.ReadImage(picture, 3840) ?? throw new InvalidDataException(Strings.Inspector_PictureUnreadable))
         {
             name = "wallpaper-" + Guid.NewGuid().ToString("N").Substring(0, 8) + ".jpg";
             Pictures.WriteJpeg(loaded, Path.Combine(model.Folder, name), 90);

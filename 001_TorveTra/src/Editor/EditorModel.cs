@@ -1436,6 +1436,7 @@ public sealed class EditorModel : INotifyPropertyChanged, IDisposable, IGuideVid
         ExportingVersions = versions.Count;
 
         Notify(nameof(ExportProgress));
+        Notify(nameof(ExportingVersions));
         // The analysis is measured here where voice processing or ducking needs it.
         await PrepareSoundAsync();
 
@@ -1523,6 +1524,8 @@ public sealed class EditorModel : INotifyPropertyChanged, IDisposable, IGuideVid
             ExportingVersions = 0;
             Notify(nameof(ExportProgress));
             Notify(nameof(ExportedPath));
+            Notify(nameof(ExportedPaths));
+            Notify(nameof(ExportingVersions));
             Notify(nameof(ExportNote));
         }
     }
@@ -1596,6 +1599,7 @@ public sealed class EditorModel : INotifyPropertyChanged, IDisposable, IGuideVid
             ExportProgress = null;
             Notify(nameof(ExportProgress));
             Notify(nameof(ExportedPath));
+            Notify(nameof(ExportedPaths));
             Notify(nameof(ExportNote));
         }
     }
