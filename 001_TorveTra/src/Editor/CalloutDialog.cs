@@ -46,7 +46,7 @@ internal sealed class CalloutDialog : EditorDialog
             else
                 EditorCommands.EditCallout(model, callout.Id, c => c with { A = placed.A, B = placed.B });
             Finish();
-        }, primary: true);
+        }, isDefault: true);
 
         // The frame loads after the window appears. Until then the canvas has no frame.
         Loaded += async (_, _) => _canvas.Frame = await EditorCommands.RawFrameAsync(model, model.SourceTime, 1600);

@@ -79,7 +79,7 @@ public static class EditorCommands
             return model.AutomaticSegments();
 
         var edits = new EditMap(style.Edits, model.Project.Duration);
-        var cursor = new CursorTrack(model.Log, model.Project.Duration, style.CursorSmoothing);
+        var cursor = new CursorTrack(model.Log, model.Project.Duration, CursorTrack.StiffnessFor(style.CursorSmoothing));
         // Only clicks that fall inside the kept footage can drive a framing.
         return ZoomPlanner.Segments(style.Zooms, model.Log.Clicks.Where(c => edits.Contains(c.Time)),
             t => cursor.Position(t), model.Project.Duration, ZoomSettingsFor(model));

@@ -1029,9 +1029,9 @@ public sealed class EditorModel : INotifyPropertyChanged, IDisposable, IGuideVid
 
     public void AddCallout(CalloutKind kind)
     {
-        // Numbered by how many steps there already are, not by how many callouts ever were, so
-        // deleting one leaves the next one's number alone.
-        var number = _style.Callouts.Count(c => c.Kind == CalloutKind.NumberBadge) + 1;
+        // Numbered one past the highest badge in use, as the callout dialog numbers them, so no
+        // number is handed out twice.
+        var number = this.NextCalloutNumber();
         var callout = Callout.New(kind, SourceTime, Project.Duration, number);
 
         Change(style => style.Callouts.Add(callout));

@@ -33,7 +33,7 @@ internal sealed class ZoomAreaDialog : EditorDialog
             // Only the focus is written back. Other fields of the zoom are kept.
             EditorCommands.EditZoom(model, zoom.Id, z => z with { Focus = focus });
             Finish();
-        }, primary: true);
+        }, isDefault: true);
 
         // The current time when the zoom covers it, otherwise the zoom's own moment.
         double time = zoom.Contains(model.SourceTime) ? model.SourceTime : EditorCommands.ZoomMoment(model, zoom);
