@@ -4,10 +4,13 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media;
+using System.Windows.Media.Imaging;
 using System.Windows.Shapes;
 using System.Windows.Threading;
+using SkiaSharp;
 using TorveTra.Direct;
 using TorveTra.Foundation;
+using TorveTra.Guides;
 using TorveTra.Home;
 using TorveTra.Recording;
 using TorveTra.Sync;
@@ -53,6 +56,7 @@ public sealed class App : Application
         SettingsPalette.AppAccent = (orange, orange, Colors.White, Colors.White);
         ApplyAppearance();
         WindowFit.UseForEveryWindow();
+        GuidePictures.FallbackReader = ReadWithWindowsCodecs;
         BrandSettings.Register();
         SoundSettings.Register();
         CaptionSettingsPage.Register();
@@ -96,6 +100,24 @@ public sealed class App : Application
         if (IsCapturing) SessionController.Shared.StopForQuit();
         s_stopping.Cancel();
         base.OnExit(e);
+    }
+
+    /// <summary>
+    /// A picture Skia has no codec for (TIFF, HEIC, ...), read through the Windows imaging codecs;
+    /// null where they don't know it either.
+    /// </summary>
+    private static SKBitmap? ReadWithWindowsCodecs(string path)
+    {
+        BitmapSource pixels;
+        try
+        {
+            var frame = BitmapFrame.Create(new Uri(path), BitmapCreateOptions.IgnoreColorProfile, BitmapCacheOption.OnLoad);
+            pixels = new FormatConvertedBitmap(frame, PixelFormats.Bgra32, null, 0);
+        }
+        catch (FileFormatException) { return null; }
+        var bitmap = new SKBitmap(new SKImageInfo(pixels.PixelWidth, pixels.PixelHeight, SKColorType.Bgra8888, SKAlphaType.Unpremul));
+        pixels.CopyPixels(Int32Rect.Empty, bitmap.GetPixels(), bitmap.ByteCount, bitmap.RowBytes);
+        return bitmap;
     }
 
     /// <summary>Starts the app again, so a language chosen in the settings takes effect, and ends this one.</summary>
