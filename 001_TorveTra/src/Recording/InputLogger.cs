@@ -102,6 +102,9 @@ public sealed class InputLogger : IDisposable
                 WM_MBUTTONDOWN => MouseButton.Middle,
                 _ => null,
             };
+            // A press on the session's own controls works them: it is no click of the recording.
+            if (button is not null && Native.GetWindowThreadProcessId(WindowFromPoint(info.pt), out var owner) != 0
+                && owner == (uint)Environment.ProcessId) button = null;
             Press? press = button is { } b ? new(now, info.pt.X, info.pt.Y, b) : null;
             lock (_lock)
             {
@@ -198,6 +201,9 @@ public sealed class InputLogger : IDisposable
 
     [DllImport("user32.dll")]
     private static extern bool GetCursorPos(out POINT point);
+
+    [DllImport("user32.dll")]
+    private static extern nint WindowFromPoint(POINT point);
 
     [DllImport("user32.dll")]
     private static extern short GetAsyncKeyState(int vk);

@@ -129,6 +129,8 @@ public sealed class SessionController
         if (session is null || !session.IsCapturing) return;
         try
         {
+            // The dispatcher is held here, so what the save awaits goes on on the pool.
+            SynchronizationContext.SetSynchronizationContext(null);
             session.StopAsync().GetAwaiter().GetResult();
         }
         catch (Exception problem)

@@ -45,6 +45,7 @@ public static partial class SessionRecovery
                 continue;
             }
             Remove(Path.Combine(placed, MarkerFile));
+            Home.HomeWindow.RefreshIfShown();
             Home.Opener.Open(placed);
         }
     }
