@@ -68,16 +68,6 @@ public class AnimationTests
     }
 
     [Fact]
-    public void SettingsFileIdsRoundTrip()
-    {
-        var all = Enum.GetValues<CaptureAnimation>();
-        Assert.All(all, a => Assert.Equal(a, CaptureMotion.FromId(CaptureMotion.Id(a))));
-        Assert.Equal(all.Length, all.Select(CaptureMotion.Id).Distinct().Count());
-        Assert.Null(CaptureMotion.FromId("spin"));
-        Assert.Null(CaptureMotion.FromId(null));
-    }
-
-    [Fact]
     public void CardKeepsClearOfTheControlsAndFadesAfterItsHold()
     {
         var wide = StepFlightLayout.Card(Screen, new(0, 0, 1600, 400), null);

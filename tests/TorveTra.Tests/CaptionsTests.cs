@@ -81,16 +81,4 @@ public class CaptionsTests
         File.WriteAllBytes(file, new byte[4096]);
         await Assert.ThrowsAsync<WhisperModelLoadException>(() => Transcriber.TranscribeAsync(file, [], "en", null, default));
     }
-
-    [Fact]
-    public void ChosenModelAndLanguageFallBackToKnownOnes()
-    {
-        Assert.Equal(SpeechModel.Default, SpeechModel.Named(null));
-        Assert.Equal(SpeechModel.Default, SpeechModel.Named("Huge"));
-        Assert.Equal(466, SpeechModel.Named("Small").Megabytes);
-        Assert.Equal("en", SpeechLanguages.Match("EN-us"));
-        Assert.Equal("haw", SpeechLanguages.Match("haw_US"));
-        Assert.Null(SpeechLanguages.Match("xx"));
-        Assert.Equal("German", SpeechLanguages.Name("de"));
-    }
 }

@@ -1,3 +1,4 @@
+using TorveTra.Animation;
 using TorveTra.Foundation;
 using TorveTra.Home;
 using TorveTra.Model;
@@ -51,12 +52,14 @@ public class SyncTests
 
         a.Preferences.Countdown = 5;
         a.Preferences.Appearance = Appearance.Dark;
+        a.Preferences.GuideCaptureAnimation = CaptureAnimation.Reveal;
         a.Brand.Color = Rgba.FromHex("#0A84FF");
         a.Looks.Replace([new Look { Name = "Launch", Style = new ProjectStyle { Gradient = 4 } }]);
         b.Engine.SyncNow();
 
         Assert.Equal(SettingsSyncStatus.Synced, b.Engine.Status);
-        Assert.Equal((5, Appearance.Dark, "#0A84FF"), (b.Preferences.Countdown, b.Preferences.Appearance, b.Brand.Color?.Hex));
+        Assert.Equal((5, Appearance.Dark, CaptureAnimation.Reveal, "#0A84FF"),
+            (b.Preferences.Countdown, b.Preferences.Appearance, b.Preferences.GuideCaptureAnimation, b.Brand.Color?.Hex));
         Assert.Equal(4, Assert.Single(b.Looks.Saved).Style.Gradient);
         Assert.True(b.Applied.HasFlag(SyncedPreferences.Changes.Appearance));
 

@@ -173,7 +173,7 @@ public sealed record HelpTopic(string Key, string Glyph, IReadOnlyList<HelpTopic
             new Paragraph("Help_Privacy_Updates"),
             new Paragraph("Help_Privacy_Count"),
             new Paragraph("Help_Privacy_Review"),
-            new Link("Help_PrivacyPolicy", "https://vendor.example/studio/privacy")
+            new Link("Help_PrivacyPolicy", Website.PrivacyPolicy.AbsoluteUri)
         ])
     ];
 
