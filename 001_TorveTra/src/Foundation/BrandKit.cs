@@ -94,6 +94,27 @@ public sealed class BrandKit
         Save();
     }
 
+    /// <summary>
+    /// <paramref name="style"/> with the brand on it, for a new capture in <paramref name="folder"/>:
+    /// the colour as its background, the typeface, and a copy of the logo in the project.
+    /// </summary>
+    public ProjectStyle Started(ProjectStyle style, string folder)
+    {
+        if (Color is { } color)
+        {
+            style.BackgroundKind = BackgroundKind.SolidColor;
+            style.Color = color;
+        }
+        if (FontFamily is { } family) style.FontFamily = family;
+        if (Logo is { } logo)
+        {
+            string name = Path.GetFileName(logo);
+            File.Copy(logo, Path.Combine(folder, name), overwrite: true);
+            style.Logo = (style.Logo ?? new ProjectLogo()) with { File = name };
+        }
+        return style;
+    }
+
     /// <summary>Writes the brand through a file beside it, then tells whoever listens.</summary>
     private void Save()
     {

@@ -668,7 +668,7 @@ public sealed class SessionController
                 // The window log is saved only when it holds snapshots.
                 if (windows.Snapshots.Count > 0) ProjectStore.Save(windows, _folder!);
             }
-            ProjectStore.Save(Foundation.Preferences.Shared.NewProjectStyle, _folder!);
+            ProjectStore.Save(Foundation.BrandKit.Shared.Started(Foundation.Preferences.Shared.NewProjectStyle, _folder!), _folder!);
             // The thumbnail is written while the folder is still staging.
             Media.Video.Thumbnails.Write(ProjectStore.VideoPath(_folder!),
                 ProjectStore.ThumbnailPath(_folder!),
