@@ -2,7 +2,11 @@ using System.Text;
 using System.Text.RegularExpressions;
 using SkiaSharp;
 using TorveTra.Guides;
+using TorveTra.Media.Playback;
+using TorveTra.Media.Rendering;
+using TorveTra.Media.Video;
 using TorveTra.Model;
+using TorveTra.Projects;
 
 namespace TorveTra.Tests;
 
@@ -104,5 +108,46 @@ public class GuidesTests
         Assert.IsType<GuideVideoLink.NoMoment>(GuideVideoLink.Link(0.5, edits, 10, 2));
         Assert.IsType<GuideVideoLink.NoMoment>(GuideVideoLink.Link(null, null, 10, 0));
         Assert.IsType<GuideVideoLink.InVideo>(GuideVideoLink.Link(7, null, 10, 0));
+    }
+
+    /// <summary>Hands the composer one picture, as the decoder hands it the video's frames.</summary>
+    sealed class Still(SKImage picture) : IFrameProvider
+    {
+        public SKImage? Recording(double sourceTime) => picture;
+        public SKImage? Held(double sourceTime) => picture;
+        public SKImage? Camera(double sourceTime) => null;
+    }
+
+    [Fact]
+    public void AGuideMakesAVideoWhoseStepsAreTitledCaptionedClickedAndChaptered()
+    {
+        string root = Directory.CreateTempSubdirectory().FullName;
+        var guide = new Guide { Title = "Demo", Introduction = "How to save.", Steps = [new GuideStep { Title = "Open" }] };
+        // Where no video can be encoded, nothing is left of the project begun.
+        try
+        {
+            Assert.Throws<MediaFoundationMissingException>(() => GuideVideoMaker.MakeProject(guide, root, new ProjectStyle(), root));
+            Assert.Empty(Directory.GetFileSystemEntries(root));
+        }
+        finally { Directory.Delete(root, true); }
+
+        using var white = new SKBitmap(640, 400);
+        white.Erase(SKColors.White);
+        using var canvas = GuideVideoMaker.Frame(white, 640, 400).Canvas;
+        List<GuideVideoMaker.Step> steps = [new(canvas, "Open", "Click the menu.", new GuidePoint(0.25, 0.5), 0, 4), new(canvas, "Save", "", null, 4, 4)];
+        var style = GuideVideoMaker.Style(steps, guide, new ProjectStyle { BackgroundKind = BackgroundKind.SolidColor, Color = Rgba.White });
+        var log = GuideVideoMaker.PointerLog(steps, 8);
+        var plan = RenderPlan.Make(new Project { Name = "Demo", Duration = 8, PixelWidth = 640, PixelHeight = 400, Scale = 1 }, log, style, purpose: RenderPurpose.Export);
+        Assert.Equal(("Demo", "How to save."), (plan.Intro!.Title, plan.Intro.Subtitle));
+        Assert.Equal([0, plan.Edits.OutputTime(4)], Chapters.OutputChapters(style.Chapters, plan.Edits).Select(c => c.Time));
+        Assert.Equal(new Click(GuideVideoMaker.ClickTime, 0.25, 0.5, MouseButton.Left), Assert.Single(log.Clicks));
+
+        // Over the step's white picture its title stands in a panel at the top and its words at the foot.
+        using var frame = new SKBitmap(640, 400);
+        using (var renderer = new FrameRenderer())
+        using (var image = SKImage.FromBitmap(canvas))
+            new StudioComposer(plan, renderer).Render(frame, plan.Edits.OutputTime(1), new Still(image), true);
+        bool Dark(int top, int bottom) => Enumerable.Range(top, bottom - top).Any(y => frame.GetPixel(320, y) is var p && p.Red + p.Green + p.Blue < 450);
+        Assert.True(Dark(0, 80) && Dark(300, 400));
     }
 }

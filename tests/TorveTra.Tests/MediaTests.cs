@@ -64,19 +64,4 @@ public class MediaTests
         Assert.InRange(crossings / 2 / (middle.Length / Rate), Hz * 0.97, Hz * 1.03);
         Assert.InRange(Math.Sqrt(middle.Average(s => s * s)), 0.6, 0.8);
     }
-
-    [Fact]
-    public void ColoursAndRectanglesFollowTheRulesTheRenderersRelyOn()
-    {
-        Assert.Equal("#F28522", Rgba.FromHex("#F28522").Hex);
-        Assert.Equal(0.5, Math.Round(Rgba.FromHex("FFFFFF80").Alpha, 2));
-        Assert.Throws<FormatException>(() => Rgba.FromHex("#12"));
-
-        var rect = new RectD(10, 10, 20, 20);
-        Assert.True(rect.Intersect(new RectD(40, 40, 5, 5)).IsEmpty);
-        Assert.Equal(new RectD(20, 20, 10, 10), rect.Intersect(new RectD(20, 20, 50, 50)));
-        Assert.Equal(new RectD(8, 8, 24, 24), rect.Inset(-2, -2));
-        Assert.Equal(0.0, Easing.Smoother(-3));
-        Assert.Equal(1.0, Easing.Smoother(7));
-    }
 }

@@ -81,8 +81,11 @@ public static class EditorCommands
         var edits = new EditMap(style.Edits, model.Project.Duration);
         var cursor = new CursorTrack(model.Log, model.Project.Duration, CursorTrack.StiffnessFor(style.CursorSmoothing));
         // Only clicks that fall inside the kept footage can drive a framing.
-        return ZoomPlanner.Segments(style.Zooms, model.Log.Clicks.Where(c => edits.Contains(c.Time)),
-            t => cursor.Position(t), model.Project.Duration, ZoomSettingsFor(model));
+        ZoomSettings settings = ZoomSettingsFor(model);
+        // A zoom's own depth is halved where the settings' is, as the renderer plans it.
+        List<ZoomEdit> zooms = settings == style.ZoomSettings ? style.Zooms : [.. style.Zooms.Select(z => z with { Depth = z.Depth is { } d ? 1 + (d - 1) * 0.5 : null })];
+        return ZoomPlanner.Segments(zooms, model.Log.Clicks.Where(c => edits.Contains(c.Time)),
+            t => cursor.Position(t), model.Project.Duration, settings);
     }
 
     /// <summary>

@@ -75,7 +75,7 @@ public sealed class EditorWindow : Window
             EditorModel model;
             // A project whose files can't be read is not opened; the reason is shown instead.
             try { model = new EditorModel(folder); }
-            catch (Exception error) when (error is IOException or UnauthorizedAccessException)
+            catch (Exception error) when (error is IOException or UnauthorizedAccessException or InvalidDataException)
             {
                 Log.Write(error);
                 MessageDialog.Show(AppWindows.Latest, error.Message, null, MessageBoxImage.Warning);
