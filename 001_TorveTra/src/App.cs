@@ -112,10 +112,10 @@ public sealed class App : Application
         try
         {
             var frame = BitmapFrame.Create(new Uri(path), BitmapCreateOptions.IgnoreColorProfile, BitmapCacheOption.OnLoad);
-            pixels = new FormatConvertedBitmap(frame, PixelFormats.Bgra32, null, 0);
+            pixels = new FormatConvertedBitmap(frame, PixelFormats.Pbgra32, null, 0);
         }
         catch (FileFormatException) { return null; }
-        var bitmap = new SKBitmap(new SKImageInfo(pixels.PixelWidth, pixels.PixelHeight, SKColorType.Bgra8888, SKAlphaType.Unpremul));
+        var bitmap = new SKBitmap(new SKImageInfo(pixels.PixelWidth, pixels.PixelHeight, SKColorType.Bgra8888, SKAlphaType.Premul));
         pixels.CopyPixels(Int32Rect.Empty, bitmap.GetPixels(), bitmap.ByteCount, bitmap.RowBytes);
         return bitmap;
     }

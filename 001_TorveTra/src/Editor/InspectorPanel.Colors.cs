@@ -18,12 +18,13 @@ public partial class InspectorPanel
         {
             if (s_plainButton is { } made) return made;
             var back = new FrameworkElementFactory(typeof(Border));
-            back.SetValue(Border.BackgroundProperty, Brushes.Transparent);
+            back.SetValue(Border.BackgroundProperty, new TemplateBindingExtension(Control.BackgroundProperty));
             back.SetValue(Border.PaddingProperty, new TemplateBindingExtension(Control.PaddingProperty));
             back.AppendChild(new FrameworkElementFactory(typeof(ContentPresenter)));
             var style = new Style(typeof(Button));
             style.Setters.Add(new Setter(Control.TemplateProperty, new ControlTemplate(typeof(Button)) { VisualTree = back }));
             style.Setters.Add(new Setter(Control.PaddingProperty, new Thickness(0)));
+            style.Setters.Add(new Setter(Control.BackgroundProperty, Brushes.Transparent));
             return s_plainButton = style;
         }
     }

@@ -68,7 +68,7 @@ public sealed class CameraPreviewWindow : Window
         Interlocked.Exchange(ref _queued, 0);
         if (Interlocked.Exchange(ref _pending, null) is not { } frame || WindowClosing.IsClosingOrClosed(this)) return;
         if (_bitmap is null || _bitmap.PixelWidth != frame.Width || _bitmap.PixelHeight != frame.Height)
-            _picture.Source = _bitmap = new WriteableBitmap(frame.Width, frame.Height, 96, 96, PixelFormats.Bgra32, null);
+            _picture.Source = _bitmap = new WriteableBitmap(frame.Width, frame.Height, 96, 96, PixelFormats.Bgr32, null);
         _bitmap.WritePixels(new Int32Rect(0, 0, frame.Width, frame.Height), frame.Bgra, frame.Width * 4, 0);
     }
 }
