@@ -3,7 +3,6 @@ using System.Windows.Controls;
 using TorveTra.Foundation;
 using TorveTra.Guides;
 using TorveTra.Home;
-using TorveTra.Projects;
 using TorveTra.Recording;
 using TorveTra.Resources;
 
@@ -23,9 +22,7 @@ public sealed partial class GuideEditorView
             string folder = _model.Folder, staging = StorageLocations.StagingFolder;
             var look = Preferences.Shared.NewProjectStyle;
             string made = await Task.Run(() => GuideVideoMaker.MakeProject(guide, folder, look, staging));
-            string placed = ProjectStore.Place(made, guide.DisplayTitle, null, StorageLocations.ProjectsFolder);
-            HomeWindow.RefreshIfShown();
-            Opener.Open(placed);
+            Opener.PlaceAndOpen(made, guide.DisplayTitle);
         }
         catch (Exception problem)
         {

@@ -1,4 +1,5 @@
 using TorveTra.Editor;
+using TorveTra.Foundation;
 using TorveTra.GuideEditor;
 using TorveTra.Projects;
 
@@ -12,5 +13,13 @@ public static class Opener
     {
         if (ProjectStore.IsProject(path)) EditorWindow.Open(path);
         else GuideEditorWindow.Open(path);
+    }
+
+    /// <summary>Moves a project made in staging among the projects under <paramref name="name"/>, shows it in the home list and opens it.</summary>
+    public static void PlaceAndOpen(string made, string name)
+    {
+        string placed = ProjectStore.Place(made, name, null, StorageLocations.ProjectsFolder);
+        HomeWindow.RefreshIfShown();
+        Open(placed);
     }
 }
