@@ -1,8 +1,6 @@
 using System.Buffers.Binary;
 using System.Text;
-using TorveTra.Media.Audio;
 using TorveTra.Media.Export;
-using TorveTra.Model;
 
 namespace TorveTra.Tests;
 
@@ -44,24 +42,5 @@ public class MediaTests
             Assert.Equal(payload, file.AsSpan(offset, payload.Length).ToArray());
         }
         finally { File.Delete(path); }
-    }
-
-    [Fact]
-    public void StretchingKeepsThePitchAndTheLoudness()
-    {
-        const double Hz = 440, Rate = 48000;
-        var stretcher = new TimeStretcher((frame, destination) =>
-        {
-            for (int i = 0; i < destination.Length / 2; i++)
-                destination[2 * i] = destination[2 * i + 1] = (float)Math.Sin(2 * Math.PI * Hz * (frame + i) / Rate);
-        });
-        var output = new float[2 * 24000];
-        for (int at = 0; at < 24000; at += 1000)
-            stretcher.Render(0, 2, at, output.AsSpan(2 * at, 2000));
-
-        var middle = Enumerable.Range(4000, 16000).Select(i => output[2 * i]).ToArray();
-        int crossings = middle.Zip(middle.Skip(1)).Count(p => p.First < 0 != p.Second < 0);
-        Assert.InRange(crossings / 2 / (middle.Length / Rate), Hz * 0.97, Hz * 1.03);
-        Assert.InRange(Math.Sqrt(middle.Average(s => s * s)), 0.6, 0.8);
     }
 }

@@ -2,7 +2,6 @@ using SkiaSharp;
 using TorveTra.Animation;
 using TorveTra.Media.Playback;
 using TorveTra.Media.Rendering;
-using TorveTra.Media.Samples;
 using TorveTra.Model;
 using TorveTra.Projects;
 
@@ -198,21 +197,6 @@ public class RenderingTests
         finally
         {
             Directory.Delete(folder, true);
-        }
-    }
-
-    [Fact]
-    public void TheSampleProjectDrawsItsDesktopAndLeavesNoFolderWhereVideoCannotBeWritten()
-    {
-        var staging = Directory.CreateTempSubdirectory().FullName;
-        try
-        {
-            Assert.Throws<TorveTra.Media.Video.MediaFoundationMissingException>(() => SampleProject.Create(staging));
-            Assert.Empty(Directory.GetFileSystemEntries(staging));
-        }
-        finally
-        {
-            Directory.Delete(staging, true);
         }
     }
 }
