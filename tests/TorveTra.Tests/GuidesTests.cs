@@ -19,6 +19,8 @@ public class GuidesTests
         SynchronizationContext.SetSynchronizationContext(null);
         try
         {
+            // A guide made now and left untitled is named for the day it was made.
+            Assert.StartsWith($"Guide {DateTime.Now:yyyy-MM-dd}", new Guide().DisplayTitle);
             var recorded = new Guide { Title = "Demo" };
             byte[] frame = new byte[80 * 4 * 60];
             Array.Fill(frame, (byte)200);

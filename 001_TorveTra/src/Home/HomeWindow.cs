@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using System.Globalization;
 using System.Windows;
 using System.Windows.Automation;
@@ -69,6 +70,19 @@ public sealed class HomeWindow : Window
         {
             if (_source.SelectedIndex >= 0) SessionController.Shared.Start(_targets[_source.SelectedIndex]);
         };
+        // Record waits while a session records and while it saves.
+        void followSession() => record.IsEnabled = !SessionController.Shared.IsRunning;
+        followSession();
+        SessionController.Shared.StateChanged += followSession;
+        Closed += (_, _) => SessionController.Shared.StateChanged -= followSession;
+        // Another projects folder, or a mode that settings sync brought, shows at once.
+        void followPreferences(object? sender, PropertyChangedEventArgs e)
+        {
+            if (e.PropertyName is nameof(Preferences.ProjectsFolder) or nameof(Preferences.Mode))
+                Dispatcher.BeginInvoke(RefreshChoices);
+        }
+        Preferences.Shared.PropertyChanged += followPreferences;
+        Closed += (_, _) => Preferences.Shared.PropertyChanged -= followPreferences;
 
         _projects.SetResourceReference(BackgroundProperty, "CardBackgroundFillColorDefaultBrush");
         _projects.SetResourceReference(ForegroundProperty, "TextFillColorPrimaryBrush");

@@ -369,6 +369,7 @@ public static class SettingsPages
             Math.Max(0, cameras.FindIndex(c => c.Id == preferences.CameraDevice) + 1), index =>
             preferences.CameraDevice = index == 0 ? null : cameras[index - 1].Id);
         add(Card(Row(Strings.Settings_RecordCamera, Switch(preferences.Camera, value => preferences.Camera = value)),
+            Row(Strings.Settings_GuideCamera, Switch(preferences.GuideCamera, value => preferences.GuideCamera = value)),
             Row(Strings.Settings_CameraDevice, camera)));
         add(FooterText(Strings.Settings_CameraFooter));
 
@@ -382,6 +383,10 @@ public static class SettingsPages
                 Switch(preferences.SystemAudio, value => preferences.SystemAudio = value)),
             Row(Strings.Settings_RecordMicrophone,
                 Switch(preferences.Microphone, value => preferences.Microphone = value)),
+            Row(Strings.Settings_GuideComputerAudio,
+                Switch(preferences.GuideSystemAudio, value => preferences.GuideSystemAudio = value)),
+            Row(Strings.Settings_GuideMicrophone,
+                Switch(preferences.GuideMicrophone, value => preferences.GuideMicrophone = value)),
             Row(Strings.Settings_MicrophoneDevice, microphone)));
         add(FooterText(Strings.Settings_AudioFooter));
 
@@ -389,7 +394,9 @@ public static class SettingsPages
         add(Card(Row(Strings.Settings_RecordTyping,
                 Switch(preferences.RecordTyping, value => preferences.RecordTyping = value)),
             Row(Strings.Settings_RecordShortcuts,
-                Switch(preferences.RecordShortcuts, value => preferences.RecordShortcuts = value))));
+                Switch(preferences.RecordShortcuts, value => preferences.RecordShortcuts = value)),
+            Row(Strings.Settings_StepsOnClick,
+                Switch(preferences.StepsOnClick, value => preferences.StepsOnClick = value))));
         add(FooterText(Strings.Settings_KeyboardFooter));
         add(FooterText(Strings.Settings_RecordingFooter));
     }

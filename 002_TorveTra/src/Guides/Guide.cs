@@ -12,7 +12,7 @@ public sealed class Guide
     /// <summary>The text before the first step.</summary>
     public string Introduction { get; set; } = "";
 
-    public DateTime Created { get; set; }
+    public DateTime Created { get; set; } = DateTime.Now;
 
     /// <summary>The display or window the guide was recorded from, if it was recorded.</summary>
     public string? SourceName { get; set; }
