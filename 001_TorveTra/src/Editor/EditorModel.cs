@@ -1581,6 +1581,7 @@ public sealed class EditorModel : INotifyPropertyChanged, IDisposable, IGuideVid
         catch (OperationCanceledException)
         {
             ExportedPath = null;
+            ExportedPaths = [];
         }
         finally
         {

@@ -27,6 +27,12 @@ public sealed class EditorWindow : Window
 {
     /// <summary>The speeds a part of the video can be played at.</summary>
     private static readonly double[] s_speeds = [0.5, 1, 1.5, 2, 4];
+    /// <summary>The cut transitions' names, in the enum's order.</summary>
+    private static string[] TransitionNames =>
+    [
+        Strings.Transition_Cut, Strings.Transition_Crossfade, Strings.Transition_Slide, Strings.Transition_ZoomBlur, Strings.Transition_Wipe,
+        Strings.Transition_Iris, Strings.Transition_Blinds, Strings.Transition_Spin, Strings.Transition_Shatter, Strings.Transition_Glitch,
+    ];
 
     private readonly EditorModel _model;
     private readonly TabControl _tabs = new() { BorderThickness = new(0), Background = Brushes.Transparent };
@@ -39,6 +45,7 @@ public sealed class EditorWindow : Window
     private readonly Button _undo, _redo, _play, _split, _cut, _export, _exportAs, _gif, _subtitles, _chapters, _cancel;
     private readonly ComboBox _speed = new() { MinWidth = 70, Margin = new(4, 0, 0, 0) };
     private readonly ComboBox _shape = new() { MinWidth = 90, Margin = new(4, 0, 0, 0) };
+    private readonly ComboBox _transition = new() { MinWidth = 90, Margin = new(4, 0, 0, 0) };
     private readonly CheckBox _intro = new() { Content = Strings.Editor_Intro, Margin = new(12, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center };
     private readonly CheckBox _outro = new() { Content = Strings.Editor_Outro, Margin = new(8, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center };
     private readonly Dictionary<FrameShape, CheckBox> _versions = [];
@@ -122,6 +129,8 @@ public sealed class EditorWindow : Window
         _split = Labelled(Strings.Editor_Split, model.SplitAtPlayhead);
         _cut = Labelled(Strings.Editor_CutSegment, model.ToggleTargetSegment);
         var resetSpeeds = Labelled(Strings.Editor_ResetSpeeds, model.ResetSpeeds);
+        var resetEdits = Labelled(Strings.Editor_ResetEdits, model.ResetEdits);
+        var guideStep = Labelled(Strings.GuideEditor_StepFromPlayhead, () => _ = model.AddGuideStepAsync());
         _saveError.SetResourceReference(TextBlock.ForegroundProperty, "SystemFillColorCriticalBrush");
         _note.SetResourceReference(TextBlock.ForegroundProperty, "TextFillColorSecondaryBrush");
         _exportText.SetResourceReference(TextBlock.ForegroundProperty, "TextFillColorSecondaryBrush");
@@ -132,6 +141,12 @@ public sealed class EditorWindow : Window
             if (!_refreshing && _speed.SelectedIndex >= 0) model.SetSpeed(s_speeds[_speed.SelectedIndex]);
         };
         AutomationProperties.SetName(_speed, Strings.Editor_Speed);
+        _transition.ItemsSource = TransitionNames;
+        _transition.SelectionChanged += (_, _) =>
+        {
+            if (!_refreshing && _transition.SelectedIndex >= 0) model.Change(s => s.Transition = (CutTransition)_transition.SelectedIndex);
+        };
+        AutomationProperties.SetName(_transition, Strings.Editor_Transition);
         var versions = new StackPanel { Orientation = Orientation.Horizontal, Margin = new(12, 0, 0, 0) };
         versions.Children.Add(Caption(Strings.Editor_Versions));
         foreach (var shape in Enum.GetValues<FrameShape>())
@@ -169,21 +184,22 @@ public sealed class EditorWindow : Window
         };
         _preview.MouseMove += (_, e) =>
         {
-            if (!_preview.IsMouseCaptured || model.FramePath is not { } path) return;
+            if (!_preview.IsMouseCaptured || model.PreviewedFrameExtent is not { } shown) return;
             var at = e.GetPosition(_preview);
             // The picture follows the mouse, so the frame's centre goes the other way, by as much
-            // of the screen as the frame shows.
+            // of the screen as the frame shows at the playhead, zoom included.
             model.SetFrameAtPlayhead(new FocusPoint(
-                _frameDragCenter.X - ((at.X - _frameDragFrom.X) / _preview.ActualWidth * path.Window.Width),
-                _frameDragCenter.Y - ((at.Y - _frameDragFrom.Y) / _preview.ActualHeight * path.Window.Height)));
+                _frameDragCenter.X - ((at.X - _frameDragFrom.X) / _preview.ActualWidth * shown.Width),
+                _frameDragCenter.Y - ((at.Y - _frameDragFrom.Y) / _preview.ActualHeight * shown.Height)));
         };
         _preview.MouseLeftButtonUp += (_, _) => _preview.ReleaseMouseCapture();
 
         _timeline = new EditorTimeline(model);
 
         var controls = new WrapPanel { Margin = new(0, 8, 0, 8) };
-        foreach (var part in new UIElement[] { _play, _time, _split, _cut, Caption(Strings.Editor_Speed), _speed, resetSpeeds,
-                     Caption(Strings.Editor_PreviewShape), _shape, versions, _intro, _outro, _pausesButton })
+        foreach (var part in new UIElement[] { _play, _time, _split, _cut, Caption(Strings.Editor_Speed), _speed, resetSpeeds, resetEdits,
+                     Caption(Strings.Editor_Transition), _transition, Caption(Strings.Editor_PreviewShape), _shape, versions, _intro, _outro,
+                     _pausesButton, guideStep })
             controls.Children.Add(part);
         var timeline = new Border { Child = _timeline, BorderThickness = new(1), CornerRadius = new(4), Margin = new(0, 0, 0, 8) };
         timeline.SetResourceReference(Border.BorderBrushProperty, "CardStrokeColorDefaultBrush");
@@ -264,6 +280,7 @@ public sealed class EditorWindow : Window
         _speed.IsEnabled = target is { IsRemoved: false };
         _speed.SelectedIndex = target is { } segment ? Array.IndexOf(s_speeds, segment.Speed) : -1;
         _shape.SelectedIndex = Array.IndexOf(Enum.GetValues<FrameShape>(), model.PreviewShape);
+        _transition.SelectedIndex = (int)style.Transition;
         foreach (var (shape, box) in _versions) box.IsChecked = style.ResolvedVersions.Contains(shape);
         _intro.IsChecked = style.Intro.IsOn;
         _outro.IsChecked = style.Outro.IsOn;

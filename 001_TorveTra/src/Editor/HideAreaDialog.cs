@@ -34,6 +34,14 @@ internal sealed partial class HideAreaDialog
         row.Children.Add(_follow);
         Body.Children.Add(row);
 
+        _strength = new Slider { Minimum = 0.005, Maximum = 0.06, Value = _region.Strength, Width = 200, Margin = new Thickness(8, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center };
+        System.Windows.Automation.AutomationProperties.SetName(_strength, Strings.Hide_Strength);
+        _strength.ValueChanged += (_, e) => _region = _region with { Strength = e.NewValue };
+        StackPanel strength = new() { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 12, 0, 0) };
+        strength.Children.Add(new TextBlock { Text = Strings.Hide_Strength, VerticalAlignment = VerticalAlignment.Center });
+        strength.Children.Add(_strength);
+        Body.Children.Add(strength);
+
         _followNote = new TextBlock { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 6, 0, 0) };
         _followNote.SetResourceReference(TextBlock.ForegroundProperty, "TextFillColorSecondaryBrush");
         Body.Children.Add(_followNote);

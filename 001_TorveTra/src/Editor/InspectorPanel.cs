@@ -110,6 +110,12 @@ public sealed partial class InspectorPanel : ScrollViewer
         Add(Labeled(Strings.Background_Color, ColorField(text.Color, color => _model.EditText(text.Id, t => t with { Color = color }))));
         Add(Labeled(Strings.Inspector_Size, Slider(0.5, 2, text.Size,
             size => _model.EditText(text.Id, t => t with { Size = size }, $"text-size-{text.Id}"))));
+        Add(Labeled(Strings.Inspector_Across, Choice(AcrossNames, (int)text.Horizontal,
+            i => _model.EditText(text.Id, t => t with { Horizontal = (TextHorizontal)i }))));
+        Add(Labeled(Strings.Inspector_UpDown, Choice(UpDownNames, (int)text.Vertical,
+            i => _model.EditText(text.Id, t => t with { Vertical = (TextVertical)i }))));
+        Add(Labeled(Strings.Inspector_Animation, Choice(TextAnimationNames, (int)text.Animation,
+            i => _model.EditText(text.Id, t => t with { Animation = (TextAnimation)i }))));
         Add(Act(Strings.Inspector_Remove, () => _model.RemoveText(text.Id)));
     }
 
@@ -173,6 +179,14 @@ public sealed partial class InspectorPanel : ScrollViewer
         Heading(Strings.Inspector_Zooms);
         Add(Row(Act(Strings.Inspector_AddZoom, _model.AddZoom),
             Act(Strings.Inspector_ZoomsAutomatic, _model.ResetZoomsToAutomatic, style.Zooms is not null)));
+        Add(Labeled(Strings.Inspector_Depth, Slider(1, 4, style.ZoomDepth, depth => _model.Change(s => s.ZoomDepth = depth, "zoom-depth"))));
+        if (style.ZoomEffect != ZoomEffect.Plain)
+            Add(Labeled(Strings.Inspector_EffectStrength, Slider(0, 1, style.EffectStrength,
+                strength => _model.Change(s => s.EffectStrength = strength, "effect-strength"))));
+        Add(Labeled(Strings.Inspector_CursorSmoothing, Slider(0, 1, style.CursorSmoothing,
+            smoothing => _model.Change(s => s.CursorSmoothing = smoothing, "cursor-smoothing"))));
+        Add(Toggle(Strings.Inspector_ShowCursor, style.ShowCursor, on => _model.Change(s => s.ShowCursor = on)));
+        Add(Toggle(Strings.Inspector_ShowShortcuts, style.ShowShortcuts, on => _model.Change(s => s.ShowShortcuts = on)));
 
         Heading(Strings.Inspector_Texts);
         Add(Act(Strings.Inspector_AddText, _model.AddText));
@@ -193,6 +207,16 @@ public sealed partial class InspectorPanel : ScrollViewer
         {
             Heading(Strings.Inspector_CameraMoments);
             Add(Act(Strings.Inspector_AddCameraMoment, () => _model.AddCameraMoment(CameraLayout.FullScreen)));
+            Add(Toggle(Strings.Inspector_ShowCamera, style.ShowCamera, on => _model.Change(s => s.ShowCamera = on)));
+            Add(Toggle(Strings.Inspector_CameraAutoMove, style.CameraAutoMove, on => _model.Change(s => s.CameraAutoMove = on)));
+            Add(Labeled(Strings.Inspector_Size, Slider(0.1, 0.5, style.CameraSize, size => _model.Change(s => s.CameraSize = size, "camera-size"))));
+            Add(Labeled(Strings.Inspector_Shape, Choice(CameraShapeNames, (int)style.CameraShape,
+                i => _model.Change(s => s.CameraShape = (CameraShape)i))));
+            Add(Toggle(Strings.Inspector_Mirror, style.CameraMirror, on => _model.Change(s => s.CameraMirror = on)));
+            Add(Labeled(Strings.Inspector_Across, Choice(AcrossNames, (int)style.CameraHorizontal,
+                i => _model.Change(s => s.CameraHorizontal = (TextHorizontal)i))));
+            Add(Labeled(Strings.Inspector_UpDown, Choice(UpDownNames, (int)style.CameraVertical,
+                i => _model.Change(s => s.CameraVertical = (TextVertical)i))));
         }
 
         // The window's bar turns the cards on; their words are set here.
@@ -204,6 +228,7 @@ public sealed partial class InspectorPanel : ScrollViewer
             Heading(Strings.Inspector_Framing);
             Add(Row(Act(Strings.Inspector_AddFrameKeyframe, _model.AddFrameKeyframe),
                 Act(Strings.Inspector_FrameAutomatic, _model.FrameBackToAutomatic, style.FrameKeyframes.Count > 0)));
+            Add(Toggle(Strings.Inspector_FrameFollows, style.FrameFollows, on => _model.Change(s => s.FrameFollows = on)));
         }
 
         Heading(Strings.Inspector_Look);
@@ -219,10 +244,24 @@ public sealed partial class InspectorPanel : ScrollViewer
             Add(Labeled(Strings.Background_Color, ColorField(style.Color, color => _model.Change(s => s.Color = color))));
         if (style.BackgroundKind == BackgroundKind.Gradient)
             Add(Labeled(Strings.Background_Gradient, Gradients(style.Gradient)));
+        Add(Labeled(Strings.Inspector_Padding, Slider(0, 0.2, style.Padding, padding => _model.Change(s => s.Padding = padding, "padding"))));
         Add(Row(Act(Strings.Inspector_ChooseWallpaper, () => Picture(Strings.Inspector_ChooseWallpaper, _model.SetWallpaper)),
             Act(Strings.Inspector_RemoveWallpaper, _model.RemoveWallpaper, style.Wallpaper is not null)));
+        if (style.Wallpaper is not null)
+            Add(Labeled(Strings.Inspector_WallpaperBlur, Slider(0, 100, style.WallpaperBlur,
+                blur => _model.Change(s => s.WallpaperBlur = blur, "wallpaper-blur"))));
         Add(Row(Act(Strings.Inspector_ChooseLogo, () => Picture(Strings.Inspector_ChooseLogo, _model.SetLogo)),
             Act(Strings.Inspector_RemoveLogo, _model.RemoveLogo, style.Logo is not null)));
+        if (style.Logo is { } logo)
+        {
+            Add(Labeled(Strings.Inspector_Size, Slider(0.03, 0.3, logo.Size, size => _model.Change(s => s.Logo = s.Logo! with { Size = size }, "logo-size"))));
+            Add(Labeled(Strings.Inspector_Across, Choice(AcrossNames, (int)logo.Horizontal,
+                i => _model.Change(s => s.Logo = s.Logo! with { Horizontal = (TextHorizontal)i }))));
+            Add(Labeled(Strings.Inspector_UpDown, Choice(UpDownNames, (int)logo.Vertical,
+                i => _model.Change(s => s.Logo = s.Logo! with { Vertical = (TextVertical)i }))));
+            Add(Labeled(Strings.Inspector_Opacity, Slider(0, 1, logo.Opacity,
+                opacity => _model.Change(s => s.Logo = s.Logo! with { Opacity = opacity }, "logo-opacity"))));
+        }
         if (BrandKit.Shared.Color is { } brand)
             Add(Act(Strings.Inspector_UseBrandColor, () => _model.UseBrandColor(brand)));
 
@@ -284,6 +323,9 @@ public sealed partial class InspectorPanel : ScrollViewer
         if (style.Captions.Count > 0)
         {
             Add(Toggle(Strings.Inspector_ShowCaptions, style.ShowCaptions, on => _model.Change(s => s.ShowCaptions = on)));
+            Add(Labeled(Strings.Inspector_CaptionStyle, Choice(CaptionStyleNames, (int)style.CaptionStyle,
+                i => _model.Change(s => s.CaptionStyle = (CaptionStyle)i))));
+            Add(Labeled(Strings.Inspector_Size, Slider(0.5, 2, style.CaptionSize, size => _model.Change(s => s.CaptionSize = size, "caption-size"))));
             Add(Act(Strings.Inspector_EditCaptionsTitle, () => CaptionEditorDialog.Run(_model, _owner)));
         }
 
@@ -470,6 +512,21 @@ public sealed partial class InspectorPanel : ScrollViewer
         Strings.CalloutKind_Rectangle, Strings.CalloutKind_Ellipse, Strings.CalloutKind_Spotlight,
         Strings.CalloutKind_Arrow, Strings.CalloutKind_NumberBadge, Strings.CalloutKind_Label,
     ];
+
+    private static string[] TextAnimationNames =>
+    [
+        Strings.TextAnimation_None, Strings.TextAnimation_Typewriter, Strings.TextAnimation_WordsStaggered,
+        Strings.TextAnimation_Underline, Strings.TextAnimation_Marker, Strings.TextAnimation_FadePosition,
+    ];
+
+    private static string[] AcrossNames => [Strings.Place_Left, Strings.Place_Center, Strings.Place_Right];
+
+    private static string[] UpDownNames => [Strings.Place_Top, Strings.Place_Middle, Strings.Place_Bottom];
+
+    private static string[] CameraShapeNames => [Strings.CameraShape_Circle, Strings.CameraShape_Rounded, Strings.CameraShape_Rectangle];
+
+    private static string[] CaptionStyleNames =>
+        [Strings.CaptionStyle_Plain, Strings.CaptionStyle_Bold, Strings.CaptionStyle_Shorts, Strings.CaptionStyle_Karaoke];
 
     private static string[] CameraLayoutNames => [Strings.CameraLayout_Bubble, Strings.CameraLayout_FullScreen, Strings.CameraLayout_Hidden];
 

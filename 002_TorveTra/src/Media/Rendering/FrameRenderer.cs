@@ -210,7 +210,7 @@ public sealed class FrameRenderer : IDisposable
                 canvas.Save();
                 canvas.ClipRect(SKRect.Create((float)(screen.X + area.X * screen.Width), (float)(screen.Y + area.Y * screen.Height),
                     (float)(area.Width * screen.Width), (float)(area.Height * screen.Height)), antialias: true);
-                float sigma = (float)(Math.Min(screen.Width, screen.Height) * 0.02);
+                float sigma = (float)(Math.Min(screen.Width, screen.Height) * region.Strength);
                 using (var blur = SKImageFilter.CreateBlur(sigma, sigma, SKShaderTileMode.Clamp))
                 using (var paint = new SKPaint { ImageFilter = blur })
                     canvas.DrawImage(picture, rect, Sk.Linear, paint);
