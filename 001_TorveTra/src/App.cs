@@ -9,10 +9,17 @@ using System.Windows.Shapes;
 using System.Windows.Threading;
 using SkiaSharp;
 using TorveTra.Direct;
+using TorveTra.Editor;
 using TorveTra.Foundation;
+using TorveTra.GuideEditor;
 using TorveTra.Guides;
 using TorveTra.Home;
+using TorveTra.Media.Samples;
+using TorveTra.Media.Video;
+using TorveTra.Model;
+using TorveTra.Projects;
 using TorveTra.Recording;
+using TorveTra.Resources;
 using TorveTra.Sync;
 
 namespace TorveTra;
@@ -33,6 +40,9 @@ public sealed class App : Application
 
     /// <summary>Ends the update checks when the app ends.</summary>
     private static readonly CancellationTokenSource s_stopping = new();
+
+    /// <summary>What a check run made in the staging folder, removed as the app ends.</summary>
+    private static readonly List<string> s_checkFolders = [];
 
     [STAThread]
     public static void Main() => new App().Run();
@@ -69,6 +79,15 @@ public sealed class App : Application
         SettingsSyncSection.Follow(preferences, BrandKit.Shared, looks, engine);
         SettingsSync = engine;
         if (snapshots is null) DirectApp.Start(s_stopping.Token);
+        else
+        {
+            // A session hides the windows open as it starts, so the check run's starts before any
+            // opens: a guide on the first display. The mode set is put back once Start has read it.
+            var mode = preferences.Mode;
+            preferences.Mode = SessionMode.Guide;
+            SessionController.Shared.Start(CaptureTarget.ForDisplay(CaptureSources.Displays()[0]));
+            preferences.Mode = mode;
+        }
 
         new HomeWindow().Show();
         if (snapshots is not null)
@@ -77,12 +96,9 @@ public sealed class App : Application
             HelpWindow.ShowSingle();
             AboutWindow.ShowSingle(HomeWindow.Shown);
             SettingsPages.Show();
-            // Once every window has laid out and drawn.
-            Dispatcher.BeginInvoke(() =>
-            {
-                Snapshots.Save(snapshots);
-                Shutdown();
-            }, DispatcherPriority.ApplicationIdle);
+            ReviewWindow.ShowSingle();
+            AboutWindow.ShowAcknowledgements(HomeWindow.Shown);
+            ShowEditorsForCheck(snapshots);
             return;
         }
         SessionRecovery.Offer(HomeWindow.Shown);
@@ -98,8 +114,53 @@ public sealed class App : Application
         // However the app ends - quit, restart, update or Windows signing out - a recording under
         // way is finished and saved first.
         if (IsCapturing) SessionController.Shared.StopForQuit();
+        // The windows are closed by now, so nothing holds what a check run made.
+        foreach (string folder in s_checkFolders)
+        {
+            try { Directory.Delete(folder, true); }
+            catch (IOException problem) { Log.Write(problem); }
+        }
         s_stopping.Cancel();
         base.OnExit(e);
+    }
+
+    /// <summary>
+    /// The rest of a check run: the sample project in the editor with each of the editor's dialogs,
+    /// where videos work, and a new guide in the guide editor. Once the guide session shows its
+    /// control bar and every window has drawn, a picture of each is saved, the session is stopped
+    /// and the app quits.
+    /// </summary>
+    private async void ShowEditorsForCheck(string snapshots)
+    {
+        string staging = StorageLocations.StagingFolder;
+        if (MediaFoundationRuntime.IsAvailable)
+        {
+            // Made as the welcome makes it, but left in staging rather than placed among the projects.
+            string made = await Task.Run(() => SampleProject.Create(staging));
+            s_checkFolders.Add(made);
+            EditorWindow.Open(made);
+            EditorModel model = AppWindows.OfType<EditorWindow>().First().Model;
+            new NameDialog(Strings.Inspector_SaveLookTitle, Strings.Inspector_SaveLookNote, Strings.Inspector_LookName,
+                Strings.Inspector_SaveLookAction).ShowForCheck();
+            new CaptionEditorDialog(model).ShowForCheck();
+            new HideAreaDialog(model, model.NewBlur(), isNew: true, addKeyframe: false).ShowForCheck();
+            if (model.ZoomItems.FirstOrDefault() is { } zoom) new ZoomAreaDialog(model, zoom).ShowForCheck();
+            var callout = Callout.New(CalloutKind.Rectangle, model.SourceTime, model.Project.Duration, model.NextCalloutNumber());
+            new CalloutDialog(model, callout, isNew: true).ShowForCheck();
+        }
+        else Log.Write("Videos don't work here: the check run leaves out the sample project, the editor and its dialogs.");
+
+        string guide = ProjectStore.MakeStagingFolder(staging);
+        s_checkFolders.Add(guide);
+        GuideStore.Save(new Guide(), guide);
+        GuideEditorWindow.Open(guide);
+
+        while (SessionController.Shared is { IsRunning: true, IsRecording: false }) await Task.Delay(100);
+        // Once every window has laid out and drawn.
+        await Dispatcher.Yield(DispatcherPriority.ApplicationIdle);
+        Snapshots.Save(snapshots);
+        SessionController.Shared.Stop();
+        Shutdown();
     }
 
     /// <summary>

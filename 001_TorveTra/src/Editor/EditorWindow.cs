@@ -90,6 +90,9 @@ public sealed class EditorWindow : Window
     /// <summary>Whether quitting now would lose work: an edit the project file could not take, or an export under way.</summary>
     public bool IsDirty => _model.SaveError is not null || _model.ExportProgress is not null;
 
+    /// <summary>The project this editor works on, for the editor's dialogs a check run shows.</summary>
+    internal EditorModel Model => _model;
+
     /// <summary>A time or a length as the editor shows it: minutes, seconds and tenths, as 1:05.3, with the hours in front from an hour on.</summary>
     public static string TimeText(double seconds)
     {

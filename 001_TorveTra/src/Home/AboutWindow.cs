@@ -224,12 +224,14 @@ public sealed class AboutWindow : Window
                 Padding = new Thickness(12),
             },
         };
-        // The same owner rule as in ShowSingle, without the off-screen case.
+        // The same owner rule as in ShowSingle; in a check run the window opens off screen, as
+        // every window does.
         if (owner is { IsVisible: true } && !WindowClosing.IsClosingOrClosed(owner))
         {
             window.Owner = owner;
             window.WindowStartupLocation = WindowStartupLocation.CenterOwner;
         }
+        if (AppWindows.Offscreen) AppWindows.PlaceOffscreen(window);
         window.SetResourceReference(StyleProperty, typeof(Window));
         window.Show();
     }
