@@ -159,7 +159,7 @@ public sealed class App : Application
         // Once every window has laid out and drawn.
         await Dispatcher.Yield(DispatcherPriority.ApplicationIdle);
         Snapshots.Save(snapshots);
-        SessionController.Shared.Stop();
+        // Quitting stops the session and waits for it to finish (OnExit), so its staging goes too.
         Shutdown();
     }
 
