@@ -208,12 +208,12 @@ public class RenderingTests
             using var black = new SKPaint { Color = SKColors.Black };
             for (int x = 0; x < 320; x += 64) c.DrawRect(x, 0, 32, 200, black);
         });
+        using var plain = Frame(RenderPlan.Make(Screen, new PointerLog(), new ProjectStyle()), 1, new Frames(stripes));
         // How far the hidden area's pixels stand from the recording's own.
         double Changed(BlurRegion region)
         {
             var style = new ProjectStyle { Blurs = [region] };
             using var frame = Frame(RenderPlan.Make(Screen, new PointerLog(), style), 1, new Frames(stripes));
-            using var plain = Frame(RenderPlan.Make(Screen, new PointerLog(), new ProjectStyle()), 1, new Frames(stripes));
             return Enumerable.Range(0, 60).Average(i => Math.Abs(At(frame, 0.3 + i * 0.005, 0.5).Red - At(plain, 0.3 + i * 0.005, 0.5).Red));
         }
         var hidden = new BlurRegion { X = 0.25, Y = 0.25, Width = 0.5, Height = 0.5, End = 8 };

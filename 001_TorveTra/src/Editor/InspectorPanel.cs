@@ -110,10 +110,8 @@ public sealed partial class InspectorPanel : ScrollViewer
         Add(Labeled(Strings.Background_Color, ColorField(text.Color, color => _model.EditText(text.Id, t => t with { Color = color }))));
         Add(Labeled(Strings.Inspector_Size, Slider(0.5, 2, text.Size,
             size => _model.EditText(text.Id, t => t with { Size = size }, $"text-size-{text.Id}"))));
-        Add(Labeled(Strings.Inspector_Across, Choice(AcrossNames, (int)text.Horizontal,
-            i => _model.EditText(text.Id, t => t with { Horizontal = (TextHorizontal)i }))));
-        Add(Labeled(Strings.Inspector_UpDown, Choice(UpDownNames, (int)text.Vertical,
-            i => _model.EditText(text.Id, t => t with { Vertical = (TextVertical)i }))));
+        Place(text.Horizontal, text.Vertical, across => _model.EditText(text.Id, t => t with { Horizontal = across }),
+            upDown => _model.EditText(text.Id, t => t with { Vertical = upDown }));
         Add(Labeled(Strings.Inspector_Animation, Choice(TextAnimationNames, (int)text.Animation,
             i => _model.EditText(text.Id, t => t with { Animation = (TextAnimation)i }))));
         Add(Act(Strings.Inspector_Remove, () => _model.RemoveText(text.Id)));
@@ -213,10 +211,8 @@ public sealed partial class InspectorPanel : ScrollViewer
             Add(Labeled(Strings.Inspector_Shape, Choice(CameraShapeNames, (int)style.CameraShape,
                 i => _model.Change(s => s.CameraShape = (CameraShape)i))));
             Add(Toggle(Strings.Inspector_Mirror, style.CameraMirror, on => _model.Change(s => s.CameraMirror = on)));
-            Add(Labeled(Strings.Inspector_Across, Choice(AcrossNames, (int)style.CameraHorizontal,
-                i => _model.Change(s => s.CameraHorizontal = (TextHorizontal)i))));
-            Add(Labeled(Strings.Inspector_UpDown, Choice(UpDownNames, (int)style.CameraVertical,
-                i => _model.Change(s => s.CameraVertical = (TextVertical)i))));
+            Place(style.CameraHorizontal, style.CameraVertical, across => _model.Change(s => s.CameraHorizontal = across),
+                upDown => _model.Change(s => s.CameraVertical = upDown));
         }
 
         // The window's bar turns the cards on; their words are set here.
@@ -255,10 +251,8 @@ public sealed partial class InspectorPanel : ScrollViewer
         if (style.Logo is { } logo)
         {
             Add(Labeled(Strings.Inspector_Size, Slider(0.03, 0.3, logo.Size, size => _model.Change(s => s.Logo = s.Logo! with { Size = size }, "logo-size"))));
-            Add(Labeled(Strings.Inspector_Across, Choice(AcrossNames, (int)logo.Horizontal,
-                i => _model.Change(s => s.Logo = s.Logo! with { Horizontal = (TextHorizontal)i }))));
-            Add(Labeled(Strings.Inspector_UpDown, Choice(UpDownNames, (int)logo.Vertical,
-                i => _model.Change(s => s.Logo = s.Logo! with { Vertical = (TextVertical)i }))));
+            Place(logo.Horizontal, logo.Vertical, across => _model.Change(s => s.Logo = s.Logo! with { Horizontal = across }),
+                upDown => _model.Change(s => s.Logo = s.Logo! with { Vertical = upDown }));
             Add(Labeled(Strings.Inspector_Opacity, Slider(0, 1, logo.Opacity,
                 opacity => _model.Change(s => s.Logo = s.Logo! with { Opacity = opacity }, "logo-opacity"))));
         }
@@ -399,6 +393,13 @@ public sealed partial class InspectorPanel : ScrollViewer
     }
 
     private void Add(UIElement element) => _body.Children.Add(element);
+
+    /// <summary>Where an item sits in the frame: a row across and a row up and down.</summary>
+    private void Place(TextHorizontal across, TextVertical upDown, Action<TextHorizontal> setAcross, Action<TextVertical> setUpDown)
+    {
+        Add(Labeled(Strings.Inspector_Across, Choice(AcrossNames, (int)across, i => setAcross((TextHorizontal)i))));
+        Add(Labeled(Strings.Inspector_UpDown, Choice(UpDownNames, (int)upDown, i => setUpDown((TextVertical)i))));
+    }
 
     private void Heading(string text) => Add(new TextBlock
     {
