@@ -73,7 +73,7 @@ internal sealed class MotionStage : FrameworkElement
             _clips[i] = clip;
             _children.Add(clip);
             // Opacity -1 marks the slot as never drawn, so the first Show paints it.
-            _drawn[i] = initial[i] with { Opacity = -1 };
+            _drawn[i] = initial[i] with { Opacity = -1, Clip = null };
         }
         // Draws time 0 at once, so the element has content before any later Show.
         Show(0);
