@@ -30,6 +30,7 @@ public sealed class PausesPanel : Border
     private readonly EditorModel _model;
     private readonly StackPanel _body = new();
     private bool _measuring, _closed, _pending;
+    private string? _measureError;
 
     public PausesPanel(EditorModel model)
     {
@@ -106,8 +107,8 @@ public sealed class PausesPanel : Border
         if (_closed) return;
         bool captions = _model.Style.Captions.Count > 0;
         // Audio is measured at most once at a time, and only when there are no captions, no
-        // analysis yet, and the recording has voice.
-        if (!captions && _model.AudioAnalysisIfMeasured is null && _model.HasVoice && !_measuring)
+        // analysis yet, no earlier failed load, and the recording has voice.
+        if (!captions && _model.AudioAnalysisIfMeasured is null && _model.HasVoice && !_measuring && _measureError is null)
         {
             _measuring = true;
             _ = MeasureAsync();
@@ -120,7 +121,9 @@ public sealed class PausesPanel : Border
 
     private async Task MeasureAsync()
     {
-        try { await _model.LoadAudioAnalysisAsync(); }
+        // A load that fails or finds no readable sound is not tried again; the panel says why.
+        try { if (await _model.LoadAudioAnalysisAsync() is null) _measureError = Strings.Editor_NoSoundForPauses; }
+        catch (Exception e) { _measureError = e.Message; }
         finally
         {
             // The finally block clears the flag and queues a rebuild even when loading throws, so
@@ -137,6 +140,10 @@ public sealed class PausesPanel : Border
         if (_measuring && !captions)
         {
             _body.Children.Add(Progress(null, Strings.Pauses_Listening));
+        }
+        else if (!captions && _measureError is not null)
+        {
+            _body.Children.Add(Note(_measureError));
         }
         else if (!captions && !_model.HasVoice)
         {
