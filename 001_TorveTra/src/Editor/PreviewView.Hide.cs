@@ -26,6 +26,7 @@ internal sealed partial class HideAreaDialog : EditorDialog
     private int _choice;
     private bool _quiet;
     private int _finding;        // finds running: Done waits them out
+    private int _asked;          // choices asked so far: only the latest one's find may take
 
     public BlurRegion Region => _region;
     private RectD Box => new(_canvas.Region.X, _canvas.Region.Y, _canvas.Region.Width, _canvas.Region.Height);
@@ -106,6 +107,7 @@ internal sealed partial class HideAreaDialog : EditorDialog
         // A negative index such as -1, or one past the end, wraps or fails the unsigned bound and
         // falls to null, which means the area follows nothing.
         BlurTarget? target = (uint)index < (uint)Choices.Length ? Choices[index] : null;
+        int asked = ++_asked;
         BlurBox? anchor = null;
         int? window = null;
         string? note = null;
@@ -134,6 +136,7 @@ internal sealed partial class HideAreaDialog : EditorDialog
                 try
                 {
                     IReadOnlyList<RectD>? found = await _model.FacesAtAsync(_time);
+                    if (asked != _asked) return;    // a later choice has taken over
                     // Breaking out inside the try still runs the finally, then leaves anchor null,
                     // so the menu reverts below.
                     if (found is null) { note = Strings.Hide_FacesUnavailable; break; }
@@ -147,6 +150,7 @@ internal sealed partial class HideAreaDialog : EditorDialog
                     // This runs on every way out of the find, including the early breaks and an
                     // exception, so Done is never held off for good.
                     _finding--;
+                    if (asked != _asked) _done.IsEnabled = _finding == 0 && Box.Width >= .005 && Box.Height >= .005;
                 }
                 break;
             default:
