@@ -129,9 +129,14 @@ public sealed class SessionController
         if (session is null || !session.IsCapturing) return;
         try
         {
-            // The dispatcher is held here, so what the save awaits goes on on the pool.
-            SynchronizationContext.SetSynchronizationContext(null);
-            session.StopAsync().GetAwaiter().GetResult();
+            // The saving work continues on this dispatcher, so its queue keeps running while
+            // the app waits.
+            var stopping = session.StopAsync();
+            var frame = new DispatcherFrame();
+            stopping.ContinueWith(_ => frame.Continue = false, CancellationToken.None,
+                TaskContinuationOptions.ExecuteSynchronously, TaskScheduler.Default);
+            if (!stopping.IsCompleted) Dispatcher.PushFrame(frame);
+            stopping.GetAwaiter().GetResult();
         }
         catch (Exception problem)
         {
