@@ -157,6 +157,10 @@ internal sealed class StepFlight
             // before the windows move.
             if (slot != s_slot || s_cards.Any(c => c is null || !c.IsOpen))
             {
+                if (s_flying is not null)
+                {
+                    FinishAll();
+                }
                 for (var i = 0; i < s_cards.Length; i++)
                 {
                     EndCard(i);
