@@ -21,12 +21,20 @@ public sealed class AudioFileReader : IDisposable
     {
         MediaFoundationRuntime.Start();
         _reader = MediaFactory.MFCreateSourceReaderFromURL(path, null)!;
-        // Only the first audio stream is decoded. Any other streams are deselected so they don't
-        // pile up samples.
-        _reader.SetStreamSelection(SourceReaderIndex.AllStreams, false);
-        _reader.SetStreamSelection(SourceReaderIndex.FirstAudioStream, true);
-        using (var output = AudioTypes.Float32(AudioFileWriter.SampleRate, AudioFileWriter.Channels))
-            _reader.SetCurrentMediaType(SourceReaderIndex.FirstAudioStream, output);
+        try
+        {
+            // Only the first audio stream is decoded. Any other streams are deselected so they don't
+            // pile up samples.
+            _reader.SetStreamSelection(SourceReaderIndex.AllStreams, false);
+            _reader.SetStreamSelection(SourceReaderIndex.FirstAudioStream, true);
+            using (var output = AudioTypes.Float32(AudioFileWriter.SampleRate, AudioFileWriter.Channels))
+                _reader.SetCurrentMediaType(SourceReaderIndex.FirstAudioStream, output);
+        }
+        catch
+        {
+            _reader.Dispose();
+            throw;
+        }
 
         try
         {
