@@ -55,6 +55,11 @@ public class AudioTests
         WaveFile.WriteMonoFloat(wave, [0.5f, -1f, 0.001f], 48000);
         Assert.Equal([0.5f, -1f, 0.001f], WaveFile.ReadMonoFloat(wave));
         Assert.Throws<InvalidDataException>(() => WaveFile.ReadMonoFloat(bigInt16));
+        // A people's own sound that is no CAF keeps its rate and its frames.
+        WaveFile.WriteMonoFloat(wave, [0.5f, -0.25f], 24000);
+        var own = SoundFiles.ReadFirstSecond(wave);
+        Assert.Equal(24000, own.SampleRate);
+        Assert.Equal([0.5f, -0.25f], own.Samples);
     }
 
     [Fact]

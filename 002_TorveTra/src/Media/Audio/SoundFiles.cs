@@ -196,13 +196,19 @@ public static class SoundFiles
             return clipped;
         }
         using var reader = new NAudio.Wave.AudioFileReader(path);
-        // Reads at most 48000 stereo frames, which is one second only if the reader delivers 48
-        // kHz two-channel float.
-        var buffer = new float[48000 * 2];
-        int read = reader.Read(buffer) / 2;
+        // Reads at most one second of frames at the file's own rate and channel count.
+        int channels = reader.WaveFormat.Channels;
+        int rate = reader.WaveFormat.SampleRate;
+        var buffer = new float[rate * channels];
+        int read = reader.Read(buffer) / channels;
         var mono = new float[read];
         for (int i = 0; i < read; i++)
-            mono[i] = (buffer[2 * i] + buffer[2 * i + 1]) / 2;
-        return new MonoSound(mono, 48000);
+        {
+            float sum = 0;
+            for (int c = 0; c < channels; c++)
+                sum += buffer[channels * i + c];
+            mono[i] = sum / channels;
+        }
+        return new MonoSound(mono, rate);
     }
 }
