@@ -74,10 +74,18 @@ public sealed partial class BackgroundRenderer
                       animated ? time : null,
                       out SKImage picture, out SKRect place))
         {
-            canvas.DrawImage(picture, place, new SKSamplingOptions(SKFilterMode.Linear, SKMipmapMode.None));
-            // This early return must undo the Save made above, just as the end of the method does.
-            canvas.Restore();
-            return;
+            lock (_lock)
+            {
+                // Free disposes under this same lock, so a picture whose handle is still live here
+                // stays alive while it is drawn; a released one falls back to the gradient.
+                if (picture.Handle != IntPtr.Zero)
+                {
+                    canvas.DrawImage(picture, place, new SKSamplingOptions(SKFilterMode.Linear, SKMipmapMode.None));
+                    // This early return must undo the Save made above, just as the end of the method does.
+                    canvas.Restore();
+                    return;
+                }
+            }
         }
 
         // Solid colour or gradient (which is also what a broken image choice
