@@ -285,7 +285,7 @@ public sealed class CalloutRenderer
                 backing.Dispose();
 
                 var words = Contrasting(callout.Color);
-                var innerWidth = badge.Width - 26 * s;
+                var innerWidth = badge.Width - (number ? 16 : 26) * s;
                 var centered = badge.MidX - Math.Min(textWidth, innerWidth) / 2;
                 // Places the baseline so the span from ascent to descent is centred vertically in
                 // the badge.

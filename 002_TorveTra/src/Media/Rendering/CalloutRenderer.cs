@@ -394,9 +394,9 @@ public sealed class CalloutRenderer
                 canvas.DrawPath(badgeShape, paint);
                 badgeShape.Dispose();
                 var words = Contrasting(callout.Color);
-                // The text is centred, and its width is capped at the badge width less 26·scale to
-                // match the label's padding.
-                var x = badge.MidX - (Math.Min(textWidth, badge.Width - (26 * (float)scale)) / 2);
+                // The text is centred, and its width is capped at the badge width less its padding:
+                // 16·scale for a number badge and 26·scale for a label.
+                var x = badge.MidX - (Math.Min(textWidth, badge.Width - ((number ? 16 : 26) * (float)scale)) / 2);
                 // Centres the glyphs vertically: a midline of 50 with ascent 13 and descent 4
                 // gives a baseline of 54.5. The line's own baseline offset from Place is then
                 // subtracted.
