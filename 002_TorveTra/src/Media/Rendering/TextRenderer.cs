@@ -12,6 +12,24 @@ public sealed class TextRenderer
 
 	private readonly Dictionary<Key, DrawnText> _drawn = new();
 
+	// Entries dropped at the last bound are kept one round longer, so a picture a caller is
+	// still drawing is not disposed under it.
+	private readonly List<DrawnText?> _retired = new();
+
+	// Null values can be stored by Drawn, so each entry is checked before its images are
+	// disposed.
+	private static void Release(IEnumerable<DrawnText?> entries)
+	{
+		foreach (var entry in entries)
+			if (entry is not null)
+			{
+				entry.Image.Dispose();
+				entry.Backdrop?.Dispose();
+				entry.Letters?.Dispose();
+				foreach (var piece in entry.Pieces) piece.Image.Dispose();
+			}
+	}
+
 	private readonly record struct Key(
 		Guid Id,
 		string Text,
@@ -28,17 +46,10 @@ public sealed class TextRenderer
 	{
 		lock (_lock)
 		{
-			// Null values can be stored by Drawn, so each entry is checked before its images are
-			// disposed.
-			foreach (var entry in _drawn.Values)
-				if (entry is not null)
-				{
-					entry.Image.Dispose();
-					entry.Backdrop?.Dispose();
-					entry.Letters?.Dispose();
-					foreach (var piece in entry.Pieces) piece.Image.Dispose();
-				}
+			Release(_drawn.Values);
 			_drawn.Clear();
+			Release(_retired);
+			_retired.Clear();
 		}
 	}
 
@@ -67,7 +78,13 @@ public sealed class TextRenderer
 		{
 			// The cache is bounded by dropping every entry once it passes 400. Nothing is evicted
 			// one at a time.
-			if (_drawn.Count > 400) _drawn.Clear();
+			if (_drawn.Count > 400)
+			{
+				Release(_retired);
+				_retired.Clear();
+				_retired.AddRange(_drawn.Values);
+				_drawn.Clear();
+			}
 			// Draw may return null when the caption is too small or too large, and that null is
 			// cached like any picture.
 			_drawn[key] = picture;
