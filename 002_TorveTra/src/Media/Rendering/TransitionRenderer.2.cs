@@ -55,8 +55,8 @@ public static class TransitionRenderer
                 double swap = Easing.Smoother((progress - ZoomSwitchStart) / (ZoomSwitchEnd - ZoomSwitchStart));
                 // A side whose weight is within 0.001 of nothing is not drawn at all, which spares
                 // its off-screen image and blur.
-                Mix(canvas, swap < 0.999 ? c => ZoomThrough(c, from, 1.0 + ZoomReach * rush, rush, size, fast, threads) : null,
-                    swap > 0.001 ? c => ZoomThrough(c, to, 1.0 + ZoomReach * settle, settle, size, fast, threads) : null,
+                Mix(canvas, swap < 0.999 && from != null ? c => ZoomThrough(c, from, 1.0 + ZoomReach * rush, rush, size, fast, threads) : null,
+                    swap > 0.001 && to != null ? c => ZoomThrough(c, to, 1.0 + ZoomReach * settle, settle, size, fast, threads) : null,
                     swap, bounds);
                 return;
             default:
