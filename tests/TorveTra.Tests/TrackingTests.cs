@@ -58,7 +58,9 @@ public class TrackingTests
     [Fact]
     public void AreaThatLeavesIsLostThenFoundAgain()
     {
-        var frames = Enumerable.Range(0, 10).Select(i => i < 4 ? Frame(i * 0.1, (s_a, 40, 40)) : i < 7 ? Frame(i * 0.1) : Frame(i * 0.1, (s_a, 100, 60))).ToList();
+        // Once found again it stays put, though a like patch shows where its jump would carry it on.
+        var frames = Enumerable.Range(0, 10).Select(i => i < 4 ? Frame(i * 0.1, (s_a, 40, 40)) : i < 7 ? Frame(i * 0.1)
+            : i == 7 ? Frame(i * 0.1, (s_a, 100, 60)) : Frame(i * 0.1, (s_a, 100, 60), (s_a, 130, 70))).ToList();
         var follow = new BlurFollow { Target = BlurTarget.Text, Anchor = BlurBox.At(0, Box(40, 40)) };
         var result = Area(frames, follow);
 
@@ -66,6 +68,7 @@ public class TrackingTests
         Assert.Equal(0.4, lost.Start, 6);
         Assert.Equal(0.7, lost.End, 6);
         Near(Box(40, 40), At(follow, result, 0.69));   // held where it was last seen while lost
+        Near(Box(100, 60), At(follow, result, 0.8));
         Near(Box(100, 60), At(follow, result, 0.9));
     }
 

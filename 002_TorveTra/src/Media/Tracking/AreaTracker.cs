@@ -174,6 +174,8 @@ public sealed class AreaTracker : ITargetTracker {
         if (motion >= Refind) {
             _lost = false;
             _vx = _vy = 0;   // resuming with the old displacement re-applies it every frame
+            _x = far.X;
+            _y = far.Y;
 
             Moved(pyramid, far.X, far.Y, motion);
             return (_box, true);
