@@ -10,8 +10,7 @@ internal static class Sk
     /// The lightest resampling that does not descend a mip chain: bilinear. The
     /// scales composited here decline in small factors and the picture sits still,
     /// so a mipmapped filter only adds a pyramid rebuild to every fresh recording —
-    /// which a held transition built once and an edit built again both pay for
-    /// (Chapters 29 and 30).
+    /// which a held transition built once and an edit built again both pay for.
     /// </summary>
     public static readonly SKSamplingOptions Linear =
         new SKSamplingOptions(SKFilterMode.Linear, SKMipmapMode.None);
@@ -19,7 +18,7 @@ internal static class Sk
     /// <summary>
     /// An eight-bit transfer table that encodes linear light, so one alpha pass
     /// and every alpha-shaped color filter can degrade toward brightness rather
-    /// than toward zero light (Chapter 24).
+    /// than toward zero light.
     /// </summary>
     private static readonly byte[] ShadeTable = Enumerable.Range(0, 256)
         .Select(i => Byte(LinearShade(i / 255.0))).ToArray();
@@ -83,7 +82,7 @@ internal static class Sk
     }
 
     /// <summary>
-    /// Works one large picture in horizontal bands (Chapter 30). Each band records
+    /// Works one large picture in horizontal bands. Each band records
     /// the picture under a translation onto its own surface; the bands then run in
     /// parallel and meet at the rows between them. The serial record is a few
     /// milliseconds while the work it creates spreads over every core.
@@ -108,7 +107,7 @@ internal static class Sk
         return target.Snapshot();
     }
 
-    /// <summary>Plays a picture into horizontal bands of one pixmap, in parallel (Chapter 30).</summary>
+    /// <summary>Plays a picture into horizontal bands of one pixmap, in parallel.</summary>
     public static void Play(SKPicture picture, SKPixmap target, int bands)
     {
         int width = target.Width;
@@ -295,7 +294,7 @@ internal static class Sk
             (float)anchorX, (float)anchorY);
     }
 
-    /// <summary>One Gaussian glow around a rounded rectangle (Chapter 24).</summary>
+    /// <summary>One Gaussian glow around a rounded rectangle.</summary>
     public static void BlurredRoundRect(SKCanvas canvas, SKRect rect, float radius, SKColor color, float sigma)
     {
         using SKMaskFilter? mask = sigma > 0.05f
@@ -318,13 +317,13 @@ internal static class Sk
     public static double Decode(double encoded) =>
         encoded <= 0.04045 ? encoded / 12.92 : Math.Pow((encoded + 0.055) / 1.055, 2.4);
 
-    /// <summary>Gathers a filtered layer and runs the table over it (Chapter 24).</summary>
+    /// <summary>Gathers a filtered layer and runs the table over it.</summary>
     public static SKColorFilter ShadeFilter() =>
         SKColorFilter.CreateTable(ShadeTable, Same, Same, Same);
 
     /// <summary>
     /// The card's shadow: one glow behind, wide where the gamma runs steep, dense
-    /// only where it is already dense (Chapter 24). The layer is gathered first and
+    /// only where it is already dense. The layer is gathered first and
     /// the table runs over what it gathered; merging back precomposes the table
     /// into the composite and loses the very layering the lift depends on.
     /// </summary>

@@ -9,7 +9,7 @@ namespace TorveTra.Media.Rendering;
 /// timeline's. One editing frame at an output frame; the timeline
 /// transition's frozen source or the footage's shown frame; the renderer
 /// style's own design; the canvas's animated output through the miniplayer's
-/// export crop (Chapter 18).
+/// export crop.
 /// </summary>
 public sealed class StudioComposer : IFrameComposer
 {
@@ -39,7 +39,7 @@ public sealed class StudioComposer : IFrameComposer
         this.renderer.Draw(canvas, size, output, recorded, composited, heldFresh, this.plan);
     }
 
-    /// <summary>The manual constructor's own pixmap (Chapter 23) — same frames, same style.</summary>
+    /// <summary>The manual constructor's own pixmap — same frames, same style.</summary>
     public void Render(SKBitmap target, double output, IFrameProvider frames, bool export)
     {
         var (recorded, composited, heldFresh) = Frames(output, frames);
