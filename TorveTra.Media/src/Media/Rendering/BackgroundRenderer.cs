@@ -160,7 +160,7 @@ public sealed partial class BackgroundRenderer
     {
         // The moving fill is baked larger so the motion's pan and zoom
         // reveal no empty corners.
-        double zoom = time == null ? 1 : 1.06;
+        double zoom = time == null ? 1 : BackgroundMotion.LargestZoom;
         place = SKRect.Empty;
         SKImage filled = Filled(path, size, blur, zoom);
         if (filled == null)
