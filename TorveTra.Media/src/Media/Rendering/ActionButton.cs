@@ -161,10 +161,10 @@ public sealed class ActionButton
             // The press shrinks the pill by up to 6 percent on top of the grow's scale.
             var scale = (float)(look.Scale * (1 - 0.06 * look.Press));
             canvas.Save();
-            var at2 = SKMatrix.CreateTranslation(-drawn.Pill.MidX, -drawn.Pill.MidY);
             // Scales about the pill's own centre, then moves that centre to the snapped point.
-            var mat2 = at2.PostConcat(SKMatrix.CreateScale(scale, scale));
-            var matrix = mat2.PostConcat(SKMatrix.CreateTranslation(at.X, at.Y));
+            var matrix = SKMatrix.CreateTranslation(-drawn.Pill.MidX, -drawn.Pill.MidY)
+                .PostConcat(SKMatrix.CreateScale(scale, scale))
+                .PostConcat(SKMatrix.CreateTranslation(at.X, at.Y));
             canvas.Concat(in matrix);
 
             // The press darkens the pill in sRGB terms, and the opacity fades it.

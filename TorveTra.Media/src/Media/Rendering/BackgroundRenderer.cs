@@ -359,8 +359,7 @@ public sealed partial class BackgroundRenderer
                                       (float)w, (float)h);
         // The picture is reduced toward the target scale first, so the
         // resample below reads far fewer pixels than the full resolution.
-        double reduction;
-        SKImage reduced = Sk.Reduced(picture, cover, out reduction);
+        SKImage reduced = Sk.Reduced(picture, cover, out _);
         SKRect from = new(0, 0, reduced.Width, reduced.Height);
         SKImage filled = Sk.Picture(width, height, canvas =>
             canvas.DrawImage(reduced, from, target, Sk.Linear));

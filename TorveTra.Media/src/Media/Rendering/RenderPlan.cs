@@ -74,10 +74,9 @@ public sealed class RenderPlan
         // Everything below reads the style. A copy that can keep changing under a render is
         // not a snapshot of anything, so this owns one of its own.
         style = style.Clone();
-        string? projectFolder2 = projectFolder;
         // Path.GetFileName returns an empty string for a path ending in a separator, so trailing
         // separators are trimmed first. Without a folder, the project name stands in.
-        string order = projectFolder2 is null ? project.Name : Path.GetFileName(projectFolder2.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
+        string order = projectFolder is null ? project.Name : Path.GetFileName(projectFolder.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
         TitleCardContent? intro = style.Intro.Content(CardRole.Introduction, order), outro = style.Outro.Content(CardRole.Outro, order);
         var edits = new EditMap(style.Edits, project.Duration,
             intro?.Length ?? 0, outro?.Length ?? 0);
