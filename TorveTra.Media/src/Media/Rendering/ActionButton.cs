@@ -42,7 +42,7 @@ public sealed class ActionButton
     public const double FadeEnd = 3.4;
 
     /// <summary>How far the ripple grows, as a share of the canvas's shorter side.</summary>
-    public const double Spacing = 0.05;
+    public const double RippleGrowth = 0.05;
 
     private readonly object _lock = new();
 
@@ -189,7 +189,7 @@ public sealed class ActionButton
         {
             // The radius starts at 1.2 percent of the shorter side and eases out to 6.2 percent;
             // on a 1080-pixel side, about 13 to 67 pixels.
-            var radius = minSide * (0.012 + Spacing * (1 - Math.Pow(1 - since, 3)));
+            var radius = minSide * (0.012 + RippleGrowth * (1 - Math.Pow(1 - since, 3)));
             // PopStart also serves as the ripple's starting strength, fading as it grows.
             CursorArtwork.DrawRipple(canvas, at, (float)radius, Math.Pow(1 - since, 1.6) * PopStart);
         }
