@@ -205,10 +205,10 @@ public sealed class ActionButton
                 resting.X + (at.X - resting.X) * travel,
                 resting.Y + (at.Y - resting.Y) * travel);
             // The pointer shrinks by up to 16 percent while pressed.
-            var size2 = (float)(minSide * 0.0016 * (1 - 0.16 * look.Press));
+            var pointerScale = (float)(minSide * 0.0016 * (1 - 0.16 * look.Press));
             canvas.Save();
             canvas.Translate(cursor.X, cursor.Y);
-            canvas.Scale(size2);
+            canvas.Scale(pointerScale);
             CursorArtwork.DrawArrow(canvas, look.CursorOpacity);
             canvas.Restore();
         }
