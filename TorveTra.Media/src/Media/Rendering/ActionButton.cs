@@ -272,16 +272,16 @@ public sealed class ActionButton
             var textWidth = Width(layout);
             // The pill is never narrower than 2.6 times its height.
             var pillW = MathF.Ceiling(Math.Max(textWidth + gap * 2, cap * 2.6f));
-            var pillH = MathF.Ceiling(cap * 0.7f);
-            // The pill sits inset by pillH on every side, leaving room in the picture for the
+            var margin = MathF.Ceiling(cap * 0.7f);
+            // The pill sits inset by margin on every side, leaving room in the picture for the
             // shadow.
-            var pill = SKRect.Create(pillH, pillH, pillW, cap);
+            var pill = SKRect.Create(margin, margin, pillW, cap);
             var ink = Sk.Color(WordsColor(color));
 
             // Laid out as one left-aligned line.
             layout.Place(0, SKTextAlign.Left);
 
-            var image = Sk.Picture((int)(pillW + pillH * 2), (int)(cap + pillH * 2), canvas =>
+            var image = Sk.Picture((int)(pillW + margin * 2), (int)(cap + margin * 2), canvas =>
             {
                 // A soft shadow a little below the pill.
                 Sk.Shadow(
