@@ -100,18 +100,18 @@ public static class CameraBubble
         }
         // Half-resolution source above 2×: the clip rectangle is untouched,
         // so the corners stay exact in ANY shape.
-        var source2 = Sk.Reduced(camera, frame.Width / sourceWidth, out double factor);
+        var reduced = Sk.Reduced(camera, frame.Width / sourceWidth, out double factor);
         // The source rectangle was measured on the full-size camera, so it is divided by the
         // reduction factor to address the smaller image.
         canvas.DrawImage(
-            source2,
+            reduced,
             SKRect.Create(source.Left / (float)factor, source.Top / (float)factor, source.Width / (float)factor, source.Height / (float)factor),
             rect, Sk.Linear);
         // The reduced image can be the camera itself, which belongs to the caller; only a new copy
         // is disposed here.
-        if (!object.ReferenceEquals(source2, camera))
+        if (!object.ReferenceEquals(reduced, camera))
         {
-            source2.Dispose();
+            reduced.Dispose();
         }
         canvas.Restore();
         if (fade != null)
