@@ -9,13 +9,13 @@ public static class LogoRenderer
     /// <summary>Where the logo's box falls: height its Size fraction of the frame's short side, width what its aspect keeps, inset 4% of that side.</summary>
     public static RectD Place(ProjectLogo logo, double width, double height, SizeD size)
     {
-        var row = Math.Min(size.Width, size.Height);
+        var shortSide = Math.Min(size.Width, size.Height);
         // Size is clamped to 3%-30% of the short side. Example: 0.1 on 1080p gives a 108px logo
         // height.
-        var logoHeight = Math.Clamp(logo.Size, 0.03, 0.3) * row;
+        var logoHeight = Math.Clamp(logo.Size, 0.03, 0.3) * shortSide;
         // The aspect ratio is kept. Max guards against a zero-height image.
         var logoWidth = width * logoHeight / Math.Max(height, 1);
-        var inset = row * 0.04;
+        var inset = shortSide * 0.04;
         double left;
         switch (logo.Horizontal)
         {
