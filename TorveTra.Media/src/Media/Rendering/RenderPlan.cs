@@ -76,8 +76,8 @@ public sealed class RenderPlan
         style = style.Clone();
         // Path.GetFileName returns an empty string for a path ending in a separator, so trailing
         // separators are trimmed first. Without a folder, the project name stands in.
-        string order = projectFolder is null ? project.Name : Path.GetFileName(projectFolder.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
-        TitleCardContent? intro = style.Intro.Content(CardRole.Introduction, order), outro = style.Outro.Content(CardRole.Outro, order);
+        string name = projectFolder is null ? project.Name : Path.GetFileName(projectFolder.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
+        TitleCardContent? intro = style.Intro.Content(CardRole.Introduction, name), outro = style.Outro.Content(CardRole.Outro, name);
         var edits = new EditMap(style.Edits, project.Duration,
             intro?.Length ?? 0, outro?.Length ?? 0);
         // Clicks in cut-away moments are dropped so no zoom is planned around them.
