@@ -84,9 +84,9 @@ public static class ShortcutRenderer
 
         // Scaling about the block's centre keeps the pop from shifting the badge, and Restore
         // drops the transform afterwards.
-        var scale = new PointD(left + block.MidX, top + block.MidY);
+        var center = new PointD(left + block.MidX, top + block.MidY);
         canvas.Save();
-        var transform = SKMatrix.CreateScale((float)look.Value.Pop, (float)look.Value.Pop, (float)scale.X, (float)scale.Y);
+        var transform = SKMatrix.CreateScale((float)look.Value.Pop, (float)look.Value.Pop, (float)center.X, (float)center.Y);
         canvas.Concat(in transform);
         using var paint = look.Value.Opacity < 0.999 ? Sk.Fade(look.Value.Opacity) : null;
         canvas.DrawImage(drawn.Image, (float)left, (float)top, new SKSamplingOptions(SKFilterMode.Linear, SKMipmapMode.None), paint);
