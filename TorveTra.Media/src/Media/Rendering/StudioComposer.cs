@@ -35,19 +35,19 @@ public sealed class StudioComposer : IFrameComposer
     public void Draw(SKCanvas canvas, SKSizeI size, double output, IFrameProvider frames, bool export)
     {
         // Draw and Render fetch the same three frames, so preview and pixmap output match.
-        var (recorded, composited, heldFresh) = Frames(output, frames);
-        this.renderer.Draw(canvas, size, output, recorded, composited, heldFresh, this.plan);
+        var (recorded, camera, heldFresh) = Frames(output, frames);
+        this.renderer.Draw(canvas, size, output, recorded, camera, heldFresh, this.plan);
     }
 
     /// <summary>The manual constructor's own pixmap — same frames, same style.</summary>
     public void Render(SKBitmap target, double output, IFrameProvider frames, bool export)
     {
-        var (recorded, composited, heldFresh) = Frames(output, frames);
+        var (recorded, camera, heldFresh) = Frames(output, frames);
         using SKPixmap pixels = target.PeekPixels();
-        this.renderer.Render(pixels, output, recorded, composited, heldFresh, this.plan);
+        this.renderer.Render(pixels, output, recorded, camera, heldFresh, this.plan);
     }
 
-    private (SKImage recorded, SKImage composited, SKImage heldFresh) Frames(
+    private (SKImage recorded, SKImage camera, SKImage heldFresh) Frames(
         double output, IFrameProvider frames)
     {
         // The output time is mapped through the edits to recording time, so cuts and speed changes
@@ -55,12 +55,12 @@ public sealed class StudioComposer : IFrameComposer
         double recordedTime = this.plan.Edits.SourceTime(output);
         SKImage recorded = frames.Recording(recordedTime);
         // Without a camera track no camera frame is fetched, and the renderer receives null.
-        SKImage composited = this.plan.HasCamera ? frames.Camera(recordedTime) : null;
+        SKImage camera = this.plan.HasCamera ? frames.Camera(recordedTime) : null;
         // Only a crossfade transition needs its frozen frame; any other kind, or no transition,
         // passes null.
         SKImage heldFresh =
             this.plan.TransitionAt(output) is { Kind: TransitionWindow.Kinds.Crossfade } transition
                 ? frames.Held(transition.FrozenAt) : null;
-        return (recorded, composited, heldFresh);
+        return (recorded, camera, heldFresh);
     }
 }
