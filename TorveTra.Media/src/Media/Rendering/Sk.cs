@@ -249,7 +249,7 @@ internal static class Sk
         double dy2 = y3 - y2;
         double sy = y0 - y1 + y2 - y3;
 
-        double a, b, c, d, e, f, gc, h;
+        double a, b, c, d, e, f, g, h;
         // A zero denominator means a degenerate quadrilateral; the code falls back to the affine
         // case.
         double denominator = dx1 * dy2 - dx2 * dy1;
@@ -259,16 +259,16 @@ internal static class Sk
         {
             a = x1 - x0; b = x3 - x0; c = x0;
             d = y1 - y0; e = y3 - y0; f = y0;
-            gc = 0; h = 0;
+            g = 0; h = 0;
         }
         else
         {
-            gc = (sx * dy2 - dx2 * sy) / denominator;
+            g = (sx * dy2 - dx2 * sy) / denominator;
             h = (dx1 * sy - sx * dy1) / denominator;
-            a = x1 - x0 + gc * x1;
+            a = x1 - x0 + g * x1;
             b = x3 - x0 + h * x3;
             c = x0;
-            d = y1 - y0 + gc * y1;
+            d = y1 - y0 + g * y1;
             e = y3 - y0 + h * y3;
             f = y0;
         }
@@ -284,7 +284,7 @@ internal static class Sk
         return new SKMatrix(
             (float)(a * sourceScaleX), (float)(b * sourceScaleY), (float)(a * a3 + b * e3 + c),
             (float)(d * sourceScaleX), (float)(e * sourceScaleY), (float)(d * a3 + e * e3 + f),
-            (float)(gc * sourceScaleX), (float)(h * sourceScaleY), (float)(gc * a3 + h * e3 + 1.0));
+            (float)(g * sourceScaleX), (float)(h * sourceScaleY), (float)(g * a3 + h * e3 + 1.0));
     }
 
     /// <summary>A scale anchored at a point rather than the origin.</summary>
