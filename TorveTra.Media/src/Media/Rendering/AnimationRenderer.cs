@@ -254,11 +254,11 @@ internal static partial class AnimationRenderer
         using var clear = new SKPath();
         for (int i = 0; i < rows; i++)
         {
-            double source = i + 0.5;
+            double rowCenter = i + 0.5;
             // Only rows whose centre lies in the first third of each period stay clear. With
             // height 90 and 10 lines the period is 9, so rows 0 to 2 of every 9 are kept.
-            if (source % period >= period / 3) continue;
-            if (h.Box.Y + source < h.VisibleFrom) continue;
+            if (rowCenter % period >= period / 3) continue;
+            if (h.Box.Y + rowCenter < h.VisibleFrom) continue;
             clear.AddRect(new SKRect(box.Left, box.Top + i, box.Right, box.Top + i + 1));
         }
         // Returning here, before any Save, keeps the Save and Restore calls balanced.
