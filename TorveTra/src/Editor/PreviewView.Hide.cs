@@ -55,11 +55,11 @@ internal sealed partial class HideAreaDialog : EditorDialog
         TextBlock texted = new() { Text = EditorWindow.TimeText(time), VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 8, 0) };
         System.Windows.Documents.Typography.SetNumeralAlignment(texted, System.Windows.FontNumeralAlignment.Tabular);
         _times.Children.Add(texted);
-        Button leta = new() { Content = button, Margin = new Thickness(0, 0, 20, 0) };
+        Button put = new() { Content = button, Margin = new Thickness(0, 0, 20, 0) };
         // The rows are rebuilt after every set, so the shown time is current, and they disappear
         // if the region now covers the whole clip.
-        leta.Click += (_, _) => { set(); UpdateTimes(); };
-        _times.Children.Add(leta);
+        put.Click += (_, _) => { set(); UpdateTimes(); };
+        _times.Children.Add(put);
     }
 
     private void Moved()
