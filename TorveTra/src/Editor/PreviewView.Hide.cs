@@ -52,9 +52,9 @@ internal sealed partial class HideAreaDialog : EditorDialog
     private void AddTime(string label, double time, string button, Action set)
     {
         _times.Children.Add(new TextBlock { Text = label, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 6, 0) });
-        TextBlock texted = new() { Text = EditorWindow.TimeText(time), VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 8, 0) };
-        System.Windows.Documents.Typography.SetNumeralAlignment(texted, System.Windows.FontNumeralAlignment.Tabular);
-        _times.Children.Add(texted);
+        TextBlock shown = new() { Text = EditorWindow.TimeText(time), VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 8, 0) };
+        System.Windows.Documents.Typography.SetNumeralAlignment(shown, System.Windows.FontNumeralAlignment.Tabular);
+        _times.Children.Add(shown);
         Button put = new() { Content = button, Margin = new Thickness(0, 0, 20, 0) };
         // The rows are rebuilt after every set, so the shown time is current, and they disappear
         // if the region now covers the whole clip.
