@@ -444,7 +444,7 @@ public static class EditorCommands
                 if (ratio < 1)
                     bitmap = new System.Windows.Media.Imaging.TransformedBitmap(bitmap, new System.Windows.Media.ScaleTransform(ratio, ratio));
                 bitmap.Freeze();
-                return (System.Windows.Media.Imaging.BitmapSource?)bitmap;
+                return bitmap;
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException or SharpGen.Runtime.SharpGenException)
             {

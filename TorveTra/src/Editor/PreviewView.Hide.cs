@@ -122,7 +122,7 @@ internal sealed partial class HideAreaDialog : EditorDialog
                 break;
             case BlurTarget.Window:
                 // Asked again, keep the window it follows while that is still there; otherwise the one under the box.
-                int? pinned = again ? _region.Follow?.Window : null, picked = pinned is int a && _model.Windows.At(_time)?.Find(a) is not null ? (int?)a : _model.Windows.WindowUnder(box, _time);
+                int? pinned = again ? _region.Follow?.Window : null, picked = pinned is int a && _model.Windows.At(_time)?.Find(a) is not null ? a : _model.Windows.WindowUnder(box, _time);
                 if (picked is not { } shot) { note = Strings.Hide_NoWindow; break; }
                 window = shot;
                 anchor = BlurBox.At(_time, box);
