@@ -229,7 +229,7 @@ public sealed class EditorModel : INotifyPropertyChanged, IDisposable, IGuideVid
             return;
         }
 
-        var here = follow.Covers(region.Start, region.End);
+        var covered = follow.Covers(region.Start, region.End);
 
         if (_follows.TryGetValue(id, out var job))
         {
@@ -243,7 +243,7 @@ public sealed class EditorModel : INotifyPropertyChanged, IDisposable, IGuideVid
             job.Cancel.Cancel();
             _follows.Remove(id);
         }
-        else if (here && !asked)
+        else if (covered && !asked)
         {
             return;
         }
