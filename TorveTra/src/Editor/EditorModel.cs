@@ -2614,7 +2614,7 @@ public sealed class EditorModel : INotifyPropertyChanged, IDisposable, IGuideVid
     /// </summary>
     public List<SpeechTrim> FindSpeechTrims()
     {
-        var padding = Preferences.Shared.PauseThreshold;
+        var threshold = Preferences.Shared.PauseThreshold;
         var busy = SpeechTrimFinder.Busy(Log);
 
         if (_style.Captions.Count > 0)
@@ -2629,13 +2629,13 @@ public sealed class EditorModel : INotifyPropertyChanged, IDisposable, IGuideVid
                 busy = [.. busy, .. beating];
             }
 
-            return SpeechTrimFinder.Find(SpeechTrimFinder.Words(_style.Captions), CaptionLanguage, padding,
+            return SpeechTrimFinder.Find(SpeechTrimFinder.Words(_style.Captions), CaptionLanguage, threshold,
                 _style.Edits, Project.Duration, busy);
         }
 
         // Empty when there are no captions and the sound has not been measured.
         return _analysis?.Mixed is { } mix
-            ? SpeechTrimFinder.FindInSilence(mix, padding, _style.Edits, Project.Duration, busy)
+            ? SpeechTrimFinder.FindInSilence(mix, threshold, _style.Edits, Project.Duration, busy)
             : [];
     }
 
