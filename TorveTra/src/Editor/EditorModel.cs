@@ -2622,11 +2622,11 @@ public sealed class EditorModel : INotifyPropertyChanged, IDisposable, IGuideVid
             // Where the microphone sounds counts as busy too.
             if (_analysis?.Microphone is { } microphone)
             {
-                var beating = SpeechTrimFinder.Sounding(microphone);
+                var sounding = SpeechTrimFinder.Sounding(microphone);
 
                 // Where the microphone sounds counts as busy too, alongside what the pointer log
                 // marks.
-                busy = [.. busy, .. beating];
+                busy = [.. busy, .. sounding];
             }
 
             return SpeechTrimFinder.Find(SpeechTrimFinder.Words(_style.Captions), CaptionLanguage, threshold,
