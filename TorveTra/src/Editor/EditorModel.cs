@@ -1564,7 +1564,7 @@ public sealed class EditorModel : INotifyPropertyChanged, IDisposable, IGuideVid
 
         using var renderer = new FrameRenderer();
         // Frames made at 12 a second, the GIF's own rate.
-        var composer = MakeComposer(RenderPurpose.Export, renderer, 12);
+        var composer = MakeComposer(RenderPurpose.Export, renderer, GifExporter.FrameRate);
         var sources = Sources;
 
         var staging = Path.Combine(StorageLocations.StagingFolder, Guid.NewGuid().ToString("N") + ".gif");
