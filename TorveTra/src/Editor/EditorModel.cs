@@ -1866,7 +1866,7 @@ public sealed class EditorModel : INotifyPropertyChanged, IDisposable, IGuideVid
 
                     var moment = clicks[i];
                     // Held at 0 for a click in the first twentieth of a second.
-                    var frame = source.FrameAt(Math.Max(moment.Time - 0.05, 0));
+                    var frame = source.FrameAt(Math.Max(moment.Time - GuideVideoSteps.FrameLead, 0));
 
                     if (frame is null)
                     {
