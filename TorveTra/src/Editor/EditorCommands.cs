@@ -193,7 +193,7 @@ public static class EditorCommands
         // inspector is never showing a picture of somewhere else, and a tail
         // handle chosen up front is reachable without a guess.
         if (!callout.IsActive(model.SourceTime))
-            model.ShowMoment(Math.Min(callout.Start + 0.35 + 0.2, callout.End));
+            model.ShowMoment(Math.Min(callout.Start + CalloutAnimator.Arrival + 0.2, callout.End));
     }
 
     /// <summary>
