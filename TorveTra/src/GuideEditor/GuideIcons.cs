@@ -29,7 +29,7 @@ internal static class GuideIcons
     public static FrameworkElement Tool(GuideTool tool, double size = 18)
     {
         // Any tool not listed falls back to the crop-marks icon.
-        Path path = tool switch
+        return tool switch
         {
             GuideTool.Select => Shape(Pointer, size, false),
             GuideTool.Arrow => Shape(ArrowShape, size, false),
@@ -37,7 +37,6 @@ internal static class GuideIcons
             GuideTool.Redact => Shape(Box, size, true),
             _ => Shape(CropMarks, size, false)
         };
-        return path;
     }
 
     public static FrameworkElement Kind(AnnotationKind kind, double size = 16)
