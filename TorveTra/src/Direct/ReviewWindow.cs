@@ -98,7 +98,7 @@ namespace TorveTra.Direct {
             ReviewDraft? draft = reviewer.Draft;
             // A missing draft or a rating outside 1–5 (for example 0 or 7) starts with no star
             // chosen (0).
-            _rating.Value = draft?.Rating is >= 1 and <= 5 ? (int)draft.Rating : 0;
+            _rating.Value = draft?.Rating is >= 1 and <= 5 ? draft.Rating : 0;
             _name.Text = draft?.Name ?? "";
             _text.Text = draft?.Text ?? "";
 
