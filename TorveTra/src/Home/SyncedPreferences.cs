@@ -155,9 +155,9 @@ internal sealed class SyncedPreferences : ISyncedSettings
         // Values that are missing or invalid are ignored; only real changes are applied
         // and collected, so subscribers are told once at the end.
         Changes changes = Changes.None;
-        // Setting the appearance raises both Appearance and Other, because then always adds Other.
-        then(preferences.Appearance, Choice<Appearance>(shared, "appearance"), v => preferences.Appearance = v, Changes.Appearance);
-        then(preferences.PlaySounds, Flag(shared, "sounds.recording_start_stop"), v => preferences.PlaySounds = v);
+        // Setting the appearance raises both Appearance and Other, because apply always adds Other.
+        apply(preferences.Appearance, Choice<Appearance>(shared, "appearance"), v => preferences.Appearance = v, Changes.Appearance);
+        apply(preferences.PlaySounds, Flag(shared, "sounds.recording_start_stop"), v => preferences.PlaySounds = v);
         // Only the three values the countdown offers are accepted.
         if (shared.TryGetValue("recording.countdown", out JsonElement countdown)
             && countdown.ValueKind == JsonValueKind.Number
@@ -166,20 +166,20 @@ internal sealed class SyncedPreferences : ISyncedSettings
         {
             // Only a whole number is accepted, so 3.5, 10 or a quoted "3" leaves the countdown as
             // it is.
-            then(preferences.Countdown, seconds, v => preferences.Countdown = v);
+            apply(preferences.Countdown, seconds, v => preferences.Countdown = v);
         }
-        then(preferences.Camera, Flag(shared, "recording.camera"), v => preferences.Camera = v);
-        then(preferences.SystemAudio, Flag(shared, "recording.computer_audio"), v => preferences.SystemAudio = v);
-        then(preferences.Microphone, Flag(shared, "recording.microphone"), v => preferences.Microphone = v);
-        then(preferences.RecordTyping, Flag(shared, "recording.typing"), v => preferences.RecordTyping = v);
-        then(preferences.RecordShortcuts, Flag(shared, "recording.shortcuts"), v => preferences.RecordShortcuts = v);
-        then(preferences.GuideCamera, Flag(shared, "guide.camera"), v => preferences.GuideCamera = v);
-        then(preferences.GuideSystemAudio, Flag(shared, "guide.computer_audio"), v => preferences.GuideSystemAudio = v);
-        then(preferences.GuideMicrophone, Flag(shared, "guide.microphone"), v => preferences.GuideMicrophone = v);
-        then(preferences.StepsOnClick, Flag(shared, "guide.steps_on_click"), v => preferences.StepsOnClick = v);
+        apply(preferences.Camera, Flag(shared, "recording.camera"), v => preferences.Camera = v);
+        apply(preferences.SystemAudio, Flag(shared, "recording.computer_audio"), v => preferences.SystemAudio = v);
+        apply(preferences.Microphone, Flag(shared, "recording.microphone"), v => preferences.Microphone = v);
+        apply(preferences.RecordTyping, Flag(shared, "recording.typing"), v => preferences.RecordTyping = v);
+        apply(preferences.RecordShortcuts, Flag(shared, "recording.shortcuts"), v => preferences.RecordShortcuts = v);
+        apply(preferences.GuideCamera, Flag(shared, "guide.camera"), v => preferences.GuideCamera = v);
+        apply(preferences.GuideSystemAudio, Flag(shared, "guide.computer_audio"), v => preferences.GuideSystemAudio = v);
+        apply(preferences.GuideMicrophone, Flag(shared, "guide.microphone"), v => preferences.GuideMicrophone = v);
+        apply(preferences.StepsOnClick, Flag(shared, "guide.steps_on_click"), v => preferences.StepsOnClick = v);
         if (shared.TryGetValue("guide.capture_animation", out JsonElement motion) && motion.ValueKind == JsonValueKind.String)
         {
-            then(preferences.GuideCaptureAnimation, CaptureMotion.FromId(motion.GetString()), v => preferences.GuideCaptureAnimation = v);
+            apply(preferences.GuideCaptureAnimation, CaptureMotion.FromId(motion.GetString()), v => preferences.GuideCaptureAnimation = v);
         }
         // The tag is compared with the language in effect, not the stored field. A file that
         // carries the language this computer already falls back to is not saved as a typed choice.
@@ -194,9 +194,9 @@ internal sealed class SyncedPreferences : ISyncedSettings
             changes |= Changes.Other;
         }
         // Either sound raises Sounds as well as Other.
-        then(preferences.ClickSound, Choice<ClickSound>(shared, "sounds.click"), v => preferences.ClickSound = v, Changes.Sounds);
-        then(preferences.TypingSound, Choice<TypingSound>(shared, "sounds.typing"), v => preferences.TypingSound = v, Changes.Sounds);
-        then(preferences.CheckForUpdates, Flag(shared, "updates.check_automatically"), v => preferences.CheckForUpdates = v);
+        apply(preferences.ClickSound, Choice<ClickSound>(shared, "sounds.click"), v => preferences.ClickSound = v, Changes.Sounds);
+        apply(preferences.TypingSound, Choice<TypingSound>(shared, "sounds.typing"), v => preferences.TypingSound = v, Changes.Sounds);
+        apply(preferences.CheckForUpdates, Flag(shared, "updates.check_automatically"), v => preferences.CheckForUpdates = v);
         if (shared.TryGetValue("brand.color", out JsonElement brandColor) && brandColor.ValueKind == JsonValueKind.String)
         {
             string text = brandColor.GetString();
@@ -298,7 +298,7 @@ internal sealed class SyncedPreferences : ISyncedSettings
         }
 
         // Sets the new value through set when it is present and is a change.
-        void then<T>(T now, T? value, Action<T> set, Changes kind = Changes.Other)
+        void apply<T>(T now, T? value, Action<T> set, Changes kind = Changes.Other)
             where T : struct
         {
             // Null means the key was missing or invalid. Either null or an equal value leaves the
