@@ -580,12 +580,12 @@ public static class SettingsPages
     /// </summary>
     private static void Permissions(PageHost page)
     {
-        void cover(UIElement element) => page.Children.Add(element);
-        cover(Secondary(Strings.Settings_PrivacyIntro));
+        void add(UIElement element) => page.Children.Add(element);
+        add(Secondary(Strings.Settings_PrivacyIntro));
 
         // Camera and microphone access — the switches Windows keeps, with what each is set to now.
-        cover(HeadingText(Strings.Settings_Permissions));
-        cover(Card(
+        add(HeadingText(Strings.Settings_Permissions));
+        add(Card(
             Row(Strings.Settings_CameraAccess,
                 Button(Strings.Settings_OpenWindowsSettings,
                     () => WindowsSettings.Open("ms-settings:privacy-webcam")),
@@ -594,11 +594,11 @@ public static class SettingsPages
                 Button(Strings.Settings_OpenWindowsSettings,
                     () => WindowsSettings.Open("ms-settings:privacy-microphone")),
                 PrivacyAccess.Describe(PrivacyAccess.Microphone()))));
-        cover(FooterText(Strings.Settings_PermissionsFooter));
+        add(FooterText(Strings.Settings_PermissionsFooter));
         var policy = SettingsParts.Link(Strings.About_Privacy, () => OpenLink(Website.PrivacyPolicy),
             Website.PrivacyPolicy.AbsoluteUri);
         policy.Margin = new Thickness(2, 12, 0, 0);
-        cover(policy);
+        add(policy);
     }
 
     /// <summary>About the studio: its logo, version and summary, its links, the privacy note and the copyright
