@@ -206,7 +206,7 @@ internal sealed class CoffeeLink : Button
         HorizontalContentAlignment = HorizontalAlignment.Left;
         Padding = new Thickness(0, 2, 0, 2);
 
-        System.Windows.Shapes.Path steam = new()
+        System.Windows.Shapes.Path cup = new()
         {
             Data = Mug,
             StrokeThickness = 1.7,
@@ -215,9 +215,9 @@ internal sealed class CoffeeLink : Button
             StrokeEndLineCap = PenLineCap.Round,
             StrokeLineJoin = PenLineJoin.Round,
         };
-        steam.SetResourceReference(System.Windows.Shapes.Shape.StrokeProperty, "AccentTextFillColorPrimaryBrush");
+        cup.SetResourceReference(System.Windows.Shapes.Shape.StrokeProperty, "AccentTextFillColorPrimaryBrush");
         // The 24-unit canvas is scaled down to 16 pixels, a factor of 2/3.
-        Viewbox icon = new() { Width = 16, Height = 16, Child = new Canvas { Width = 24, Height = 24, Children = { steam } }, Margin = new Thickness(0, 0, 8, 0) };
+        Viewbox icon = new() { Width = 16, Height = 16, Child = new Canvas { Width = 24, Height = 24, Children = { cup } }, Margin = new Thickness(0, 0, 8, 0) };
 
         _text = new TextBlock { Text = Strings.Settings_BuyCoffee, FontSize = 12, TextTrimming = TextTrimming.CharacterEllipsis, VerticalAlignment = VerticalAlignment.Center };
         _text.SetResourceReference(TextBlock.ForegroundProperty, "AccentTextFillColorPrimaryBrush");
