@@ -233,11 +233,11 @@ internal sealed class MotionStage : FrameworkElement
                 const double RingHazeAlpha = 0.25;
                 // Used as both ellipse radii. Example: a 100-wide box gives 48, and the 4-wide
                 // core stroke centred there reaches out to 50, the box's edge.
-                var ringDiameter = Math.Max(0, box.Width / 2 - 2);
+                var ringRadius = Math.Max(0, box.Width / 2 - 2);
                 var rc = new Point(box.CenterX, box.CenterY);
                 // Example: blur 5 gives a haze 4 + 2·5·1.2 = 16 wide.
-                dc.DrawEllipse(null, PenOf(RingColor, alpha * RingHazeAlpha, 4 + 2 * sprite.Blur * RingOuterBleed), rc, ringDiameter, ringDiameter);   // haze
-                dc.DrawEllipse(null, PenOf(RingColor, alpha * RingCoreAlpha, 4), rc, ringDiameter, ringDiameter);     // core
+                dc.DrawEllipse(null, PenOf(RingColor, alpha * RingHazeAlpha, 4 + 2 * sprite.Blur * RingOuterBleed), rc, ringRadius, ringRadius);   // haze
+                dc.DrawEllipse(null, PenOf(RingColor, alpha * RingCoreAlpha, 4), rc, ringRadius, ringRadius);     // core
                 break;
             case MotionPart.Wall:
             case MotionPart.Scan:
