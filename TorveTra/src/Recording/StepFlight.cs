@@ -794,8 +794,8 @@ internal sealed class FlightOverlay : System.Windows.Window
             // The lParam of WM_STYLECHANGING points to a STYLESTRUCT, and offset 4 is its new
             // style. Forcing the layered and transparent bits into it means a later style change
             // can never make the window opaque or clickable.
-            var styleDelta = Marshal.ReadInt32(lParam, 4);
-            Marshal.WriteInt32(lParam, 4, styleDelta | (int)(WS_EX_LAYERED | WS_EX_TRANSPARENT));
+            var newStyle = Marshal.ReadInt32(lParam, 4);
+            Marshal.WriteInt32(lParam, 4, newStyle | (int)(WS_EX_LAYERED | WS_EX_TRANSPARENT));
             handled = true;
         }
         return 0;
