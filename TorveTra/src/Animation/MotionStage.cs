@@ -192,8 +192,7 @@ internal sealed class MotionStage : FrameworkElement
         switch (sprite.Part)
         {
             case MotionPart.Shadow:
-                var sigma = sprite.Blur;
-                SoftShadow(dc, box, sprite.Radius, sigma, alpha);
+                SoftShadow(dc, box, sprite.Radius, sprite.Blur, alpha);
                 break;
             case MotionPart.Card:
                 // The card face: a white panel one pixel larger than the box, with a faint dark edge.
@@ -205,14 +204,12 @@ internal sealed class MotionStage : FrameworkElement
                     Inset(Rect(cardInset), 0.5), sprite.Radius - 0.5, sprite.Radius - 0.5);
                 break;
             case MotionPart.Frame:
-                var frame = box;
-                dc.DrawRoundedRectangle(Brush(System.Windows.Media.Colors.White, alpha), null, Rect(frame), sprite.Radius, sprite.Radius);
+                dc.DrawRoundedRectangle(Brush(System.Windows.Media.Colors.White, alpha), null, Rect(box), sprite.Radius, sprite.Radius);
                 break;
             case MotionPart.Back:
             {
                 // The turning card's other side: solid white with a hairline frame.
-                var back = box;
-                dc.DrawRoundedRectangle(Brush(System.Windows.Media.Colors.White, alpha), PenOf(BackBorder, alpha, 1), Inset(Rect(back), 0.5), sprite.Radius, sprite.Radius);
+                dc.DrawRoundedRectangle(Brush(System.Windows.Media.Colors.White, alpha), PenOf(BackBorder, alpha, 1), Inset(Rect(box), 0.5), sprite.Radius, sprite.Radius);
                 break;
             }
             case MotionPart.Solid:

@@ -448,11 +448,10 @@ public sealed class SessionController
                 if (zoomed.X is < -0.001 or > 1.001 || zoomed.Y is < -0.001 or > 1.001) return;
                 // A click a fingertip from the previous one, in the time a press takes, is
                 // the same mark.
-                var lastClick = _lastClick;
                 // Two presses under 0.4 s and under 8 pixels apart on both axes are one mark. For
                 // example, (100, 100) then (105, 103) 0.2 s later merges. _lastClick moves on even
                 // for a merged press, so a chain of close presses stays one mark.
-                var sameMark = lastClick is { } was
+                var sameMark = _lastClick is { } was
                     && RecordingClock.Seconds(clicked.Time - was.Time) < 0.4
                     && Math.Abs(clicked.X - was.X) < 8 && Math.Abs(clicked.Y - was.Y) < 8;
                 _lastClick = clicked;
