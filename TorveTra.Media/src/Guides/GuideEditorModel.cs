@@ -258,7 +258,7 @@ public sealed class GuideEditorModel
 			{
 				try
 				{
-					return GuidePictures.ImportImage(path, folder, 6144);
+					return GuidePictures.ImportImage(path, folder, GuidePictures.ImportMaximumSide);
 				}
 				catch (Exception error) when (error is GuideException or IOException or UnauthorizedAccessException or OutOfMemoryException)
 				{
@@ -278,7 +278,7 @@ public sealed class GuideEditorModel
 	/// <summary>Replaces a step's picture, keeping its caption and its place in the video.</summary>
 	public void ReplaceImage(Guid id, string path)
 	{
-		var (name, width, height) = GuidePictures.ImportImage(path, Folder, 6144);
+		var (name, width, height) = GuidePictures.ImportImage(path, Folder, GuidePictures.ImportMaximumSide);
 		ReplaceImage(id, name, width, height);
 	}
 
