@@ -75,12 +75,11 @@ public static class GuideVideoMaker
                 steps.Add(new Step(canvas, title, text, point, start, length));
                 start += length;
             }
-            var timed = steps;
             double duration = start;
             var folder2 = ProjectStore.MakeStagingFolder(staging);
             try
             {
-                WriteVideo(timed, width, height, duration, ProjectStore.VideoPath(folder2), cancel);
+                WriteVideo(steps, width, height, duration, ProjectStore.VideoPath(folder2), cancel);
                 ProjectStore.Save(new Project
                 {
                     Name = guide.DisplayTitle,
@@ -94,8 +93,8 @@ public static class GuideVideoMaker
                     AudioSources = [],
                     FramesPerSecond = FadeRate
                 }, folder2);
-                ProjectStore.Save(PointerLog(timed, duration), folder2);
-                ProjectStore.Save(Style(timed, guide, look), folder2);
+                ProjectStore.Save(PointerLog(steps, duration), folder2);
+                ProjectStore.Save(Style(steps, guide, look), folder2);
                 TorveTra.Media.Video.Thumbnails.Write(ProjectStore.VideoPath(folder2), ProjectStore.ThumbnailPath(folder2),
                     Math.Min(1, duration / 2), 640);
                 return folder2;
