@@ -76,10 +76,10 @@ public static class GuideVideoMaker
                 start += length;
             }
             double duration = start;
-            var folder2 = ProjectStore.MakeStagingFolder(staging);
+            var projectFolder = ProjectStore.MakeStagingFolder(staging);
             try
             {
-                WriteVideo(steps, width, height, duration, ProjectStore.VideoPath(folder2), cancel);
+                WriteVideo(steps, width, height, duration, ProjectStore.VideoPath(projectFolder), cancel);
                 ProjectStore.Save(new Project
                 {
                     Name = guide.DisplayTitle,
@@ -92,18 +92,18 @@ public static class GuideVideoMaker
                     Scale = width >= 2000 ? 2 : 1,
                     AudioSources = [],
                     FramesPerSecond = FadeRate
-                }, folder2);
-                ProjectStore.Save(PointerLog(steps, duration), folder2);
-                ProjectStore.Save(Style(steps, guide, look), folder2);
-                TorveTra.Media.Video.Thumbnails.Write(ProjectStore.VideoPath(folder2), ProjectStore.ThumbnailPath(folder2),
+                }, projectFolder);
+                ProjectStore.Save(PointerLog(steps, duration), projectFolder);
+                ProjectStore.Save(Style(steps, guide, look), projectFolder);
+                TorveTra.Media.Video.Thumbnails.Write(ProjectStore.VideoPath(projectFolder), ProjectStore.ThumbnailPath(projectFolder),
                     Math.Min(1, duration / 2), 640);
-                return folder2;
+                return projectFolder;
             }
             catch
             {
                 // A partly written staging folder is removed before the original exception is
                 // rethrown. A failed delete is swallowed so it does not hide that exception.
-                try { Directory.Delete(folder2, true); }
+                try { Directory.Delete(projectFolder, true); }
                 catch (IOException) { }
                 throw;
             }
