@@ -8,7 +8,7 @@ namespace TorveTra.Guides;
 
 public static class GuideVideoMaker
 {
-    public const int FadeRate = 30;
+    public const int FrameRate = 30;
     public const double Fade = 0.4;
     public const double MoveStart = 0.35;
     public const double MoveEnd = 1.25;
@@ -91,7 +91,7 @@ public static class GuideVideoMaker
                     PixelHeight = height,
                     Scale = width >= 2000 ? 2 : 1,
                     AudioSources = [],
-                    FramesPerSecond = FadeRate
+                    FramesPerSecond = FrameRate
                 }, projectFolder);
                 ProjectStore.Save(PointerLog(steps, duration), projectFolder);
                 ProjectStore.Save(Style(steps, guide, look), projectFolder);
@@ -155,7 +155,7 @@ public static class GuideVideoMaker
     static void WriteVideo(List<Step> steps, int width, int height, double duration, string path, CancellationToken cancel)
     {
         using var writer = VideoWriter.Create(path,
-            new VideoWriterSettings(width, height, FadeRate, 24_000_000), FrameInput.Bgra);
+            new VideoWriterSettings(width, height, FrameRate, 24_000_000), FrameInput.Bgra);
         void Append(SKBitmap picture, double time)
         {
             cancel.ThrowIfCancellationRequested();
@@ -171,7 +171,7 @@ public static class GuideVideoMaker
             var next = steps[s + 1];
             // 0.4 s at 30 fps rounds to 12 blend frames, of which 11 are written. The frames fill
             // the last Fade seconds before the next step starts.
-            int count = (int)Math.Round(Fade * FadeRate);
+            int count = (int)Math.Round(Fade * FrameRate);
             for (int i = 1; i < count; i++)
             {
                 double fraction = Easing.Smoother((double)i / count);
@@ -183,11 +183,11 @@ public static class GuideVideoMaker
                     using var paint = new SKPaint { Color = SKColors.White.WithAlpha((byte)Math.Round(fraction * 255)) };
                     c.DrawBitmap(next.Picture, 0, 0, paint);
                 }
-                Append(blend, next.Start - Fade + i / (double)FadeRate);
+                Append(blend, next.Start - Fade + i / (double)FrameRate);
             }
         }
         if (steps.Count > 0)
-            Append(steps[^1].Picture, Math.Max(duration - 1.0 / FadeRate, steps[^1].Start + .01));
+            Append(steps[^1].Picture, Math.Max(duration - 1.0 / FrameRate, steps[^1].Start + .01));
         writer.Finish();
     }
     public static PointerLog PointerLog(IReadOnlyList<Step> steps, double duration)
