@@ -369,11 +369,11 @@ internal sealed class PdfPageWriter : IDisposable
     /// <summary>The number of leading cluster characters that fit the width, at least one.</summary>
     private int Fit(string text, float width, TextStyle style)
     {
-        var count = System.Globalization.StringInfo.GetTextElementEnumerator(text);
+        var elements = System.Globalization.StringInfo.GetTextElementEnumerator(text);
         var take = 0;
-        while (count.MoveNext())
+        while (elements.MoveNext())
         {
-            var next = count.ElementIndex + ((string)count.Current).Length;
+            var next = elements.ElementIndex + ((string)elements.Current).Length;
             // The first cluster is always taken even when alone it is wider than the row, so an
             // overwide glyph still progresses.
             if (take > 0 && _fonts.Measure(text[..next], style) > width) break;
