@@ -150,7 +150,7 @@ internal sealed class PdfPageWriter : IDisposable
 
     /// <summary>
     /// A step: a number badge with the title beside it, the caption beneath, and the screenshot
-    /// beneath both (design.md §11.4.5). The screenshot follows the caption if it fits, and
+    /// beneath both. The screenshot follows the caption if it fits, and
     /// opens the next page otherwise.
     /// </summary>
     public void DrawStep(PreparedGuide.Step step)
@@ -215,7 +215,7 @@ internal sealed class PdfPageWriter : IDisposable
                 Canvas.Restore();
             }
 
-            // design.md §11.4.5: a 0.5pt black hairline at 18 % over the image, its outer edge on
+            // A 0.5pt black hairline at 18 % over the image, its outer edge on
             // the rectangle itself.
             using (var border = new SKPaint
             {
@@ -238,7 +238,7 @@ internal sealed class PdfPageWriter : IDisposable
         _y += 22;
     }
 
-    /// <summary>The placed size of an image of the given native pixel dimensions (design.md §11.4.3).</summary>
+    /// <summary>The placed size of an image of the given native pixel dimensions.</summary>
     private SKSize ImageSize(int pixelWidth, int pixelHeight)
     {
         // Pixels are halved to points, as for 2x screenshots: 1600 by 900 pixels places at 800 by
@@ -317,7 +317,7 @@ internal sealed class PdfPageWriter : IDisposable
 
     /// <summary>
     /// Break one line into rows no wider than <paramref name="width"/>: at a space, or beside
-    /// a CJK character — a word carries no spaces through CJK text (design.md §11.4.1).
+    /// a CJK character — a word carries no spaces through CJK text.
     /// </summary>
     private List<string> Wrap(string line, float width, TextStyle style)
     {
