@@ -85,12 +85,12 @@ public static class GuideExporter
     {
         destination = Path.GetFullPath(destination);
         // A folder here means the Markdown export; the other formats stage a single file.
-        bool project = Directory.Exists(item);
+        bool isFolder = Directory.Exists(item);
         string parent = Path.GetDirectoryName(destination)!;
         Directory.CreateDirectory(parent);
         // Refusing an existing folder keeps a previous Markdown export's images from being merged
         // with or replaced by new ones.
-        if (project && Directory.Exists(destination))
+        if (isFolder && Directory.Exists(destination))
             throw new IOException(string.Format(CultureInfo.CurrentCulture, Strings.GuideExport_FolderExists, Path.GetFileName(destination)));
         // A rename is only attempted when both paths share a root; comparing roots
         // case-insensitively treats "c:\" and "C:\" as the same volume.
@@ -98,11 +98,11 @@ public static class GuideExporter
         {
             try
             {
-                if (project) Directory.Move(item, destination);
+                if (isFolder) Directory.Move(item, destination);
                 else File.Move(item, destination, true);
                 return;
             }
-            catch (IOException) when (!project || !Directory.Exists(destination))
+            catch (IOException) when (!isFolder || !Directory.Exists(destination))
             {
             }
         }
@@ -114,10 +114,10 @@ public static class GuideExporter
         Remove(transient);
         try
         {
-            if (project) CopyFolder(item, transient);
+            if (isFolder) CopyFolder(item, transient);
             else File.Copy(item, transient);
             File.SetAttributes(transient, File.GetAttributes(transient) | FileAttributes.Hidden);
-            if (project) Directory.Move(transient, destination);
+            if (isFolder) Directory.Move(transient, destination);
             else File.Move(transient, destination, true);
             // The hidden attribute travels with the rename, so it must be cleared on the final
             // name or the finished export would stay hidden.
