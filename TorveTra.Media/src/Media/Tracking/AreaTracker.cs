@@ -154,10 +154,9 @@ public sealed class AreaTracker : ITargetTracker {
             var cy = _y + _vy;
 
             var row = Search(pyramid, _current, cx, cy, radius);
-            var pair = (row.X, row.Y);
             var score = row.Score;
             if (score >= Accept) {
-                Moved(pyramid, pair.X, pair.Y, score);
+                Moved(pyramid, row.X, row.Y, score);
                 return (_box, true);
             }
 
