@@ -153,10 +153,10 @@ public sealed class AreaTracker : ITargetTracker {
             var cx = _x + _vx;
             var cy = _y + _vy;
 
-            var row = Search(pyramid, _current, cx, cy, radius);
-            var score = row.Score;
+            var near = Search(pyramid, _current, cx, cy, radius);
+            var score = near.Score;
             if (score >= Accept) {
-                Moved(pyramid, row.X, row.Y, score);
+                Moved(pyramid, near.X, near.Y, score);
                 return (_box, true);
             }
 
@@ -168,15 +168,15 @@ public sealed class AreaTracker : ITargetTracker {
         // Reached on the frame where the nearby search fails and on every later frame until a
         // refind succeeds.
         var far = SearchEverywhere(pyramid);
-        var motion = far.Score;
-        LastScore = motion;
-        if (motion >= Refind) {
+        var farScore = far.Score;
+        LastScore = farScore;
+        if (farScore >= Refind) {
             _lost = false;
             _vx = _vy = 0;   // resuming with the old displacement re-applies it every frame
             _x = far.X;
             _y = far.Y;
 
-            Moved(pyramid, far.X, far.Y, motion);
+            Moved(pyramid, far.X, far.Y, farScore);
             return (_box, true);
         }
         return (_box, false);
@@ -352,17 +352,17 @@ public sealed class AreaTracker : ITargetTracker {
 
         // Only positions where the whole template fits are scanned. If there are none, the clamped
         // centre is scored instead.
-        for (var cy2 = Math.Max(cy - radius, 0); cy2 <= Math.Min(cy + radius, level.Height - t.Height); cy2++) {
+        for (var y = Math.Max(cy - radius, 0); y <= Math.Min(cy + radius, level.Height - t.Height); y++) {
             for (var x = Math.Max(cx - radius, 0); x <= Math.Min(cx + radius, level.Width - t.Width); x++) {
 
-                var score = Score(level, t, x, cy2);
+                var score = Score(level, t, x, y);
 
                 // && binds tighter than ||. A score within 1e-9 of the best wins only by being
                 // nearer the centre in Manhattan distance.
-                if (score > best + 1e-9 || Math.Abs(score - best) <= 1e-9 && Math.Abs(x - cx) + Math.Abs(cy2 - cy) < Math.Abs(px - cx) + Math.Abs(py - cy)) {
+                if (score > best + 1e-9 || Math.Abs(score - best) <= 1e-9 && Math.Abs(x - cx) + Math.Abs(y - cy) < Math.Abs(px - cx) + Math.Abs(py - cy)) {
                     best = score;
                     px = x;
-                    py = cy2;
+                    py = y;
                 }
             }
         }
@@ -417,10 +417,10 @@ public sealed class AreaTracker : ITargetTracker {
 
         var total = t.Width * t.Height;
         // Σp² − (Σp)²/n is the window's squared deviation from its own mean.
-        var templateVariance = gridSquares - gridSum * gridSum / total;
+        var windowVariance = gridSquares - gridSum * gridSum / total;
 
         // A window near one colour scores 0 instead of dividing by almost nothing.
-        return templateVariance < 1e-6 * total ? 0 : cross / (t.Norm * Math.Sqrt(templateVariance));
+        return windowVariance < 1e-6 * total ? 0 : cross / (t.Norm * Math.Sqrt(windowVariance));
     }
 
     /// <summary>
