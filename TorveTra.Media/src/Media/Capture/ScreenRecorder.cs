@@ -249,11 +249,11 @@ public sealed class ScreenRecorder : IDisposable
             {
                 // If the recording is stopped while paused, the file ends where the pause began.
                 if (_pausedAt is { } paused) time = paused;
-                var time2 = FirstFrame != null ? VideoTime(time) : 0;
+                var videoTime = FirstFrame != null ? VideoTime(time) : 0;
                 // The closing frame is written only if it is more than half an interval past the
                 // last write, so it never lands on top of one.
-                if (_hasHeld && Failure == null && time2 > _lastWritten + _frameInterval / 2)
-                    try { _writer.WriteFrame(_held, time2); _lastWritten = time2; }
+                if (_hasHeld && Failure == null && videoTime > _lastWritten + _frameInterval / 2)
+                    try { _writer.WriteFrame(_held, videoTime); _lastWritten = videoTime; }
                     catch (Exception e) { Failure = e; }
                 // The last frame counts for one frame period. With _lastWritten at 2 s and 30 fps,
                 // this gives about 2.033 s.
