@@ -71,18 +71,18 @@ public sealed class VideoWriter : IDisposable
 
         // The encoder is handed NV12 frames of the video's size, with the rate and keyframe
         // settings below.
-        using (var input2 = MediaFactory.MFCreateMediaType())
+        using (var inputType = MediaFactory.MFCreateMediaType())
         {
-            input2.Set(MediaTypeAttributeKeys.MajorType, MediaTypeGuids.Video);
-            input2.Set(MediaTypeAttributeKeys.Subtype, VideoFormatGuids.NV12);
-            input2.Set(MediaTypeAttributeKeys.InterlaceMode, (uint)VideoInterlaceMode.Progressive);
-            MediaFactory.MFSetAttributeSize(input2, MediaTypeAttributeKeys.FrameSize, (uint)settings.Width, (uint)settings.Height);
-            MediaFactory.MFSetAttributeRatio(input2, MediaTypeAttributeKeys.FrameRate, (uint)settings.FrameRate, 1);
-            MediaFactory.MFSetAttributeRatio(input2, MediaTypeAttributeKeys.PixelAspectRatio, 1, 1);
+            inputType.Set(MediaTypeAttributeKeys.MajorType, MediaTypeGuids.Video);
+            inputType.Set(MediaTypeAttributeKeys.Subtype, VideoFormatGuids.NV12);
+            inputType.Set(MediaTypeAttributeKeys.InterlaceMode, (uint)VideoInterlaceMode.Progressive);
+            MediaFactory.MFSetAttributeSize(inputType, MediaTypeAttributeKeys.FrameSize, (uint)settings.Width, (uint)settings.Height);
+            MediaFactory.MFSetAttributeRatio(inputType, MediaTypeAttributeKeys.FrameRate, (uint)settings.FrameRate, 1);
+            MediaFactory.MFSetAttributeRatio(inputType, MediaTypeAttributeKeys.PixelAspectRatio, 1, 1);
             // For NV12 the stride of the Y plane is one byte per pixel, so it equals the width.
             // The memory frames are packed to match.
-            input2.Set(MediaTypeAttributeKeys.DefaultStride, (uint)settings.Width);
-            ColorTags(input2);
+            inputType.Set(MediaTypeAttributeKeys.DefaultStride, (uint)settings.Width);
+            ColorTags(inputType);
             using var encoding = MediaFactory.MFCreateAttributes(4);
             encoding.Set(AVEncCommonRateControlMode, 1u);
             encoding.Set(AVEncCommonMeanBitRate, (uint)settings.BitRate);
@@ -91,7 +91,7 @@ public sealed class VideoWriter : IDisposable
             encoding.Set(AVEncMPVGOPSize, (uint)Math.Max(1, Math.Round(settings.FrameRate * settings.KeyframeInterval)));
             // No B-frames, so frames come out in the order they went in.
             encoding.Set(AVEncMPVDefaultBPictureCount, 0u);
-            _writer.SetInputMediaType(_video, input2, encoding);
+            _writer.SetInputMediaType(_video, inputType, encoding);
         }
 
         // The sound track exists only when an audio bitrate is set. Without one, _audio stays -1
