@@ -3,7 +3,7 @@ using TorveTra.Model;
 
 namespace TorveTra.Media.Tracking;
 
-// :1368. Boxes in frame pixels, no positives → empty.
+// Boxes in frame pixels, no positives → empty.
 public interface IFaceFinder
 {
     IReadOnlyList<RectD> Find(GreyFrame frame);

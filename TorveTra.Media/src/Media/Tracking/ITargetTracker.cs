@@ -2,7 +2,7 @@ using TorveTra.Model;
 
 namespace TorveTra.Media.Tracking;
 
-// :1379 IsTargetTracker. Stateful: construct per subject.
+// Stateful: construct per subject.
 public interface ITargetTracker
 {
     double Every { get; }
@@ -12,6 +12,6 @@ public interface ITargetTracker
     /// </summary>
     void Start(GreyFrame frame, RectD box);
 
-    // :1382-1386 UpdateAndGetPosition. Box is in frame pixels, UNCLAMPED — render clamps. Seen is false while the subject is lost.
+    // Box is in frame pixels, UNCLAMPED — render clamps. Seen is false while the subject is lost.
     (RectD Box, bool Seen) Next(GreyFrame frame);
 }
