@@ -28,7 +28,7 @@ public static class AudioAnalyzer
             if (readers.Count == 0) return null;
 
             // One step is 50 ms, which is 2,400 frames at 48 kHz.
-            var step = (int)Math.Round(0.05 * AudioFileWriter.SampleRate);
+            var step = (int)Math.Round(AudioLevels.Step * AudioFileWriter.SampleRate);
             var buffer = new float[step * AudioFileWriter.Channels];
             var mixdown = new float[step];
             var frames = new List<float>();
