@@ -42,7 +42,7 @@ public static class VideoExporter
         using var bitmap = new SKBitmap(new SKImageInfo(settings.Width, settings.Height, SKColorType.Bgra8888, SKAlphaType.Premul));
         double read = 0;
         // Two channels interleaved, one second each pass.
-        var floats = new float[48_000 * 2];
+        var floats = new float[AudioFileWriter.SampleRate * 2];
         var pcm = new short[floats.Length];
         for (int index = 0; index < totalFrames; index++)
         {
@@ -58,7 +58,7 @@ public static class VideoExporter
             {
                 // The final chunk is shortened to what remains; 0.25 s left gives 12,000 frames,
                 // 24,000 interleaved samples.
-                int samples = (int)Math.Round(Math.Min(1, duration - read) * 48_000) * 2;
+                int samples = (int)Math.Round(Math.Min(1, duration - read) * AudioFileWriter.SampleRate) * 2;
                 if (samples <= 0) break;
                 mixer.Read(read, floats.AsSpan(0, samples));
                 for (int i = 0; i < samples; i++)
@@ -66,7 +66,7 @@ public static class VideoExporter
                 output.WriteAudio(pcm.AsSpan(0, samples), (long)Math.Round(read * 10_000_000));
                 // Advances by the samples actually written, so rounding in the chunk size does not
                 // drift the next timestamp.
-                read += samples / 2.0 / 48_000;
+                read += samples / 2.0 / AudioFileWriter.SampleRate;
             }
             progress?.Report((index + 1) / (double)totalFrames);
         }

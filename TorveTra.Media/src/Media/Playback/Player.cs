@@ -360,7 +360,7 @@ public sealed class Player : IDisposable
         /// <summary>
         /// 48 kHz stereo float, so one sample frame is 8 bytes.
         /// </summary>
-        public WaveFormat WaveFormat { get; } = WaveFormat.CreateIeeeFloatWaveFormat(48000, 2);
+        public WaveFormat WaveFormat { get; } = WaveFormat.CreateIeeeFloatWaveFormat(AudioFileWriter.SampleRate, 2);
 
         public void Restart(double from) => _position = from;
 
@@ -369,7 +369,7 @@ public sealed class Player : IDisposable
             Span<float> samples = MemoryMarshal.Cast<byte, float>(buffer);
             lock (gate) mixer.Read(_position, samples);
             // Two floats make one stereo frame: 3840 bytes are 960 floats, 480 frames, 0.01 s.
-            _position += samples.Length / 2.0 / 48000.0;
+            _position += samples.Length / 2.0 / AudioFileWriter.SampleRate;
             // Always reports a full buffer, so the device never sees an end of stream; Run decides
             // when playback ends.
             return buffer.Length;
