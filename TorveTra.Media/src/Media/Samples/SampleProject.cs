@@ -223,7 +223,7 @@ public static partial class SampleProject
         using var writer = VideoWriter.Create(path, new VideoWriterSettings(1280, 720, Fps, 3_000_000, VideoCodec.H264), FrameInput.Bgra);
         using var frame = new SKBitmap(new SKImageInfo(1280, 720, SKColorType.Bgra8888, SKAlphaType.Premul));
         // 9.5 s at 30 fps is 285 camera frames.
-        var frames = (int)Math.Round(duration * 30);
+        var frames = (int)Math.Round(duration * Fps);
         using var background = new SKPaint
         {
             Shader = SKShader.CreateLinearGradient(
@@ -239,7 +239,7 @@ public static partial class SampleProject
         using var label = new SKPaint { Color = SKColors.White, IsAntialias = true };
         for (var index = 0; index < frames; index++)
         {
-            var time = index / 30.0;
+            var time = index / (double)Fps;
             // The head and hair move up and down together by up to 8 px.
             var bob = (float)(Math.Sin(time * 2.2) * 8);
             using (var canvas = new SKCanvas(frame))
