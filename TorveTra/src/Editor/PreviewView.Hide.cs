@@ -100,6 +100,9 @@ internal sealed partial class HideAreaDialog : EditorDialog
     /// <summary>Whether Done is available: every find has answered and there is a region to put.</summary>
     internal bool CanFinish => _done.IsEnabled;
 
+    /// <summary>Done is on once every find has answered and the box is big enough to put.</summary>
+    private void UpdateDone() => _done.IsEnabled = _finding == 0 && Box.Width >= .005 && Box.Height >= .005;
+
     /// <summary>Sets what the area follows from the menu's choice. Asked again, it keeps the followed window and the box as it stands.
     /// When nothing is found, the menu goes back to the previous choice and the note says why.</summary>
     private async Task ChooseAsync(int index, RectD box, bool again = false)
@@ -150,7 +153,7 @@ internal sealed partial class HideAreaDialog : EditorDialog
                     // This runs on every way out of the find, including the early breaks and an
                     // exception, so Done is never held off for good.
                     _finding--;
-                    if (asked != _asked) _done.IsEnabled = _finding == 0 && Box.Width >= .005 && Box.Height >= .005;
+                    if (asked != _asked) UpdateDone();
                 }
                 break;
             default:
@@ -166,7 +169,7 @@ internal sealed partial class HideAreaDialog : EditorDialog
             if (_region.Follow is not null) _canvas.Region = Shown(_region);
             else _region = _region with { X = box.X, Y = box.Y, Width = box.Width, Height = box.Height };
             _canvas.InvalidateVisual();
-            _done.IsEnabled = _finding == 0 && Box.Width >= .005 && Box.Height >= .005;
+            UpdateDone();
             Note(note);
             return;
         }
@@ -187,7 +190,7 @@ internal sealed partial class HideAreaDialog : EditorDialog
         }
 
         _canvas.InvalidateVisual();
-        _done.IsEnabled = _finding == 0 && Box.Width >= .005 && Box.Height >= .005;
+        UpdateDone();
         Note(null);
     }
 
