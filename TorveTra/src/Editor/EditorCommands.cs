@@ -83,7 +83,7 @@ public static class EditorCommands
         // Only clicks that fall inside the kept footage can drive a framing.
         ZoomSettings settings = ZoomSettingsFor(model);
         // A zoom's own depth is halved where the settings' is, as the renderer plans it.
-        List<ZoomEdit> zooms = settings == style.ZoomSettings ? style.Zooms : [.. style.Zooms.Select(z => z with { Depth = z.Depth is { } d ? 1 + (d - 1) * 0.5 : null })];
+        List<ZoomEdit> zooms = Halves(model) ? [.. style.Zooms.Select(z => z with { Depth = z.Depth is { } d ? 1 + (d - 1) * 0.5 : null })] : style.Zooms;
         return ZoomPlanner.Segments(zooms, model.Log.Clicks.Where(c => edits.Contains(c.Time)),
             t => cursor.Position(t), model.Project.Duration, settings);
     }
@@ -97,15 +97,21 @@ public static class EditorCommands
     static ZoomSettings ZoomSettingsFor(EditorModel model)
     {
         ProjectStyle style = model.Style;
-        SizeD frame = model.PreviewFrame;
-        SizeD screen = new CanvasLayout(frame, model.Project.PixelSize, style.Padding).ScreenRect.Size;
         ZoomSettings settings = style.ZoomSettings;
 
         // When there is no magnified stack, the user's settings apply unchanged.
-        if (Framing.BaseScaleFor(screen, frame) is null)
+        if (!Halves(model))
             return settings;
         // The extra depth is halved, so a depth of 2 becomes 1.5, and a depth of 1 stays 1.
         return settings with { Depth = 1 + (style.ZoomDepth - 1) * 0.5 };
+    }
+
+    /// <summary>Whether the screen stands inside a magnified picture, where zooms reach half as deep.</summary>
+    static bool Halves(EditorModel model)
+    {
+        SizeD frame = model.PreviewFrame;
+        SizeD screen = new CanvasLayout(frame, model.Project.PixelSize, model.Style.Padding).ScreenRect.Size;
+        return Framing.BaseScaleFor(screen, frame) is not null;
     }
 
     static ZoomSegment? SegmentOf(EditorModel model, ZoomEdit zoom)
@@ -133,10 +139,7 @@ public static class EditorCommands
         // This applies the same halving as ZoomSettingsFor, so a level of 2.4 reads 1.7 on a small
         // screen.
         double depth = zoom.Depth ?? model.Style.ZoomDepth;
-        ProjectStyle style = model.Style;
-        SizeD frame = model.PreviewFrame;
-        SizeD screen = new CanvasLayout(frame, model.Project.PixelSize, style.Padding).ScreenRect.Size;
-        return Framing.BaseScaleFor(screen, frame) is null ? depth : 1 + (depth - 1) * 0.5;
+        return Halves(model) ? 1 + (depth - 1) * 0.5 : depth;
     }
 
     /// <summary>
