@@ -1,6 +1,7 @@
 using System.Text.Json;
 using SkiaSharp;
 using TorveTra.Model;
+using TorveTra.Projects;
 using TorveTra.Resources;
 
 namespace TorveTra.Foundation;
@@ -121,9 +122,7 @@ public sealed class BrandKit
         try
         {
             Directory.CreateDirectory(_folder);
-            var temp = FilePath + ".tmp";
-            File.WriteAllText(temp, JsonSerializer.Serialize(new Stored(_color is { } color ? StyleFile.Hex(color) : null, _fontFamily, _logo)));
-            File.Move(temp, FilePath, overwrite: true);
+            ProjectStore.WriteAtomically(FilePath, JsonSerializer.Serialize(new Stored(_color is { } color ? StyleFile.Hex(color) : null, _fontFamily, _logo)));
         }
         catch (Exception error) when (error is IOException or UnauthorizedAccessException)
         {

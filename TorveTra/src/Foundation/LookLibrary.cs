@@ -1,6 +1,7 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using TorveTra.Model;
+using TorveTra.Projects;
 
 namespace TorveTra.Foundation;
 
@@ -47,8 +48,7 @@ public sealed class LookLibrary
         try
         {
             Directory.CreateDirectory(Path.GetDirectoryName(_file)!);
-            File.WriteAllText(_file + ".tmp", text);
-            File.Move(_file + ".tmp", _file, overwrite: true);
+            ProjectStore.WriteAtomically(_file, text);
         }
         catch (Exception error) when (error is IOException or UnauthorizedAccessException)
         {
