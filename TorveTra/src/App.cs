@@ -82,11 +82,8 @@ public sealed class App : Application
         else
         {
             // A session hides the windows open as it starts, so the check run's starts before any
-            // opens: a guide on the first display. The mode set is put back once Start has read it.
-            var mode = preferences.Mode;
-            preferences.Mode = SessionMode.Guide;
-            SessionController.Shared.Start(CaptureTarget.ForDisplay(CaptureSources.Displays()[0]));
-            preferences.Mode = mode;
+            // opens: a guide on the first display.
+            SessionController.Shared.Start(CaptureTarget.ForDisplay(CaptureSources.Displays()[0]), SessionMode.Guide);
         }
 
         new HomeWindow().Show();

@@ -27,13 +27,13 @@ public sealed class SessionController
 
     public bool IsRecording => _session?.IsCapturing ?? false;
 
-    /// <summary>Starts a session in the chosen mode for the given target.</summary>
-    public async void Start(CaptureTarget target)
+    /// <summary>Starts a session in the chosen mode, or the given one, for the given target.</summary>
+    public async void Start(CaptureTarget target, SessionMode? given = null)
     {
         if (_session is not null) return;
 
         var preferences = Foundation.Preferences.Shared;
-        var mode = preferences.Mode;
+        var mode = given ?? preferences.Mode;
         if (!ScreenCapture.IsSupported)
         {
             MessageDialog.Show(AppWindows.Latest, Resources.Strings.Recording_NotSupported, null, System.Windows.MessageBoxImage.Error);
