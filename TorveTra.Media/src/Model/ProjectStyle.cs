@@ -69,7 +69,7 @@ public sealed class ProjectStyle
     public int Gradient { get; set; }
     /// <summary>The picture's file in the project folder.</summary>
     public string? Wallpaper { get; set; }
-    /// <summary>How much the picture is blurred, in percent: 0 to 100.</summary>
+    /// <summary>How much the picture is blurred, 0 to 1.</summary>
     public double WallpaperBlur { get; set; }
     public bool AnimateBackground { get; set; }
 

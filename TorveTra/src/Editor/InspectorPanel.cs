@@ -244,7 +244,7 @@ public sealed partial class InspectorPanel : ScrollViewer
         Add(Row(Act(Strings.Inspector_ChooseWallpaper, () => Picture(Strings.Inspector_ChooseWallpaper, _model.SetWallpaper)),
             Act(Strings.Inspector_RemoveWallpaper, _model.RemoveWallpaper, style.Wallpaper is not null)));
         if (style.Wallpaper is not null)
-            Add(Labeled(Strings.Inspector_WallpaperBlur, Slider(0, 100, style.WallpaperBlur,
+            Add(Labeled(Strings.Inspector_WallpaperBlur, Slider(0, 1, style.WallpaperBlur,
                 blur => _model.Change(s => s.WallpaperBlur = blur, "wallpaper-blur"))));
         Add(Row(Act(Strings.Inspector_ChooseLogo, () => Picture(Strings.Inspector_ChooseLogo, _model.SetLogo)),
             Act(Strings.Inspector_RemoveLogo, _model.RemoveLogo, style.Logo is not null)));
