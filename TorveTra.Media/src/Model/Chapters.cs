@@ -53,7 +53,7 @@ public static class Chapters
     }
 
     /// <summary>"m:ss", or "h:mm:ss" from an hour on, in whole seconds.</summary>
-    private static string Stamp(double seconds)
+    public static string Stamp(double seconds)
     {
         var time = TimeSpan.FromSeconds(Math.Floor(Math.Max(seconds, 0)));
         return time.TotalHours >= 1

@@ -3,6 +3,7 @@ using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
 using TorveTra.Foundation;
+using TorveTra.Model;
 using TorveTra.Resources;
 
 namespace TorveTra.Recording;
@@ -62,7 +63,7 @@ public sealed class ControlBar : Window
     /// <summary>Shows the time recorded, the steps (not for a plain video) and why it is paused.</summary>
     public void Update(bool paused, double elapsed, int steps, string? explanation, SessionMode mode)
     {
-        _time.Text = Clock(elapsed);
+        _time.Text = Chapters.Stamp(elapsed);
         _steps.Text = string.Format(CultureInfo.CurrentCulture, Strings.Session_Steps, steps);
         _steps.Visibility = mode == SessionMode.Video ? Visibility.Collapsed : Visibility.Visible;
         _pause.Content = paused ? "\uE768" : "\uE769";
@@ -70,15 +71,6 @@ public sealed class ControlBar : Window
         AutomationProperties.SetName(_pause, (string)_pause.ToolTip);
         _explanation.Text = explanation ?? "";
         _explanation.Visibility = explanation is null ? Visibility.Collapsed : Visibility.Visible;
-    }
-
-    /// <summary>"m:ss", or "h:mm:ss" from an hour on, in whole seconds.</summary>
-    internal static string Clock(double seconds)
-    {
-        var time = TimeSpan.FromSeconds(Math.Floor(Math.Max(seconds, 0)));
-        return time.TotalHours >= 1
-            ? string.Format(CultureInfo.CurrentCulture, "{0}:{1:00}:{2:00}", (int)time.TotalHours, time.Minutes, time.Seconds)
-            : string.Format(CultureInfo.CurrentCulture, "{0}:{1:00}", time.Minutes, time.Seconds);
     }
 
     private static Button Glyph(string glyph, string name, Action click)

@@ -1,6 +1,7 @@
 using System.Globalization;
 using System.Runtime.InteropServices;
 using System.Windows.Interop;
+using TorveTra.Model;
 using TorveTra.Resources;
 
 namespace TorveTra.Recording;
@@ -55,7 +56,7 @@ public sealed class NotificationIcon : IDisposable
     public void Update(bool paused, double elapsed)
     {
         var tip = string.Format(CultureInfo.CurrentCulture, paused ? Strings.Session_TrayPaused : Strings.Session_TrayRecording,
-            ControlBar.Clock(elapsed));
+            Chapters.Stamp(elapsed));
         if (tip == _data.szTip) return;
         _data.szTip = tip;
         Shell_NotifyIcon(NIM_MODIFY, ref _data);
