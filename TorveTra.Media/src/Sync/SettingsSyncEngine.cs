@@ -1,5 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using TorveTra.Projects;
 
 namespace TorveTra.Sync;
 
@@ -165,9 +166,7 @@ public sealed class SettingsSyncEngine
             ["shared"] = new JsonObject(shared),
             ["system"] = new JsonObject(system),
         };
-        var temp = path + ".tmp";
-        File.WriteAllText(temp, file.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
-        File.Move(temp, path, overwrite: true);
+        ProjectStore.WriteAtomically(path, file.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
     }
 
     /// <summary>The file's contents, or null where they aren't a settings file.</summary>
