@@ -112,14 +112,6 @@ public class GuidesTests
         Assert.IsType<GuideVideoLink.InVideo>(GuideVideoLink.Link(7, null, 10, 0));
     }
 
-    /// <summary>Hands the composer one picture, as the decoder hands it the video's frames.</summary>
-    sealed class Still(SKImage picture) : IFrameProvider
-    {
-        public SKImage? Recording(double sourceTime) => picture;
-        public SKImage? Held(double sourceTime) => picture;
-        public SKImage? Camera(double sourceTime) => null;
-    }
-
     [Fact]
     public void AGuideMakesAVideoWhoseStepsAreTitledCaptionedClickedAndChaptered()
     {
@@ -148,7 +140,7 @@ public class GuidesTests
         using var frame = new SKBitmap(640, 400);
         using (var renderer = new FrameRenderer())
         using (var image = SKImage.FromBitmap(canvas))
-            new StudioComposer(plan, renderer).Render(frame, plan.Edits.OutputTime(1), new Still(image), true);
+            new StudioComposer(plan, renderer).Render(frame, plan.Edits.OutputTime(1), new Frames(image), true);
         bool Dark(int top, int bottom) => Enumerable.Range(top, bottom - top).Any(y => frame.GetPixel(320, y) is var p && p.Red + p.Green + p.Blue < 450);
         Assert.True(Dark(0, 80) && Dark(300, 400));
     }

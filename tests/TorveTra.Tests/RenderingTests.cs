@@ -7,16 +7,16 @@ using TorveTra.Projects;
 
 namespace TorveTra.Tests;
 
+/// <summary>Hands the composer fixed frames, as the program's decoder hands it decoded ones.</summary>
+sealed class Frames(SKImage recording, SKImage? held = null, SKImage? camera = null) : IFrameProvider
+{
+    public SKImage? Recording(double sourceTime) => recording;
+    public SKImage? Held(double sourceTime) => held ?? recording;
+    public SKImage? Camera(double sourceTime) => camera;
+}
+
 public class RenderingTests
 {
-    /// <summary>Hands the composer fixed frames, as the program's decoder hands it decoded ones.</summary>
-    sealed class Frames(SKImage recording, SKImage? held = null, SKImage? camera = null) : IFrameProvider
-    {
-        public SKImage? Recording(double sourceTime) => recording;
-        public SKImage? Held(double sourceTime) => held ?? recording;
-        public SKImage? Camera(double sourceTime) => camera;
-    }
-
     static readonly Project Screen = new() { Name = "Test", Duration = 8, PixelWidth = 320, PixelHeight = 200, Scale = 1, CameraLead = 0 };
     static readonly SizeD Size = new(960, 540);
     static readonly RectD Placed = new CanvasLayout(Size, Screen.PixelSize, new ProjectStyle().Padding).ScreenRect;
