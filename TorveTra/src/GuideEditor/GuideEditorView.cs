@@ -474,27 +474,19 @@ public sealed partial class GuideEditorView : UserControl
 
     private void ReplacePicture()
     {
-        if (_model.SelectedStepId is not { } id) return;
-        var picker = new OpenFileDialog { Title = Strings.GuideEditor_ReplacePicture, Filter = s_pictureFilter, CheckFileExists = true };
-        if (picker.ShowDialog(_owner) != true) return;
-        try
-        {
-            _model.ReplaceImage(id, picker.FileName);
-        }
-        catch (Exception error) when (error is GuideException or IOException or UnauthorizedAccessException or OutOfMemoryException)
-        {
-            Log.Write(error);
-            MessageDialog.Show(_owner, error.Message, null, MessageBoxImage.Warning);
-        }
+        if (_model.SelectedStepId is { } id) PickPicture(Strings.GuideEditor_ReplacePicture, path => _model.ReplaceImage(id, path));
     }
 
-    private void ChooseLogo()
+    private void ChooseLogo() => PickPicture(Strings.Inspector_ChooseLogo, path => _model.SetLogo(path));
+
+    /// <summary>Asks for a picture and hands it on; a picture that can't be used is reported.</summary>
+    private void PickPicture(string title, Action<string> use)
     {
-        var picker = new OpenFileDialog { Title = Strings.Inspector_ChooseLogo, Filter = s_pictureFilter, CheckFileExists = true };
+        var picker = new OpenFileDialog { Title = title, Filter = s_pictureFilter, CheckFileExists = true };
         if (picker.ShowDialog(_owner) != true) return;
         try
         {
-            _model.SetLogo(picker.FileName);
+            use(picker.FileName);
         }
         catch (Exception error) when (error is GuideException or IOException or UnauthorizedAccessException or OutOfMemoryException)
         {
