@@ -66,7 +66,7 @@ internal sealed partial class HideAreaDialog : EditorDialog
     {
         RectD rect = Box;
         // Done needs every find answered and a box at least .005 in each side.
-        _done.IsEnabled = _finding == 0 && rect.Width >= .005 && rect.Height >= .005;
+        UpdateDone();
         if (_canvas.IsMouseCaptured) return;                    // still moving: finish the gesture first
         if (_region.Follow is not { } follow)
         {
@@ -153,7 +153,7 @@ internal sealed partial class HideAreaDialog : EditorDialog
                     // This runs on every way out of the find, including the early breaks and an
                     // exception, so Done is never held off for good.
                     _finding--;
-                    if (asked != _asked) UpdateDone();
+                    UpdateDone();
                 }
                 break;
             default:
