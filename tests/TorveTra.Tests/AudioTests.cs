@@ -150,6 +150,16 @@ public class AudioTests
         Assert.InRange(mix.Max(), 0.2f, 0.3f);
         Assert.True(Enumerable.Range(0, total).All(i => mix[2 * i] == mix[2 * i + 1]));
 
+        // A people's own click of half a second sounds whole across the chunks it spans.
+        string held = Caf("held", "lpcm", 3, 1, 32, [.. Enumerable.Repeat(BitConverter.GetBytes(0.5f), 12000).SelectMany(b => b)]);
+        using (var one = new AudioMixer(map, new SoundMix([]) { Effects = effects with { Typing = false, Choice = new(CustomClick: held) } }))
+        {
+            Array.Clear(mix);
+            for (int f = 0; f < total; f += 1000)
+                one.Read(f / 48000.0, mix.AsSpan(f * 2, Math.Min(1000, total - f) * 2));
+        }
+        Assert.InRange(Enumerable.Range(48000, 48000).Count(i => mix[2 * i] != 0), 23000, 25000);
+
         // Speech heard at source 0.5-1.2, in the cut, across the speed change and in the fast run.
         Assert.Equal([(0.5, 1.2), (3.5, 4.5)], MusicMixer.Heard([(0.5, 1.2), (2.5, 3.5), (5.5, 7), (8.5, 9.5)], map)
             .Select(h => (Math.Round(h.Start, 6), Math.Round(h.End, 6))));

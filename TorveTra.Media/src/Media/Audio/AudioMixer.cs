@@ -322,9 +322,9 @@ public sealed class AudioMixer : IDisposable
 	{
 		long end = start + target.Length / 2;
 
-		// A sound that began shortly before the chunk can still be sounding in
-		// it, so the search starts a quarter of a second early.
-		long spill = (long)Math.Ceiling(Rate * 0.25) + 1;
+		// A sound that began before the chunk can still be sounding in it, so
+		// the search starts as early as the longest sound lasts.
+		long spill = _hits.Max(h => h.Samples.Length);
 		// A binary search, which relies on _hits being in frame order, finds the first sound that
 		// starts no earlier than the spill.
 		int lo = 0, hi = _hits.Count;
