@@ -11,6 +11,8 @@ public sealed class CalloutRenderer
 
     private readonly object _lock = new();
     private readonly Dictionary<Key, Drawn> _drawn = [];
+    // The entries dropped at the last bound, kept one round so an image still being drawn survives.
+    private readonly List<Drawn> _retired = [];
 
     /// <summary>Releases the cache.</summary>
     internal void Free()
@@ -18,8 +20,8 @@ public sealed class CalloutRenderer
         lock (_lock)
         {
             // Entries may be null, hence the null check before disposing.
-            foreach (var d in _drawn.Values) d?.Image.Dispose();
-            _drawn.Clear();
+            foreach (var d in _drawn.Values.Concat(_retired)) d?.Image.Dispose();
+            _drawn.Clear(); _retired.Clear();
         }
     }
 
@@ -133,10 +135,19 @@ public sealed class CalloutRenderer
             (int)size.Width, (int)size.Height, scale);
         lock (_lock) { if (_drawn.TryGetValue(key, out var hit)) return hit; }
         var make = Make(callout, size, scale);
-        // The cache is bounded by clearing it outright once it holds more than 200 entries. The
-        // lock is not held while Make runs, so a slow rasterisation never blocks other readers; if
-        // two callers build the same key at once, the later write wins.
-        lock (_lock) { if (_drawn.Count > 200) _drawn.Clear(); _drawn[key] = make; }
+        // The cache is bounded by retiring it outright once it holds more than 200 entries, and
+        // disposing the round retired before. The lock is not held while Make runs, so a slow
+        // rasterisation never blocks other readers; if two callers build the same key at once,
+        // the later write wins.
+        lock (_lock)
+        {
+            if (_drawn.Count > 200)
+            {
+                foreach (var d in _retired) d?.Image.Dispose();
+                _retired.Clear(); _retired.AddRange(_drawn.Values); _drawn.Clear();
+            }
+            _drawn[key] = make;
+        }
         return make;
     }
 

@@ -39,6 +39,10 @@ public sealed class CalloutRenderer
     private readonly Dictionary<Key, Drawn?> _drawn = [];
     private readonly object _lock = new();
 
+    // Entries dropped at the last bound are kept one round longer, so an image a caller is
+    // still drawing is not disposed under it.
+    private readonly List<Drawn?> _retired = [];
+
     /// <summary>
     /// Disposes every cached image and empties the dictionary under the lock; a Drawn handed out
     /// earlier must not be drawn after this.
@@ -47,11 +51,12 @@ public sealed class CalloutRenderer
     {
         lock (_lock)
         {
-            foreach (var drawn in _drawn.Values)
+            foreach (var drawn in _drawn.Values.Concat(_retired))
             {
                 drawn?.Image.Dispose();
             }
             _drawn.Clear();
+            _retired.Clear();
         }
     }
 
@@ -206,9 +211,16 @@ public sealed class CalloutRenderer
         var rendered = Make(callout, size, scale);
         lock (_lock)
         {
-            // Past 200 entries the whole dictionary is dropped instead of evicting single entries.
+            // Past 200 entries the whole dictionary is retired instead of evicting single entries,
+            // and the round retired before it is disposed.
             if (_drawn.Count > 200)
             {
+                foreach (var drawn in _retired)
+                {
+                    drawn?.Image.Dispose();
+                }
+                _retired.Clear();
+                _retired.AddRange(_drawn.Values);
                 _drawn.Clear();
             }
             _drawn[key] = rendered;
