@@ -83,6 +83,12 @@ public class RenderingTests
         var click = new CanvasLayout(Size, Screen.PixelSize, style.Padding).OutputPoint(new(0.8125, 0.3), plan.Camera.State(4.1));
         Assert.True(clicked.GetPixel((int)click.X, (int)click.Y).Green > 20);
         Assert.True(zoomed.GetPixel((int)click.X, (int)click.Y).Green < 10);
+
+        // A karaoke caption at its last word shows the whole line, however its words are spaced.
+        SKBitmap Sung(CaptionStyle kind) => Frame(RenderPlan.Make(Screen, new PointerLog(), new ProjectStyle { ShowCaptions = true, CaptionStyle = kind,
+            Captions = [new CaptionCue { Start = 0, End = 5, Text = "Hello  there" }] }, purpose: RenderPurpose.Export), 4.5, frames);
+        using (var sung = Sung(CaptionStyle.Karaoke)) using (var said = Sung(CaptionStyle.Plain))
+            Assert.Equal(said.Pixels, sung.Pixels);
     }
 
     [Fact]

@@ -41,7 +41,7 @@ public static class CaptionRenderer
         if (style.CaptionStyle != CaptionStyle.Plain)
         {
             var words = cue.TimedWords();
-            var ranges = CaptionCue.Ranges(words);
+            var ranges = TextOverlay.WordRanges(cue.Text);
             var active = CaptionCue.ActiveWord(words, time);
             switch (style.CaptionStyle)
             {
