@@ -89,6 +89,16 @@ public class RenderingTests
             Captions = [new CaptionCue { Start = 0, End = 5, Text = "Hello  there" }] }, purpose: RenderPurpose.Export), 4.5, frames);
         using (var sung = Sung(CaptionStyle.Karaoke)) using (var said = Sung(CaptionStyle.Plain))
             Assert.Equal(said.Pixels, sung.Pixels);
+
+        // A card's text contrasts a measured wallpaper, and the gradient a blurred kind's card stands on.
+        string white = Path.Combine(Directory.CreateTempSubdirectory("card").FullName, "white.png");
+        using (var png = Picture(SKColors.White).Encode(SKEncodedImageFormat.Png, 100)) File.WriteAllBytes(white, png.ToArray());
+        var backgrounds = new BackgroundRenderer();
+        var papered = new ProjectStyle { BackgroundKind = BackgroundKind.ImageFile, Wallpaper = white };
+        using (var canvas = new SKCanvas(new SKBitmap(96, 54))) backgrounds.Draw(canvas, papered, new(96, 54), 0, white, SKMatrix.Identity);
+        Assert.NotEqual(CardRenderer.TextColor(papered), CardRenderer.TextColor(papered, backgrounds));
+        papered.BackgroundKind = BackgroundKind.Blurred;
+        Assert.Equal(CardRenderer.TextColor(papered), CardRenderer.TextColor(papered, backgrounds));
     }
 
     [Fact]

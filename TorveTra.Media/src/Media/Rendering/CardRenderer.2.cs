@@ -185,7 +185,7 @@ public static class CardRenderer
         var gradientLightness = (Luminance(gradient.Start) + Luminance(gradient.End)) / 2;
         return style.BackgroundKind switch
         {
-            BackgroundKind.Gradient => gradientLightness,
+            BackgroundKind.Gradient or BackgroundKind.Blurred => gradientLightness,
             BackgroundKind.Solid => Luminance(style.Color),
             _ => style.Wallpaper is not null && backgrounds?.Brightness(style.Wallpaper) is { } measured ? measured : gradientLightness,
         };

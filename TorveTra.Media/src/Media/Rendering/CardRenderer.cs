@@ -289,11 +289,12 @@ public static class CardRenderer
         var gradient = BackgroundGradient.Preset(style.Gradient);
         double gradientLightness = (Luminance(gradient.Start) + Luminance(gradient.End)) / 2;
         // A wallpaper backdrop uses the renderer's brightness when one is known. Otherwise it
-        // falls back to the gradient preset's lightness.
+        // falls back to the gradient preset's lightness, which is also what a blurred kind's card
+        // stands on.
         return style.BackgroundKind switch
         {
             BackgroundKind.SolidColor => Luminance(style.Color),
-            BackgroundKind.Gradient => gradientLightness,
+            BackgroundKind.Gradient or BackgroundKind.Blurred => gradientLightness,
             _ => style.Wallpaper is string { } wallpaper && backgrounds?.Brightness(wallpaper) is { } m
                 ? m : gradientLightness,
         };
