@@ -55,6 +55,9 @@ public sealed class AudioMixer : IDisposable
 	// The effect's own audio, and where its sounds start.
 	private List<Hit> _hits = [];
 
+	// How far back a sound still playing can have started: the longest of them.
+	private long _spill;
+
 	private float _effectsVolume;
 	private Source? _music;
 	private long _musicLength;
@@ -222,6 +225,7 @@ public sealed class AudioMixer : IDisposable
 			}
 			_effectsVolume = (float)fx.Volume;
 		}
+		_spill = _hits.Count > 0 ? _hits.Max(h => h.Samples.Length) : 0;
 	}
 
 	// The music as the video hears it: its own keyframes, ducked on the edited
@@ -324,14 +328,13 @@ public sealed class AudioMixer : IDisposable
 
 		// A sound that began before the chunk can still be sounding in it, so
 		// the search starts as early as the longest sound lasts.
-		long spill = _hits.Max(h => h.Samples.Length);
 		// A binary search, which relies on _hits being in frame order, finds the first sound that
 		// starts no earlier than the spill.
 		int lo = 0, hi = _hits.Count;
 		while (lo < hi)
 		{
 			int mid = (lo + hi) / 2;
-			if (_hits[mid].Frame < start - spill) lo = mid + 1; else hi = mid;
+			if (_hits[mid].Frame < start - _spill) lo = mid + 1; else hi = mid;
 		}
 		for (int h = lo; h < _hits.Count && _hits[h].Frame < end; h++)
 		{
