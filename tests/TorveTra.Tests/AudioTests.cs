@@ -150,7 +150,7 @@ public class AudioTests
         Assert.InRange(mix.Max(), 0.2f, 0.3f);
         Assert.True(Enumerable.Range(0, total).All(i => mix[2 * i] == mix[2 * i + 1]));
 
-        // A people's own click of half a second sounds whole across the chunks it spans.
+        // A user's own click of half a second sounds whole across the chunks it spans.
         string held = Caf("held", "lpcm", 3, 1, 32, [.. Enumerable.Repeat(BitConverter.GetBytes(0.5f), 12000).SelectMany(b => b)]);
         using (var one = new AudioMixer(map, new SoundMix([]) { Effects = effects with { Typing = false, Choice = new(CustomClick: held) } }))
         {
